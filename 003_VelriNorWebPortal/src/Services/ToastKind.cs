@@ -1,0 +1,3 @@
+namespace VelriNor.WebPortal.Services;
+
+public enum ToastKind { Info, Success, Warning, Danger }

@@ -1,0 +1,3 @@
+namespace VelriNor.Console.Services;
+
+public record ChatEventData(ChatMessageData Message, string ReadComputerId);

@@ -1,0 +1,3 @@
+namespace VelriNor.Console.Services;
+
+public record ChatHistoryPage(IReadOnlyList<ChatMessageData> Messages, bool HasMore);

@@ -1,0 +1,9 @@
+namespace VelriNor.Console.Services;
+
+public enum LicenseBannerKind
+{
+    None,
+    Trial,
+    Warning,
+    Danger
+}

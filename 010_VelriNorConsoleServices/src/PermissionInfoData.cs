@@ -1,0 +1,7 @@
+namespace VelriNor.Console.Services;
+
+public record PermissionInfoData(
+    string Code,
+    string Group,
+    string DisplayName,
+    string Description);

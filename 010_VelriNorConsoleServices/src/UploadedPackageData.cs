@@ -1,0 +1,3 @@
+namespace VelriNor.Console.Services;
+
+public record UploadedPackageData(string PackageId, string FileName, long SizeBytes, string Sha256);
