@@ -1,0 +1,37 @@
+#!/usr/bin/env bash
+# VelriNor commands: ./run.sh test | server | console | agent
+set -euo pipefail
+cd "$(dirname "$0")"
+
+export VELRINOR_DB_USER=${VELRINOR_DB_USER:-velrinor}
+export VELRINOR_DB_PASSWORD=${VELRINOR_DB_PASSWORD:-velrinor}
+export VELRINOR_DB_NAME=${VELRINOR_DB_NAME:-velrinor}
+
+# Installs PostgreSQL from Debian's packages when missing, starts a cluster and creates the role and database.
+ensure_postgres() {
+  if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq postgresql >/dev/null
+  fi
+  local ver
+  ver=$(ls /usr/lib/postgresql | sort -n | tail -1)
+  pg_lsclusters -h | grep -q "^$ver main" || pg_createcluster "$ver" main >/dev/null
+  pg_ctlcluster "$ver" main start 2>/dev/null || true
+  for _ in $(seq 1 30); do pg_isready -q -h localhost && break; sleep 1; done
+  local psql=(su postgres -c)
+  "${psql[@]}" "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname='$VELRINOR_DB_USER'\"" | grep -q 1 ||
+    "${psql[@]}" "psql -qc \"CREATE ROLE $VELRINOR_DB_USER LOGIN CREATEDB PASSWORD '$VELRINOR_DB_PASSWORD'\""
+  "${psql[@]}" "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname='$VELRINOR_DB_NAME'\"" | grep -q 1 ||
+    "${psql[@]}" "createdb -O $VELRINOR_DB_USER $VELRINOR_DB_NAME"
+}
+
+case "${1:-}" in
+  test)
+    ensure_postgres
+    dotnet test VelriNor.slnx
+    ;;
+  *)
+    echo "usage: ./run.sh test" >&2
+    exit 2
+    ;;
+esac
