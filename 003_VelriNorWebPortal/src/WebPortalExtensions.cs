@@ -138,6 +138,7 @@ public static class WebPortalExtensions
         services.AddScoped<IRemoteSessionClient, RemoteSessionClient>();
         services.AddScoped<IFileTransferClient, FileTransferClient>();
         services.AddScoped<ITerminalClient, TerminalClient>();
+        services.AddScoped<IAgentSetupClient, AgentSetupClient>();
 
         return services;
     }

@@ -8,4 +8,10 @@ public sealed class WebPortalOptions
 
     /// <summary>How long a portal session lives in the browser cookie.</summary>
     public TimeSpan SessionLifetime { get; set; } = TimeSpan.FromHours(8);
+
+    /// <summary>
+    /// The pin of the certificate the server presents (the host knows it), so the portal's own
+    /// channel to <see cref="ServerAddress"/> trusts it; without it every call is refused as untrusted.
+    /// </summary>
+    public string? ServerCertificatePin { get; set; }
 }

@@ -33,7 +33,7 @@ public sealed class InstallerUpload : IDisposable
 
     public InstallerKind Kind { get; }
 
-    public bool IsAgentSetup => Kind == InstallerKind.BradanexAgentSetup;
+    public bool IsAgentSetup => Kind == InstallerKind.VelriNorAgent;
 
     public string SilentArguments => InstallerDetector.SilentArguments(Kind);
 

@@ -158,7 +158,11 @@ public sealed class WebConsoleSettingsStore : IConsoleSettingsStore
 {
     private readonly ConsoleSettings _settings;
     public WebConsoleSettingsStore(Microsoft.Extensions.Options.IOptions<WebPortalOptions> options)
-        => _settings = new ConsoleSettings { ServerAddress = options.Value.ServerAddress };
+        => _settings = new ConsoleSettings
+        {
+            ServerAddress = options.Value.ServerAddress,
+            TrustedServerPins = options.Value.ServerCertificatePin is { Length: > 0 } pin ? [pin] : [],
+        };
     public ConsoleSettings Load() => _settings;
     public void Save(ConsoleSettings settings) { }
 }

@@ -123,7 +123,7 @@ namespace VelriNor.WebPortal.Services
                     if (fresh != null)
                     {
                         await TryAsync(policy, () => alerts.UpdateAlertRuleAsync(
-                            fresh.RuleId, policy.Threshold, enabled: false, ct), errors);
+                            fresh.RuleId, policy.Threshold, isEnabled: false, ct), errors);
                     }
                 }
             }

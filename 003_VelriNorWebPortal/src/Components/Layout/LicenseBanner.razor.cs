@@ -38,7 +38,7 @@ public class LicenseBanner : ComponentBase, IDisposable
 
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "license-banner license-banner-" + kind.ToString().ToLowerInvariant());
-        builder.AddAttribute(2, "role", kind == LicenseBannerKind.Expired ? "alert" : "status");
+        builder.AddAttribute(2, "role", kind == LicenseBannerKind.Danger ? "alert" : "status");
         builder.OpenComponent<Icon>(3);
         builder.AddComponentParameter(4, "Path", kind == LicenseBannerKind.Trial ? KeyIcon : WarningIcon);
         builder.CloseComponent();
@@ -65,11 +65,11 @@ public class LicenseBanner : ComponentBase, IDisposable
 
         builder.OpenElement(16, "span");
         builder.AddAttribute(17, "class", "license-banner-actions");
-        if (kind == LicenseBannerKind.Expired)
+        if (kind == LicenseBannerKind.Danger)
         {
             builder.AddMarkupContent(18, "<a class=\"btn btn-sm btn-danger\" href=\"licensing\">Apply license</a>");
         }
-        else if (kind == LicenseBannerKind.Expiring)
+        else if (kind == LicenseBannerKind.Warning)
         {
             builder.AddMarkupContent(19, "<a class=\"btn btn-sm btn-secondary\" href=\"licensing\">Renew</a>");
         }

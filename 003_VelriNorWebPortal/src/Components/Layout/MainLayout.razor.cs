@@ -81,6 +81,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
         builder.OpenComponent<TopBar>(34);
         builder.AddComponentParameter(35, "DrawerOpen", _drawerOpen);
         builder.AddComponentParameter(36, "OnToggleDrawer", EventCallback.Factory.Create(this, ToggleDrawer));
+        builder.AddComponentParameter(47, "Organization", _organization);
         builder.CloseComponent();
         builder.AddMarkupContent(37, "\n");
         builder.OpenComponent<LicenseBanner>(38);

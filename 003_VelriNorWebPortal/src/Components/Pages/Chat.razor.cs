@@ -14,7 +14,7 @@ namespace VelriNor.WebPortal.Components.Pages;
 [RequirePermission("computers.remote_control")]
 [Route("/chat")]
 [Route("/chat/{ComputerId}")]
-public class Chat : ComponentBase, IDisposable
+public partial class Chat : ComponentBase, IDisposable
 {
     [Inject] IChatClient ChatClient { get; set; } = null!;
     [Inject] ChatInbox Inbox { get; set; } = null!;

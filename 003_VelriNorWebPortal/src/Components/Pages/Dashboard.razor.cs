@@ -246,7 +246,7 @@ namespace VelriNor.WebPortal.Components.Pages
                 // one can't stall the page.
                 var summary = DashboardClient.GetSummaryAsync(ct);
                 var trend = DashboardClient.GetFleetTrendAsync(ct);
-                var alerts = AlertClient.ListAlertsAsync(AlertTake, ct, onlyUnacknowledged: true);
+                var alerts = AlertClient.ListAlertsAsync(AlertTake, ct, unacknowledgedOnly: true);
                 await Task.WhenAll(summary, trend, alerts);
                 _summary = summary.Result;
                 _trend = trend.Result;

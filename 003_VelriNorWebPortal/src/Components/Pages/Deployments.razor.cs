@@ -131,18 +131,19 @@ public partial class Deployments : IDisposable
         try
         {
             _upload?.Dispose();
-            _upload = new InstallerUpload();
-            await using var source = e.File.OpenReadStream(InstallerUploadPolicy.MaxBytes,
+            _upload = null;
+            await using var source = e.File.OpenReadStream(InstallerUpload.MaxBytes,
                 _receiveCts.Token);
-            await _upload.PopulateAsync(source, e.File.Name, e.File.LastModified,
-                fraction => SetPercent(ref _receivePercent, fraction), _receiveCts.Token);
+            _upload = await InstallerUpload.ReceiveAsync(source, e.File.Name, e.File.Size,
+                new Progress<double>(fraction => SetPercent(ref _receivePercent, fraction)), _receiveCts.Token);
+            _arguments = _upload.SilentArguments;
         }
         catch (OperationCanceledException)
         {
             _upload?.Dispose();
             _upload = null;
         }
-        catch (InvalidOperationException ex)
+        catch (InvalidDataException ex)
         {
             _upload?.Dispose();
             _upload = null;

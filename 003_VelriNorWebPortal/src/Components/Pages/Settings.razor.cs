@@ -70,8 +70,8 @@ public partial class Settings : IDisposable
 
     private async Task ExportAsync()
     {
-        var rules = await Alerts.GetRulesAsync(_cts.Token);
-        var json = WebSettingsBackup.Serialize(WebSettingsBackup.Create(rules, _theme));
+        var rules = await Alerts.ListAlertRulesAsync(_cts.Token);
+        var json = WebSettingsBackup.Export(PortalVersion, _theme, rules, DateTimeOffset.Now);
         await JS.InvokeVoidAsync(
             "bradanexPortal.saveTextFile",
             WebSettingsBackup.FileName(DateTimeOffset.Now),
@@ -111,17 +111,15 @@ public partial class Settings : IDisposable
             return;
         }
 
-        WebImportPreview preview;
-        try
+        var backup = WebSettingsBackup.Parse(json, out var error, out var ignoredDesktopSettings);
+        if (backup is null)
         {
-            var rules = await Alerts.GetRulesAsync(_cts.Token);
-            preview = WebSettingsBackup.ReadAndPlan(json, rules, _theme);
-        }
-        catch (InvalidDataException ex)
-        {
-            _backupError = ex.Message;
+            _backupError = error;
             return;
         }
+
+        var rules = await Alerts.ListAlertRulesAsync(_cts.Token);
+        var preview = WebSettingsBackup.Preview(backup, _theme, rules, ignoredDesktopSettings);
 
         _previewFileName = file.Name;
         _preview = preview;

@@ -166,9 +166,9 @@ public class Support : ComponentBase, IDisposable
     private void Build()
     {
         _diagnostics = SupportInfo.BuildDiagnostics(
-            appName: AppName,
-            portalVersion: PortalVersion,
-            license: License.Current,
+            app: AppName,
+            appVersion: PortalVersion,
+            status: License.Current,
             userEmail: User.Email);
     }
 
