@@ -36,5 +36,7 @@ public class ChatMessage
     public int? CallDurationSeconds { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
     public DateTimeOffset? ReadAt { get; set; }
+    /// <summary>The operator who marked the message read.</summary>
+    public Guid? ReadByUserId { get; set; }
     public DateTimeOffset? DeliveredAt { get; set; }
 }
