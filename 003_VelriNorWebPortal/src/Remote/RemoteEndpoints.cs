@@ -37,10 +37,11 @@ public static class RemoteEndpoints
     }
 
     /// <summary>A branch with the WebSocket middleware of its own, so the host needs no UseWebSockets.</summary>
-    private static RequestDelegate Socket(IEndpointRouteBuilder endpoints, Func<HttpContext, WebSocket, string, Task> bridge) =>
-        endpoints.CreateApplicationBuilder()
-            .UseWebSockets()
-            .Run(async http =>
+    private static RequestDelegate Socket(IEndpointRouteBuilder endpoints, Func<HttpContext, WebSocket, string, Task> bridge)
+    {
+        var branch = endpoints.CreateApplicationBuilder();
+        branch.UseWebSockets();
+        branch.Run(async http =>
             {
                 if (!http.WebSockets.IsWebSocketRequest)
                 {
@@ -60,8 +61,9 @@ public static class RemoteEndpoints
                 {
                     await CloseAsync(socket, WebSocketCloseStatus.InternalServerError, SessionErrors.Describe(ex));
                 }
-            })
-            .Build();
+            });
+        return branch.Build();
+    }
 
     /// <summary>Voice: browser PCM in as binary messages, the computer's PCM out the same way.</summary>
     private static async Task CallAsync(HttpContext http, WebSocket socket, string computerId)
