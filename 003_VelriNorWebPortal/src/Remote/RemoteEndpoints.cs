@@ -74,25 +74,21 @@ public static class RemoteEndpoints
         await using var call = GrpcAudioCall.Start(http.RequestServices.GetRequiredService<IServerChannelProvider>(), token, ct);
         await SendTextAsync(socket, "{\"t\":\"oncall\"}", ct);
 
-        using var done = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var toBrowser = Task.Run(async () =>
-        {
-            await foreach (var chunk in call.ReadAllAsync(done.Token))
+        await PumpAsync(socket,
+            async done =>
             {
-                await socket.SendAsync(chunk.PcmData, WebSocketMessageType.Binary, true, done.Token);
-            }
-        }, done.Token);
-
-        await foreach (var (type, data) in ReceiveAsync(socket, ct))
-        {
-            if (type == WebSocketMessageType.Binary && data.Length > 0)
+                await foreach (var chunk in call.ReadAllAsync(done))
+                    await socket.SendAsync(chunk.PcmData, WebSocketMessageType.Binary, true, done);
+            },
+            async done =>
             {
-                await call.SendAsync(data, ct);
-            }
-        }
-
-        done.Cancel();
-        try { await toBrowser; } catch (OperationCanceledException) { }
+                await foreach (var (type, data) in ReceiveAsync(socket, done))
+                {
+                    if (type == WebSocketMessageType.Binary && data.Length > 0)
+                        await call.SendAsync(data, done);
+                }
+            },
+            ct);
     }
 
     /// <summary>Screen: JPEG frames out as binary messages, input in as <see cref="RemoteProtocol"/> text messages.</summary>
@@ -104,25 +100,53 @@ public static class RemoteEndpoints
         await using var session = sessions.OpenSession(token, ct);
         await SendTextAsync(socket, "{\"t\":\"connected\"}", ct);
 
-        using var done = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var toBrowser = Task.Run(async () =>
-        {
-            await foreach (var frame in session.Frames.WithCancellation(done.Token))
+        await PumpAsync(socket,
+            async done =>
             {
-                await socket.SendAsync(frame.JpegData, WebSocketMessageType.Binary, true, done.Token);
-            }
-        }, done.Token);
+                await foreach (var frame in session.Frames.WithCancellation(done))
+                    await socket.SendAsync(frame.JpegData, WebSocketMessageType.Binary, true, done);
+            },
+            async done =>
+            {
+                await foreach (var (type, data) in ReceiveAsync(socket, done))
+                {
+                    if (type == WebSocketMessageType.Text && RemoteProtocol.Parse(data) is { } input)
+                        await input.ApplyAsync(session);
+                }
+            },
+            ct);
+    }
 
-        await foreach (var (type, data) in ReceiveAsync(socket, ct))
+    /// <summary>
+    /// Runs both directions until one ends. When the computer's side ends first the browser is told
+    /// why (its close reason); when the browser leaves first the computer's side is cancelled.
+    /// </summary>
+    private static async Task PumpAsync(WebSocket socket, Func<CancellationToken, Task> toBrowser,
+        Func<CancellationToken, Task> fromBrowser, CancellationToken ct)
+    {
+        using var done = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var outbound = Task.Run(() => toBrowser(done.Token), done.Token);
+        var inbound = Task.Run(() => fromBrowser(done.Token), done.Token);
+        if (await Task.WhenAny(outbound, inbound) == outbound && !ct.IsCancellationRequested)
         {
-            if (type == WebSocketMessageType.Text && RemoteProtocol.Parse(data) is { } input)
-            {
-                await input.ApplyAsync(session);
-            }
+            var failure = outbound.Exception?.GetBaseException();
+            await CloseAsync(socket,
+                failure is null ? WebSocketCloseStatus.NormalClosure : WebSocketCloseStatus.InternalServerError,
+                failure is null ? "ended" : SessionErrors.Describe(failure), outputOnly: true);
+
+            // The receive loop ends when the browser answers the close.
+            await Task.WhenAny(inbound, Task.Delay(TimeSpan.FromSeconds(2), CancellationToken.None));
         }
 
         done.Cancel();
-        try { await toBrowser; } catch (OperationCanceledException) { }
+        try
+        {
+            await Task.WhenAll(outbound, inbound);
+        }
+        catch (Exception) when (done.IsCancellationRequested)
+        {
+            // The other direction, cut off on purpose.
+        }
     }
 
     /// <summary>Whole messages until the browser closes; oversized ones are dropped.</summary>
@@ -154,16 +178,21 @@ public static class RemoteEndpoints
     private static Task SendTextAsync(WebSocket socket, string text, CancellationToken ct) =>
         socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, ct);
 
-    private static async Task CloseAsync(WebSocket socket, WebSocketCloseStatus status, string reason)
+    private static async Task CloseAsync(WebSocket socket, WebSocketCloseStatus status, string reason, bool outputOnly = false)
     {
         if (socket.State is not (WebSocketState.Open or WebSocketState.CloseReceived))
             return;
 
         // A close reason is at most 123 bytes.
-        var text = reason.Length > 100 ? reason[..100] : reason;
+        var text = reason;
+        while (Encoding.UTF8.GetByteCount(text) > 123)
+            text = text[..^1];
         try
         {
-            await socket.CloseAsync(status, text, CancellationToken.None);
+            if (outputOnly)
+                await socket.CloseOutputAsync(status, text, CancellationToken.None);
+            else
+                await socket.CloseAsync(status, text, CancellationToken.None);
         }
         catch (WebSocketException)
         {
