@@ -152,8 +152,8 @@ public sealed class ToastService
     }
 }
 
-/// <summary>Serves console settings built from the configured <see cref="WebPortalOptions.ServerAddress"/>;
-/// saving does nothing.</summary>
+/// <summary>Serves console settings built from the configured <see cref="WebPortalOptions.ServerAddress"/> and
+/// <see cref="WebPortalOptions.ServerCertificatePin"/>; saving does nothing.</summary>
 public sealed class WebConsoleSettingsStore : IConsoleSettingsStore
 {
     private readonly ConsoleSettings _settings;
