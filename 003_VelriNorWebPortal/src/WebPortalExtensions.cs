@@ -69,12 +69,13 @@ public static class WebPortalExtensions
                 // still exists and has not expired before letting it reach any page.
                 options.Events.OnValidatePrincipal = ValidateSessionAsync;
 
-                // Blazor WebSocket and file-download requests are not navigations, so an anonymous
-                // one gets a bare 401 rather than a redirect to an HTML login page.
+                // Blazor WebSocket, remote-socket and file-download requests are not navigations, so an
+                // anonymous one gets a bare 401 rather than a redirect to an HTML login page.
                 options.Events.OnRedirectToLogin = context =>
                 {
                     var path = context.Request.Path;
-                    if (path.StartsWithSegments("/_blazor") || path.StartsWithSegments("/portal/files"))
+                    if (path.StartsWithSegments("/_blazor") || path.StartsWithSegments("/portal/files")
+                        || path.StartsWithSegments("/portal/ws"))
                         context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                     else
                         context.Response.Redirect(context.RedirectUri);
