@@ -45,13 +45,13 @@ public class ChatRepository : IChatRepository
             .Select(c => new { c.Id, c.Hostname, c.Status })
             .ToListAsync(ct);
         var last = await _db.ChatMessages.AsNoTracking()
-            .Where(m => m.TenantId == tenantId && m.ComputerId != null)
-            .GroupBy(m => m.ComputerId!.Value)
+            .Where(m => m.TenantId == tenantId)
+            .GroupBy(m => m.ComputerId)
             .Select(g => g.OrderByDescending(m => m.CreatedAt).First())
             .ToListAsync(ct);
         var unread = await _db.ChatMessages.AsNoTracking()
-            .Where(m => m.TenantId == tenantId && m.ComputerId != null && m.Direction == "in" && m.ReadAt == null)
-            .GroupBy(m => m.ComputerId!.Value)
+            .Where(m => m.TenantId == tenantId && m.Direction == "in" && m.ReadAt == null)
+            .GroupBy(m => m.ComputerId)
             .Select(g => new { ComputerId = g.Key, Count = g.Count() })
             .ToDictionaryAsync(x => x.ComputerId, x => x.Count, ct);
 

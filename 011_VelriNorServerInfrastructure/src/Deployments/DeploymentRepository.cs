@@ -46,10 +46,10 @@ public class DeploymentRepository(VelriNorDbContext db) : IDeploymentRepository
                 d.Id,
                 d.Name,
                 d.CreatedAt,
-                QueuedCount: forThis.Count(t => t.Target.Status == "queued"),
-                RunningCount: forThis.Count(t => t.Target.Status is "running" or "downloading" or "installing"),
-                SucceededCount: forThis.Count(t => t.Target.Status == "succeeded"),
-                FailedCount: forThis.Count(t => t.Target.Status == "failed"),
+                Queued: forThis.Count(t => t.Target.Status == "queued"),
+                Running: forThis.Count(t => t.Target.Status is "running" or "downloading" or "installing"),
+                Succeeded: forThis.Count(t => t.Target.Status == "succeeded"),
+                Failed: forThis.Count(t => t.Target.Status == "failed"),
                 Targets: forThis.Select(t => new DeploymentTargetDto(
                         t.Target.ComputerId,
                         t.Hostname ?? t.Target.ComputerId.ToString(),
@@ -58,7 +58,7 @@ public class DeploymentRepository(VelriNorDbContext db) : IDeploymentRepository
                         ShortMessage(t.Target.ResultMessage)))
                     .OrderBy(t => t.Hostname, StringComparer.OrdinalIgnoreCase)
                     .ToList(),
-                PackageName: d.PackageId.HasValue ? packageNames.GetValueOrDefault(d.PackageId.Value) : null);
+                PackageFileName: d.PackageId.HasValue ? packageNames.GetValueOrDefault(d.PackageId.Value) : null);
         }).ToList();
     }
 

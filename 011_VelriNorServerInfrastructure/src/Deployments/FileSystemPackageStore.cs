@@ -27,7 +27,7 @@ public class FileSystemPackageStore : IPackageFileStore
         _root = Path.GetFullPath(options.Value.RootDirectory);
     }
 
-    public async Task<(long Size, string Sha256)> SaveAsync(
+    public async Task<(long SizeBytes, string Checksum)> SaveAsync(
         Guid packageId, string fileName, IAsyncEnumerable<ReadOnlyMemory<byte>> content,
         long maxBytes, CancellationToken ct = default)
     {

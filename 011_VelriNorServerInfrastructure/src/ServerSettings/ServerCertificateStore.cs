@@ -34,7 +34,20 @@ public sealed class ServerCertificateStore : IServerCertificateStore
 
     public ServerCertificateStore(string path) => _path = path;
 
-    public (CertificateDetails Details, string StagedPath) Stage(byte[] pfx, string? password, DateTimeOffset now)
+    /// <summary>Stages the PFX at the store's path; a PFX that can't be used comes back as the Error.</summary>
+    public (CertificateDetails? Details, string? Error) Stage(byte[] pfx, string password, DateTimeOffset now)
+    {
+        try
+        {
+            return (StageFile(pfx, password, now), null);
+        }
+        catch (ServerSettingsValidationException e)
+        {
+            return (null, e.Message);
+        }
+    }
+
+    CertificateDetails StageFile(byte[] pfx, string? password, DateTimeOffset now)
     {
         if (pfx.Length > MaxPfxBytes)
             throw new ServerSettingsValidationException("That file is too large to be a server certificate (PFX).");
@@ -67,7 +80,7 @@ public sealed class ServerCertificateStore : IServerCertificateStore
             var temp = _path + ".tmp";
             ProtectedFiles.WriteProtected(temp, bytes);
             File.Move(temp, _path, overwrite: true);
-            return (Describe(certificate, source: "imported"), _path);
+            return Describe(certificate, source: "imported");
         }
         catch (CryptographicException e)
         {
@@ -125,7 +138,7 @@ public sealed class ServerCertificateStore : IServerCertificateStore
 
     public static CertificateDetails Describe(X509Certificate2 certificate, string source) =>
         new(Subject: certificate.Subject,
-            Fingerprint: ServerCertificatePin.Compute(certificate),
+            Pin: ServerCertificatePin.Compute(certificate),
             Thumbprint: certificate.Thumbprint,
             NotAfter: new DateTimeOffset(certificate.NotAfter.ToUniversalTime(), TimeSpan.Zero),
             Source: source);
