@@ -116,6 +116,12 @@ public class PostgresDatabase : IAsyncLifetime
     /// <summary>Sends through MediatR, pipeline (and licence gate) included, in a fresh scope.</summary>
     public Task<T> Send<T>(IRequest<T> request) => With<IMediator, T>(m => m.Send(request));
 
+    public async Task Send(IRequest request)
+    {
+        await using var scope = CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
+    }
+
     /// <summary>Calls the request's handler directly, as the container builds it: behind the licence gate.</summary>
     public Task<TResponse> Handle<TRequest, TResponse>(TRequest request) where TRequest : IRequest<TResponse>
         => With<IRequestHandler<TRequest, TResponse>, TResponse>(h => h.Handle(request, CancellationToken.None));
