@@ -5,7 +5,7 @@ It is not the real service: it refuses every request (any method, any path) with
 error body the server's LicenseVendorClient reads ({"error": "..."}, LicenseServiceError). It issues,
 signs and checks nothing. Point the server at it with Licensing:OnlineCheckUrl=http://127.0.0.1:<port>/.
 
-Usage: python3 license_service_stand_in.py [port]   (default 5380; 0 picks a free port)
+Usage: python3 license_service_stand_in.py [port]   (default 5399, where the shipped appsettings.json points; 0 picks a free port)
 It listens on 127.0.0.1 only and prints "listening on <port>" once ready.
 """
 import json
@@ -33,7 +33,7 @@ class Refuse(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
-    port = int(sys.argv[1]) if len(sys.argv) > 1 else 5380
+    port = int(sys.argv[1]) if len(sys.argv) > 1 else 5399
     server = ThreadingHTTPServer(("127.0.0.1", port), Refuse)
     print(f"listening on {server.server_address[1]}", flush=True)
     server.serve_forever()
