@@ -28,8 +28,7 @@ public class ComputerRepository(VelriNorDbContext db) : IComputerRepository
     public async Task<IReadOnlyList<Guid>> ListTenantIdsAsync(CancellationToken ct = default)
         => await db.Computers.Select(c => c.TenantId).Distinct().ToListAsync(ct);
 
-    /// <summary>(online, offline, total) — the order DashboardSummaryQueryHandler reads the tuple in.</summary>
-    public async Task<(int Online, int Warning, int Alert)> GetStatusCountsAsync(Guid tenantId, CancellationToken ct = default)
+    public async Task<(int Online, int Offline, int Total)> GetStatusCountsAsync(Guid tenantId, CancellationToken ct = default)
     {
         var counts = await db.Computers.Where(c => c.TenantId == tenantId)
             .GroupBy(c => c.Status)

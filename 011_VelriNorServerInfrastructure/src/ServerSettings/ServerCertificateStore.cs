@@ -34,20 +34,7 @@ public sealed class ServerCertificateStore : IServerCertificateStore
 
     public ServerCertificateStore(string path) => _path = path;
 
-    /// <summary>Stages the PFX at the store's path; a PFX that can't be used comes back as the Error.</summary>
-    public (CertificateDetails? Details, string? Error) Stage(byte[] pfx, string password, DateTimeOffset now)
-    {
-        try
-        {
-            return (StageFile(pfx, password, now), null);
-        }
-        catch (ServerSettingsValidationException e)
-        {
-            return (null, e.Message);
-        }
-    }
-
-    CertificateDetails StageFile(byte[] pfx, string? password, DateTimeOffset now)
+    public (CertificateDetails Details, string StagedPath) Stage(byte[] pfx, string? password, DateTimeOffset now)
     {
         if (pfx.Length > MaxPfxBytes)
             throw new ServerSettingsValidationException("That file is too large to be a server certificate (PFX).");
@@ -80,7 +67,7 @@ public sealed class ServerCertificateStore : IServerCertificateStore
             var temp = _path + ".tmp";
             ProtectedFiles.WriteProtected(temp, bytes);
             File.Move(temp, _path, overwrite: true);
-            return Describe(certificate, source: "imported");
+            return (Describe(certificate, source: "imported"), _path);
         }
         catch (CryptographicException e)
         {

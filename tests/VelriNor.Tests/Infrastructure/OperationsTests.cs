@@ -21,7 +21,7 @@ public class OperationsTests(PostgresDatabase database) : IClassFixture<Postgres
         await Assert.ThrowsAsync<KeyNotFoundException>(() => database.Send(new SendChatMessageCommand(Guid.NewGuid(), Operator, null, id, "hi", (_, _) => [])));
 
         var before = Assert.Single(await Conversations(), c => c.ComputerId == id);
-        Assert.Equal((1, "My screen is frozen"), (before.UnreadCount, before.LastMessage.Text));
+        Assert.Equal((1, "My screen is frozen"), (before.UnreadCount, before.LastMessage?.Text));
         Assert.Equal(1, await database.With<IChatRepository, int>(r => r.MarkReadAsync(Tenant, id, Operator)));
 
         Assert.Equal(0, Assert.Single(await Conversations(), c => c.ComputerId == id).UnreadCount);
