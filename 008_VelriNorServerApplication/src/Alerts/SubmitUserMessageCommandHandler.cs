@@ -81,7 +81,7 @@ public class SubmitUserMessageCommandHandler : IRequestHandler<SubmitUserMessage
 	// Fan out to client watchers of this computer over SignalR (ADT-3.1) — the agent itself
 	// polls GET /chat rather than holding a connection.
 	this.chatNotifier.Publish(
-	    new ChatEventDto(computer.TenantId, ChatMessageDto.From(message, computer.Hostname)));
+	    new ChatEventDto(computer.TenantId, ChatMessageDto.From(message, computer.Hostname), ReadComputerId: null));
 
 	// The Command Center still surfaces user→agent sends — operators want a record of what
 	// they said, and the Command Center's read model is keyed off the alerts list.

@@ -6,6 +6,12 @@ using MediatR;
 namespace VelriNor.Server.Application.Auth;
 
 /// <summary>
+/// Thrown when an authenticated password change can't go ahead. The message is safe to show
+/// the user verbatim.
+/// </summary>
+public class PasswordChangeRejectedException(string message) : Exception(message);
+
+/// <summary>
 /// Lets the owner of a forcibly-reset account pick their real (or any other) password while an auth challenge
 /// token is active. On success the session is upgraded to a real one: the password is rotated, every existing
 /// refresh token is revoked, the challenge is released (<c>MustChangePassword = false</c>), and a fresh

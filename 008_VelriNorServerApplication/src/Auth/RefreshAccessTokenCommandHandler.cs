@@ -67,7 +67,7 @@ public class RefreshAccessTokenCommandHandler : IRequestHandler<RefreshAccessTok
 	return new AuthResultDto(
 	    AccessToken: accessToken.Token,
 	    RefreshToken: newRefreshTokenPlain,
-	    AccessExpiresAt: accessToken.ExpiresAt,
+	    AccessTokenExpiresAt: accessToken.ExpiresAt,
 	    DisplayName: user.DisplayName,
 	    MustChangePassword: user.MustChangePassword);
     }

@@ -38,5 +38,5 @@ public sealed record ChatConversationDto(
     Guid ComputerId,
     string Hostname,
     string Status,
-    ChatMessageDto LastMessage,
+    ChatMessageDto? LastMessage,
     int UnreadCount);

@@ -61,7 +61,7 @@ public class SendChatMessageCommandHandler(
 
         commandQueue.Enqueue(new QueuedAgentCommand(
             commandId, request.TenantId, computer.Id, "show_message",
-            request.BuildAgentPayload(sender, text), QueuedAt: DateTimeOffset.UtcNow));
+            request.BuildAgentPayload(sender, text), CreatedAt: DateTimeOffset.UtcNow));
 
         // Only the text's length is audited, not its content.
         await auditLogger.LogAsync(request.TenantId, request.ActorUserId, "chat.message", "computer", computer.Id,

@@ -29,8 +29,8 @@ public interface IComputerRepository
     /// <summary>Cross-tenant enumeration, used by background sweeps.</summary>
     Task<IReadOnlyList<Guid>> ListTenantIdsAsync(CancellationToken ct = default);
 
-    /// <summary>Fleet status counts (online, warning, alert) for one tenant.</summary>
-    Task<(int Online, int Warning, int Alert)> GetStatusCountsAsync(Guid tenantId, CancellationToken ct = default);
+    /// <summary>Fleet status counts (online, offline, total) for one tenant.</summary>
+    Task<(int Online, int Offline, int Total)> GetStatusCountsAsync(Guid tenantId, CancellationToken ct = default);
 
     /// <summary>
     /// Cross-tenant; it returns the computers it marked, so callers can act on each one.

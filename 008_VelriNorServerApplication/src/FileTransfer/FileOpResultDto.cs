@@ -24,7 +24,7 @@ public record FileEntryDto(string Name, bool IsDirectory, long SizeBytes, long M
 /// langword="true"/> on the last chunk; <see cref="Sha256"/> lets the
 /// receiver check the streamed file.
 /// </summary>
-public record FileChunkDto(byte[] Data, bool IsFinal, string Sha256) : FileOpResultDto;
+public record FileChunkDto(byte[] Data, bool IsFinal, string? Sha256) : FileOpResultDto;
 
 /// <summary>
 /// Failure for a file-transfer op. The <paramref name="Message"/> is

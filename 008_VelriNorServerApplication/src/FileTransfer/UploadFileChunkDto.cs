@@ -9,4 +9,4 @@ public record UploadFileChunkDto(
     string Path,
     byte[] Data,
     bool IsFinal,
-    string Sha256) : FileOpRequestDto;
+    string? Sha256) : FileOpRequestDto;

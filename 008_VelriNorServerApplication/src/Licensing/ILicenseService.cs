@@ -7,13 +7,13 @@ namespace VelriNor.Server.Application.Licensing;
 public enum LicenseStatusKind
 {
     /// <summary>A valid license is in use.</summary>
-    Valid,
+    Valid = 0,
     /// <summary>A valid license is in use but lapses soon.</summary>
-    ExpiringSoon,
+    ExpiringSoon = 1,
     /// <summary>The license has ended.</summary>
-    Expired,
+    Expired = 2,
     /// <summary>The license's seat count is exceeded.</summary>
-    OverSeats,
+    OverSeats = 3,
 }
 
 /// <summary>

@@ -20,7 +20,7 @@ public interface ILicenseState
     Task<LicenseStatus> RefreshAsync(CancellationToken ct = default);
 
     /// <summary>The one-shot trial-request / activation inputs the next contact sends.</summary>
-    LicenseInputs Inputs { get; }
+    LicenseInputs? Inputs { get; }
 
     /// <summary>Registers (or clears) the inputs the next contact sends.</summary>
     void Set(LicenseInputs inputs);

@@ -8,7 +8,7 @@ public interface ILicenseStore
     /// <summary>
     /// No tenant arguments: licensing state, licenses and seats are server-wide.
     /// </summary>
-    Task<LicensingState> GetStateAsync(CancellationToken ct = default);
+    Task<LicensingState?> GetStateAsync(CancellationToken ct = default);
 
     Task SaveStateAsync(LicensingState state, CancellationToken ct = default);
 

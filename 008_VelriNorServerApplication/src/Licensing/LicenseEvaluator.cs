@@ -22,7 +22,7 @@ public static class LicenseEvaluator
         string tier = doc?.Tier ?? "enterprise";
         // Trial seats are never below 1; a TrialSeats of 0 or less gives 1.
         int seats = doc?.Seats ?? Math.Max(1, options.TrialSeats);
-        Guid? licenseId = doc?.LicenseId ?? state.TrialLicenseId;
+        Guid licenseId = doc?.LicenseId ?? state.TrialLicenseId;
         DateTimeOffset issuedAt = doc?.IssuedAt ?? state.TrialStartedAt;
         // A negative TrialDays is clamped to 0, so that trial ends at its start; with 14 days it
         // ends at start + 14 days.
@@ -82,7 +82,7 @@ public static class LicenseEvaluator
         }
 
         return new LicenseStatus(
-            Status: kind,
+            Kind: kind,
             Type: type,
             Tier: tier,
             Features: LicenseFeatures.For(type, tier, doc?.Features),
@@ -90,20 +90,20 @@ public static class LicenseEvaluator
             SeatsUsed: inputs.SeatsUsed,
             IssuedAt: issuedAt,
             ExpiresAt: expiresAt,
-            DaysRemaining: daysRemaining,
+            DaysLeft: daysRemaining,
             SupportUntil: supportUntil,
             Customer: doc?.Customer ?? (unlicensed ? "Trial" : string.Empty),
             Email: doc?.Email ?? string.Empty,
             LicenseId: licenseId,
             InstallationId: state.InstallationId,
-            Unlicensed: unlicensed,
-            RevokedByVendor: revoked,
-            Tampered: inputs.TamperDetected,
+            IsBuiltInTrial: unlicensed,
+            Revoked: revoked,
+            TamperDetected: inputs.TamperDetected,
             ClockRollbackDetected: inputs.ClockRollbackDetected,
-            Detail: detail,
+            Message: detail,
             LastOnlineCheckAt: state.LastOnlineCheckAt,
             LastOnlineCheckResult: state.LastOnlineCheckResult,
             // Trial / unlicensed carries no signed document, so there is no signing key to show.
-            SigningKeyPublicKey: doc is null ? null : inputs.SigningKey);
+            SigningKey: doc is null ? null : inputs.SigningKey);
     }
 }

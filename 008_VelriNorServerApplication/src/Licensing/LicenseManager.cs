@@ -141,7 +141,7 @@ public sealed class LicenseManager
         // no further entries.
         if (inputs.TamperDetected && state.Inputs?.TamperDetected != true)
         {
-            await audit.LogAsync(host.DefaultTenantId, null, "licence.tamper_detected", "license", detail: new { reason = tamper }, ct: ct);
+            await audit.LogAsync(host.DefaultTenantId, null, "licence.tamper_detected", "license", metadata: new { reason = tamper }, ct: ct);
         }
         return inputs;
     }
@@ -194,10 +194,10 @@ public sealed class LicenseManager
             var reply = await vendor.ActivateAsync(request, ct);
             switch (reply.Outcome)
             {
-                // The guarded case must stay above the plain Issued case. When the answer does not
+                // The guarded case must stay above the plain Ok case. When the answer does not
                 // verify, control falls through to the plain case, and the pasted license is
                 // applied as it was, without an online binding.
-                case VendorOutcome.Issued when TryReadIssued(reply.Text, request, row.InstallationId, now, out var bound, out var boundText, out var checkedAt):
+                case VendorOutcome.Ok when TryReadIssued(reply.Text, request, row.InstallationId, now, out var bound, out var boundText, out var checkedAt):
                     licence = bound;
                     raw = boundText;
                     activated = true;
@@ -205,7 +205,7 @@ public sealed class LicenseManager
                     ApplyTrustedTime(row, checkedAt, now);
                     await store.SaveStateAsync(row, ct);
                     break;
-                case VendorOutcome.Issued:
+                case VendorOutcome.Ok:
                     outcome = "License applied offline (the licence service's answer could not be verified); it will be checked online later.";
                     break;
                 case VendorOutcome.Rejected:
@@ -220,9 +220,9 @@ public sealed class LicenseManager
         // The previous license is read before the new one is added, so the audit can tell an apply
         // from a replace.
         var previous = await store.GetCurrentAsync(ct);
-        await store.AddCurrentAsync(ToRow(licence, raw, userId, appliedBy, activated ? "activated" : "manual", now), ct);
+        await store.AddCurrentAsync(ToRow(licence, raw, userId, appliedBy, activated ? LicenseSources.Activated : LicenseSources.Manual, now), ct);
         await audit.LogAsync(tenantId, userId, previous is null ? "license.apply" : "license.replace", "license",
-            detail: new { licence.LicenseId, licence.Type, licence.Tier, licence.Seats, licence.ExpiresAt, previous = previous?.LicenseId, activated }, ct: ct);
+            metadata: new { licence.LicenseId, licence.Type, licence.Tier, licence.Seats, licence.ExpiresAt, previous = previous?.LicenseId, activated }, ct: ct);
 
         // Reloading re-verifies the newly stored license and publishes the result.
         var loaded = await LoadAsync(ct);
@@ -242,8 +242,8 @@ public sealed class LicenseManager
             return null;
         }
         var inputs = await LoadAsync(ct);
-        // A trial is requested only when Latest is null. Otherwise nothing happens.
-        if (inputs.Latest is not null)
+        // A trial is requested only when no license is on record. Otherwise nothing happens.
+        if (await store.GetCurrentAsync(ct) is not null)
         {
             return null;
         }
@@ -263,18 +263,18 @@ public sealed class LicenseManager
             Email = string.IsNullOrWhiteSpace(email) ? null : SignedText.Normalize(email),
             HasWebsite = false
         };
-        var reply = await vendor.TrialAsync(request, ct);
+        var reply = await vendor.RequestTrialAsync(request, ct);
         // Any reply that is not issued or does not verify leaves the installation unchanged.
-        if (reply.Outcome != VendorOutcome.Issued ||
+        if (reply.Outcome != VendorOutcome.Ok ||
             !TryReadIssued(reply.Text, request, state.InstallationId, now, out var document, out var raw, out var checkedAt))
         {
             return null;
         }
-        await store.AddCurrentAsync(ToRow(document, raw, null, null, "trial-online", now), ct);
+        await store.AddCurrentAsync(ToRow(document, raw, null, null, LicenseSources.VendorTrial, now), ct);
         ApplyTrustedTime(state, checkedAt, now);
         await store.SaveStateAsync(state, ct);
         await audit.LogAsync(host.DefaultTenantId, null, "license.trial_online", "license",
-            detail: new { document.LicenseId, document.ExpiresAt }, ct: ct);
+            metadata: new { document.LicenseId, document.ExpiresAt }, ct: ct);
 
         var loaded = await LoadAsync(ct);
         this.state.Set(loaded);
@@ -310,7 +310,7 @@ public sealed class LicenseManager
         var reply = await vendor.CheckAsync(request, ct);
         // A failed or invalid reply still publishes the freshly loaded inputs, so tamper and
         // rollback findings show up. No check time is recorded in that case.
-        if (reply.Outcome != VendorOutcome.Issued)
+        if (reply.Outcome != VendorOutcome.Ok)
         {
             this.state.Set(inputs);
             return $"licence service unavailable ({reply.Error})";
@@ -332,7 +332,7 @@ public sealed class LicenseManager
                 // answers just keep the flag set.
                 if (state.RevokedLicenseId != answer.LicenseId)
                 {
-                    await audit.LogAsync(host.DefaultTenantId, null, "license.revoked", "license", detail: new { licenseId = answer.LicenseId }, ct: ct);
+                    await audit.LogAsync(host.DefaultTenantId, null, "license.revoked", "license", metadata: new { licenseId = answer.LicenseId }, ct: ct);
                 }
                 state.RevokedLicenseId = answer.LicenseId;
                 result = "revoked";
@@ -343,9 +343,9 @@ public sealed class LicenseManager
                 if (LicenseCodec.TryDecode(answer.ReplacementLicense, PublicKeys, out var replacement, out _, out _)
                     && LicenseRules.CheckApplicable(replacement, state.InstallationId, now) is null)
                 {
-                    await store.AddCurrentAsync(ToRow(replacement, SignedText.Normalize(answer.ReplacementLicense!), null, "online check", "replaced_online", now), ct);
+                    await store.AddCurrentAsync(ToRow(replacement, SignedText.Normalize(answer.ReplacementLicense!), null, "online check", LicenseSources.ReplacedOnline, now), ct);
                     await audit.LogAsync(host.DefaultTenantId, null, "license.replace_online", "license",
-                        detail: new { answer.LicenseId, replacementId = replacement.LicenseId, replacement.Tier, replacement.Seats, replacement.ExpiresAt }, ct: ct);
+                        metadata: new { answer.LicenseId, replacementId = replacement.LicenseId, replacement.Tier, replacement.Seats, replacement.ExpiresAt }, ct: ct);
                     result = "replaced";
                 }
                 else

@@ -7,7 +7,7 @@ namespace VelriNor.Server.Application.Licensing;
 public static class LicenseRules
 {
     /// <summary>True unless the state was tampered with, the clock was rolled back, the license is revoked, or the license or trial no longer applies; an absent license (trial still in effect) is operational.</summary>
-    public static bool IsOperational(LicenseInputs inputs, LicensingOptions options, DateTimeOffset now)
+    public static bool IsOperational(LicenseInputs? inputs, LicensingOptions options, DateTimeOffset now)
     {
         // Null inputs return false instead of throwing.
         if (inputs is null || inputs.TamperDetected || inputs.ClockRollbackDetected)

@@ -39,13 +39,13 @@ public interface IServerCertificateStore
 {
     /// <summary>
     /// Validates <paramref name="pfx"/> (correct password, holds a private key, usable for TLS server
-    /// authentication, not expired) and stages it as the pending certificate. Returns its details, or
-    /// the reason it was rejected.
+    /// authentication, not expired) and stages it as the pending certificate. Returns its details and
+    /// where it was staged; throws <see cref="ServerSettingsValidationException"/> with the reason it was rejected.
     /// </summary>
-    (CertificateDetails? Details, string? Error) Stage(byte[] pfx, string password, DateTimeOffset now);
+    (CertificateDetails Details, string StagedPath) Stage(byte[] pfx, string? password, DateTimeOffset now);
 
     /// <summary>Details of the certificate staged for install – its password applied, its exact fingerprint for the installer's prompt.</summary>
-    CertificateDetails? DescribeStaged(string configuredPath);
+    CertificateDetails? DescribeStaged(string? configuredPath);
 }
 
 /// <summary>The running server's settings file (<c>appsettings.json</c>) – readable and writable (ports, tokens, certificate).</summary>
