@@ -36,7 +36,7 @@ public class PostgresDatabase : IAsyncLifetime
 
     public PostgresDatabase() : this(null, null) { }
 
-    protected PostgresDatabase(IDictionary<string, string?>? settings, Action<IServiceCollection>? configure)
+    public PostgresDatabase(IDictionary<string, string?>? settings, Action<IServiceCollection>? configure)
     {
         _configure = configure;
         _server = new NpgsqlConnectionStringBuilder(
