@@ -36,7 +36,11 @@ public class PostgresDatabase : IAsyncLifetime
 
     public PostgresDatabase() : this(null, null) { }
 
-    public PostgresDatabase(IDictionary<string, string?>? settings, Action<IServiceCollection>? configure)
+    /// <summary>Outside a class fixture (xunit wants one public constructor there); call InitializeAsync, then DisposeAsync.</summary>
+    public static PostgresDatabase Create(IDictionary<string, string?>? settings = null, Action<IServiceCollection>? configure = null)
+        => new(settings, configure);
+
+    protected PostgresDatabase(IDictionary<string, string?>? settings, Action<IServiceCollection>? configure)
     {
         _configure = configure;
         _server = new NpgsqlConnectionStringBuilder(
