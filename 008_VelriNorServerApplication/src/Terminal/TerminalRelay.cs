@@ -3,9 +3,6 @@ using VelriNor.Server.Application.Sessions;
 
 namespace VelriNor.Server.Application.Terminal;
 
-/// <summary>One command line typed at the console.</summary>
-public record TerminalInputDto(string CommandLine);
-
 /// <summary>One line of terminal output from the agent; <paramref name="IsError"/> marks standard error.</summary>
 public record TerminalOutputDto(string Text, bool IsError);
 
@@ -20,7 +17,7 @@ public sealed class TerminalRelay : RelayBase
     public TerminalRelay(string sessionToken, string computerId, Guid ownerUserId)
         : base(sessionToken, computerId, ownerUserId) { }
 
-    public Channel<TerminalInputDto> Input { get; } = Channel.CreateBounded<TerminalInputDto>(
+    public Channel<string> Input { get; } = Channel.CreateBounded<string>(
         new BoundedChannelOptions(ChannelCapacity) { FullMode = BoundedChannelFullMode.Wait });
 
     public Channel<TerminalOutputDto> Output { get; } = Channel.CreateBounded<TerminalOutputDto>(
