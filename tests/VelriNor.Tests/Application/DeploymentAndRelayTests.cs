@@ -109,7 +109,7 @@ public class DeploymentAndRelayTests
             case "terminal":
                 var t = new TerminalRelay("t", "pc", owner);
                 return (t, async () => await Count(t.Input.Reader) + await Count(t.Output.Reader),
-                    () => t.Input.Writer.TryWrite(new TerminalInputDto("dir")));
+                    () => t.Input.Writer.TryWrite("dir"));
             default:
                 var v = new VoiceCallRelay("t", "pc", owner);
                 return (v, async () => await Count(v.ToAgent.Reader) + await Count(v.ToConsole.Reader),
