@@ -4,7 +4,7 @@ using VelriNor.Server.Domain;
 
 /// <summary>
 /// Issues access tokens for an authenticated user. A <see cref="User"/> carrying
-/// <see cref="User.PasswordChangeRequired"/> gets a token confined to password change
+/// <see cref="User.MustChangePassword"/> gets a token confined to password change
 /// (<see cref="AuthClaims.PasswordChangeRequired"/> claim).
 /// </summary>
 public interface IJwtTokenService
