@@ -524,7 +524,7 @@ public sealed class LicenseManager
         InstallationId = d.InstallationId,
         AppliedAt = now,
         AppliedByUserId = userId,
-        AppliedBy = appliedBy,
+        AppliedBy = appliedBy ?? string.Empty,
         Source = source,
         IsCurrent = true
     };
