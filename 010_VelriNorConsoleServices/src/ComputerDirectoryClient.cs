@@ -1,3 +1,4 @@
+using Grpc.Core;
 using VelriNor.Shared.Contracts.Grpc;
 
 namespace VelriNor.Console.Services;

@@ -14,7 +14,7 @@ public interface ISessionState
     string? DisplayName { get; }
 
     /// <summary>Raised whenever the session is established or cleared.</summary>
-    event Action Changed;
+    event Action? Changed;
 
     void SetSession(
         string accessToken,

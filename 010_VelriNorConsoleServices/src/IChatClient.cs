@@ -19,13 +19,13 @@ public record ChatMessageData(
     string Id,
     string ComputerId,
     string Hostname,
-    bool Outbound,
+    bool IsOutgoing,
     string? Sender,
     string Text,
     bool IsCall,
     int CallDurationSeconds,
     DateTimeOffset CreatedAt,
-    bool Read);
+    bool IsRead);
 
 /// <summary>
 /// One page of history, oldest first.

@@ -1,4 +1,3 @@
-using VelriNor.Shared.Api;
 using VelriNor.Shared.Licensing;
 
 namespace VelriNor.Console.Services;

@@ -33,7 +33,7 @@ public record DeploymentTargetData(
 
 public record DeploymentSummaryData(
     string DeploymentId, string Name, DateTimeOffset CreatedAt,
-    int QueuedCount, int RunningCount, int SucceededCount, int FailedCount,
+    int Queued, int Running, int Succeeded, int Failed,
     IReadOnlyList<DeploymentTargetData> Targets, string? PackageFileName);
 
 public record UploadedPackageData(string PackageId, string FileName, long SizeBytes, string Sha256);

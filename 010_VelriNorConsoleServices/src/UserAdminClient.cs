@@ -88,4 +88,4 @@ public class UserAdminClient(IServerChannelProvider channelProvider) : IUserAdmi
 public record UserRowData(string UserId, string Email, string DisplayName, bool IsActive, IReadOnlyList<string> RoleNames);
 public record RoleData(string RoleId, string Name);
 public record PermissionData(string Code, bool Granted);
-public record CurrentUserData(string UserId, string Email, string DisplayName, string ServerVersion, string? OrganizationName = null);
+public record CurrentUserData(string UserId, string Email, string DisplayName, string? ServerVersion, string? OrganizationName = null);
