@@ -36,7 +36,7 @@ public class VoiceCallClient : IVoiceCallClient
         private readonly Grpc.Core.AsyncDuplexStreamingCall<AudioChunk, AudioChunk> _call;
         private readonly WaveInEvent? _waveIn;
         private readonly BufferedWaveProvider _playbackBuffer;
-        private readonly WaveOutEvent _waveOut;
+        private readonly WaveOutEvent? _waveOut;
         private readonly SemaphoreSlim _writeLock = new(1, 1);
         private readonly Task _readLoop;
         private readonly object _deviceLock = new();
@@ -50,7 +50,9 @@ public class VoiceCallClient : IVoiceCallClient
         {
             var format = new WaveFormat(SampleRate, 16, Channels);
 
-            HasMicrophone = WaveInEvent.DeviceCount > 0;
+            // Capture and playback use the Windows audio API (winmm.dll); elsewhere the call runs
+            // without audio devices.
+            HasMicrophone = OperatingSystem.IsWindows() && WaveInEvent.DeviceCount > 0;
             _waveIn = HasMicrophone
                 ? new WaveInEvent { WaveFormat = format }
                 : null;
@@ -59,11 +61,11 @@ public class VoiceCallClient : IVoiceCallClient
                 // Never stall the reader if playback falls behind; drop instead.
                 DiscardOnBufferOverflow = true
             };
-            _waveOut = new WaveOutEvent();
+            _waveOut = OperatingSystem.IsWindows() ? new WaveOutEvent() : null;
 
             try
             {
-                _waveOut.Init(_playbackBuffer);
+                _waveOut?.Init(_playbackBuffer);
                 _call = startCall();
             }
             catch
@@ -93,7 +95,7 @@ public class VoiceCallClient : IVoiceCallClient
 
             try
             {
-                _waveOut.Play();
+                _waveOut?.Play();
                 _waveIn?.StartRecording();
             }
             catch
@@ -161,8 +163,8 @@ public class VoiceCallClient : IVoiceCallClient
 
             try { _waveIn?.StopRecording(); } catch { }
             _waveIn?.Dispose();
-            try { _waveOut.Stop(); } catch { }
-            _waveOut.Dispose();
+            try { _waveOut?.Stop(); } catch { }
+            _waveOut?.Dispose();
         }
 
         public async ValueTask DisposeAsync()
