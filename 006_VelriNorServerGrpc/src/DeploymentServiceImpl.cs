@@ -110,8 +110,10 @@ public class DeploymentServiceImpl : DeploymentService.DeploymentServiceBase
             d.Targets.AddRange((s.Targets ?? Array.Empty<DeploymentTargetDto>()).Select(t => new DeploymentTargetStatus
             {
                 ComputerId = t.ComputerId.ToString(),
-                ComputerName = t.ComputerName,
+                Hostname = t.Hostname,
                 Status = t.Status,
+                ExitCode = t.ExitCode ?? 0,
+                HasExitCode = t.ExitCode.HasValue,
                 Message = t.Message ?? string.Empty
             }));
             return d;

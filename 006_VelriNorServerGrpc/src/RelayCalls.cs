@@ -2,7 +2,7 @@ namespace VelriNor.Server.Grpc;
 
 using VelriNor.Server.Application.Auditing;
 using VelriNor.Server.Application.Sessions;
-using Grpc.Core;
+using global::Grpc.Core;
 
 /// <summary>Shared pieces of the relayed-stream RPCs: header and owner checks, pumping both directions,
 /// the expiry check and the session-end audit.</summary>

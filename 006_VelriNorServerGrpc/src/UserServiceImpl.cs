@@ -276,8 +276,8 @@ public class UserServiceImpl(
             throw new RpcException(new Status(e.Error switch
             {
                 UserAdminError.NotFound => StatusCode.NotFound,
-                UserAdminError.EmailAlreadyExists => StatusCode.AlreadyExists,
-                UserAdminError.PreconditionFailed => StatusCode.FailedPrecondition,
+                UserAdminError.AlreadyExists => StatusCode.AlreadyExists,
+                UserAdminError.FailedPrecondition => StatusCode.FailedPrecondition,
                 _ => StatusCode.InvalidArgument,
             }, e.Message));
         }
