@@ -7,7 +7,7 @@ namespace VelriNor.Tests.Grpc;
 
 /// <summary>A minimal ServerCallContext: method, request headers and the HttpContext (with its user) that
 /// GetHttpContext() finds under UserState["__HttpContext"].</summary>
-internal sealed class TestCallContext : ServerCallContext
+public sealed class TestCallContext : ServerCallContext
 {
     private readonly Metadata _headers = new();
     private readonly Metadata _trailers = new();
@@ -46,7 +46,7 @@ internal sealed class TestCallContext : ServerCallContext
 
 /// <summary>One side of a streamed call over a channel: the test writes what the service reads, and
 /// reads what the service writes.</summary>
-internal sealed class TestStream<T> : IAsyncStreamReader<T>, IServerStreamWriter<T> where T : class
+public sealed class TestStream<T> : IAsyncStreamReader<T>, IServerStreamWriter<T> where T : class
 {
     private readonly Channel<T> _channel = Channel.CreateUnbounded<T>();
 
@@ -61,6 +61,7 @@ internal sealed class TestStream<T> : IAsyncStreamReader<T>, IServerStreamWriter
     }
 
     public Task WriteAsync(T message) => _channel.Writer.WriteAsync(message).AsTask();
+    public Task WriteAsync(T message, CancellationToken cancellationToken) => _channel.Writer.WriteAsync(message, cancellationToken).AsTask();
     public void Complete() => _channel.Writer.TryComplete();
 
     /// <summary>The next message, or a timeout failure.</summary>

@@ -2,6 +2,7 @@ using Google.Protobuf;
 using Grpc.Core;
 using VelriNor.Server.Grpc;
 using VelriNor.Shared.Contracts.Grpc;
+using VelriNor.Tests.Support;
 
 namespace VelriNor.Tests.Grpc;
 
@@ -16,18 +17,18 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     public async Task Login_refresh_and_the_callers_own_account()
     {
         var login = await host.Call<AuthServiceImpl, LoginResponse>(s => s.Login(
-            new LoginRequest { Email = GrpcServiceHost.AdminEmail, Password = GrpcServiceHost.AdminPassword },
+            new LoginRequest { Email = PostgresDatabase.AdminEmail, Password = PostgresDatabase.AdminPassword },
             GrpcServiceHost.Anonymous(V1 + "AuthService/Login")));
         var refreshed = await host.Call<AuthServiceImpl, LoginResponse>(s => s.Refresh(
             new RefreshRequest { RefreshToken = login.RefreshToken }, GrpcServiceHost.Anonymous(V1 + "AuthService/Refresh")));
         Assert.NotEqual(login.RefreshToken, refreshed.RefreshToken);
 
         var bad = await Assert.ThrowsAsync<RpcException>(() => host.Call<AuthServiceImpl, LoginResponse>(s => s.Login(
-            new LoginRequest { Email = GrpcServiceHost.AdminEmail, Password = "wrong" }, GrpcServiceHost.Anonymous(V1 + "AuthService/Login"))));
+            new LoginRequest { Email = PostgresDatabase.AdminEmail, Password = "wrong" }, GrpcServiceHost.Anonymous(V1 + "AuthService/Login"))));
         Assert.Equal(StatusCode.Unauthenticated, bad.StatusCode);
 
         var me = await host.Call<UserServiceImpl, CurrentUserResponse>(s => s.GetCurrentUser(new(), Admin("UserService/GetCurrentUser")));
-        Assert.Equal(GrpcServiceHost.AdminEmail, me.Email);
+        Assert.Equal(PostgresDatabase.AdminEmail, me.Email);
     }
 
     [Fact]
@@ -73,7 +74,7 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         await U(s => s.SetUserActive(new SetUserActiveRequest { UserId = userId, Active = true }, Admin("UserService/SetUserActive")));
         var reset = await U(s => s.ResetUserPassword(new ResetUserPasswordRequest { UserId = userId }, Admin("UserService/ResetUserPassword")));
         var techContext = new TestCallContext(V1 + "UserService/ChangePassword",
-            TestCallContext.Operator(host.TenantId, Guid.Parse(userId)));
+            TestCallContext.Operator(PostgresDatabase.TenantId, Guid.Parse(userId)));
         var changed = await U(s => s.ChangePassword(new ChangePasswordRequest
         {
             CurrentPassword = reset.TemporaryPassword, NewPassword = "A-new-Passw0rd-for-tech!"
@@ -89,6 +90,10 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     [Fact]
     public async Task Agents_report_and_the_fleet_is_listed()
     {
+        // Enrolment holds to the licence, which fails verification on this install.
+        await Assert.ThrowsAsync<VelriNor.Server.Application.Licensing.LicenseLimitException>(() => host.Call<AgentRegistryServiceImpl, EnrollResponse>(
+            s => s.Enroll(new EnrollRequest { Hostname = "fleet-pc", EnrollmentToken = PostgresDatabase.EnrollmentToken },
+                GrpcServiceHost.Anonymous(V1 + "AgentRegistryService/Enroll"))));
         var (computerId, agentToken) = await host.EnrollAsync("fleet-pc");
         var beat = await host.Call<AgentRegistryServiceImpl, HeartbeatResponse>(s => s.Heartbeat(new HeartbeatRequest
         {
@@ -281,7 +286,7 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         var watch = host.Run<ThumbnailServiceImpl>(s => s.WatchThumbnail(new WatchThumbnailRequest { ComputerId = computerId }, watched,
             host.Admin(V1 + "ThumbnailService/WatchThumbnail", watchEnd.Token)));
         var frame = await watched.NextAsync();
-        Assert.Equal((computerId, new byte[] { 4, 5, 6 }, 1_700_000_000_000L), (frame.ComputerId, frame.JpegPayload.ToByteArray(), frame.CapturedAtUnixMs));
+        Assert.Equal((computerId, "040506", 1_700_000_000_000L), (frame.ComputerId, Convert.ToHexString(frame.JpegPayload.Span), frame.CapturedAtUnixMs));
         await watchEnd.CancelAsync();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watch);
     }
