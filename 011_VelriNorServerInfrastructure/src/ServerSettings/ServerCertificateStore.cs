@@ -125,7 +125,7 @@ public sealed class ServerCertificateStore : IServerCertificateStore
 
     public static CertificateDetails Describe(X509Certificate2 certificate, string source) =>
         new(Subject: certificate.Subject,
-            Fingerprint: ServerCertificatePin.Compute(certificate),
+            Pin: ServerCertificatePin.Compute(certificate),
             Thumbprint: certificate.Thumbprint,
             NotAfter: new DateTimeOffset(certificate.NotAfter.ToUniversalTime(), TimeSpan.Zero),
             Source: source);
