@@ -87,7 +87,7 @@ public class ComputerDirectoryServiceImpl : ComputerDirectoryService.ComputerDir
         Status = dto.Status.ToString().ToLowerInvariant(),
         OsName = dto.OsName ?? string.Empty,
         OsVersion = dto.OsVersion ?? string.Empty,
-        AgentVersion = dto.AgentVersion ?? string.Empty,
+        AgentVersion = dto.AgentVersion,
         LastSeenUnixMs = dto.LastSeenAt?.ToUnixTimeMilliseconds() ?? 0,
         CpuPct = dto.CpuPct,
         RamPct = dto.RamPct,

@@ -124,15 +124,28 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     [Fact]
     public async Task Commands_chat_and_alert_rules()
     {
-        var (computerId, _) = await host.EnrollAsync("desk-pc");
+        var (computerId, agentToken) = await host.EnrollAsync("desk-pc");
+        TestCallContext AgentCall(string method, CancellationToken ct = default)
+            => new(V1 + method, null, ct, ("computer-id", computerId), ("agent-token", agentToken));
+        using var watchEnd = new CancellationTokenSource();
+        var commands = new TestStream<AgentCommand>();
+        var watch = host.Run<AgentCommandServiceImpl>(s => s.WatchCommands(new(), commands, AgentCall("AgentCommandService/WatchCommands", watchEnd.Token)));
+
         var sent = await host.Call<AgentCommandServiceImpl, SendCommandResponse>(s => s.SendCommand(new SendCommandRequest
         {
             Command = new AgentCommand { ShowMessage = new CmdShowMessage { Title = "Hi", Text = "Maintenance at noon" } },
             ComputerIds = { computerId }
         }, Admin("AgentCommandService/SendCommand")));
-        var results = await host.Call<AgentCommandServiceImpl, GetCommandResultsResponse>(s => s.GetCommandResults(
-            new GetCommandResultsRequest { CommandIds = { sent.Commands.Single().CommandId } }, Admin("AgentCommandService/GetCommandResults")));
-        Assert.Equal(computerId, results.Results.Single().ComputerId);
+        var commandId = sent.Commands.Single().CommandId;
+        var delivered = await commands.NextAsync();
+        Assert.Equal((commandId, "Maintenance at noon"), (delivered.CommandId, delivered.ShowMessage.Text));
+        await host.Call<AgentCommandServiceImpl, ReportCommandResultResponse>(s => s.ReportCommandResult(
+            new CmdResult { CommandId = commandId, Succeeded = true, Message = "shown" }, AgentCall("AgentCommandService/ReportCommandResult")));
+        var result = (await host.Call<AgentCommandServiceImpl, GetCommandResultsResponse>(s => s.GetCommandResults(
+            new GetCommandResultsRequest { CommandIds = { commandId } }, Admin("AgentCommandService/GetCommandResults")))).Results.Single();
+        Assert.Equal((computerId, "succeeded", "shown"), (result.ComputerId, result.Status, result.Message));
+        await watchEnd.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watch);
 
         var item = await host.Call<ChatServiceImpl, ChatItem>(s => s.SendMessage(
             new SendChatMessageRequest { ComputerId = computerId, Text = "Hello" }, Admin("ChatService/SendMessage")));
@@ -155,20 +168,54 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
             new CreateAlertRuleRequest { Metric = "disk_io", Comparator = ">", Threshold = 1 }, Admin("AlertService/CreateAlertRule"))));
         Assert.Equal(StatusCode.InvalidArgument, invalid.StatusCode);
         await host.Call<AlertServiceImpl, Ack>(s => s.DeleteAlertRule(new DeleteAlertRuleRequest { RuleId = rule.RuleId }, Admin("AlertService/DeleteAlertRule")));
-        Assert.Empty((await host.Call<AlertServiceImpl, ListAlertsResponse>(s => s.ListAlerts(new(), Admin("AlertService/ListAlerts")))).Alerts);
+
+        // A message from the computer's user raises an alert, which the operator acknowledges.
+        await host.Call<AgentRegistryServiceImpl, Ack>(s => s.SendUserMessage(new UserMessageRequest
+        {
+            ComputerId = computerId, AgentToken = agentToken, Text = "My printer is jammed"
+        }, GrpcServiceHost.Anonymous(V1 + "AgentRegistryService/SendUserMessage")));
+        var alert = (await host.Call<AlertServiceImpl, ListAlertsResponse>(s => s.ListAlerts(
+            new ListAlertsRequest { UnacknowledgedOnly = true }, Admin("AlertService/ListAlerts")))).Alerts.Single();
+        await host.Call<AlertServiceImpl, Ack>(s => s.AcknowledgeAlert(new AcknowledgeAlertRequest { AlertId = alert.AlertId }, Admin("AlertService/AcknowledgeAlert")));
+        Assert.Empty((await host.Call<AlertServiceImpl, ListAlertsResponse>(s => s.ListAlerts(
+            new ListAlertsRequest { UnacknowledgedOnly = true }, Admin("AlertService/ListAlerts")))).Alerts);
     }
 
     [Fact]
     public async Task Deployments_licence_and_server_settings()
     {
-        var (computerId, _) = await host.EnrollAsync("deploy-pc");
+        var (computerId, agentToken) = await host.EnrollAsync("deploy-pc");
+        var chunks = new TestStream<PackageChunk>();
+        await chunks.WriteAsync(new PackageChunk { FileName = "setup.msi", SizeBytes = 4, Data = ByteString.CopyFrom(1, 2) });
+        await chunks.WriteAsync(new PackageChunk { Data = ByteString.CopyFrom(3, 4) });
+        chunks.Complete();
+        var package = await host.Call<DeploymentServiceImpl, UploadPackageResponse>(s => s.UploadPackage(chunks, Admin("DeploymentService/UploadPackage")));
+        Assert.Equal(("setup.msi", 4L), (package.FileName, package.SizeBytes));
+
         var deploymentId = (await host.Call<DeploymentServiceImpl, CreateDeploymentResponse>(s => s.CreateDeployment(new CreateDeploymentRequest
         {
             Name = "Say hello", PackageType = "script", Script = "echo hello", ComputerIds = { computerId }
         }, Admin("DeploymentService/CreateDeployment")))).DeploymentId;
-        var deployments = await host.Call<DeploymentServiceImpl, ListDeploymentsResponse>(s => s.ListDeployments(new(), Admin("DeploymentService/ListDeployments")));
-        var target = deployments.Deployments.Single(d => d.DeploymentId == deploymentId).Targets.Single();
+        var target = await TargetAsync();
         Assert.Equal(("deploy-pc", false), (target.Hostname, target.HasExitCode));
+
+        using var watchEnd = new CancellationTokenSource();
+        var jobs = new TestStream<DeploymentJob>();
+        var watch = host.Run<DeploymentServiceImpl>(s => s.WatchDeployments(new WatchDeploymentsRequest { ComputerId = computerId, AgentToken = agentToken },
+            jobs, new TestCallContext(V1 + "DeploymentService/WatchDeployments", null, watchEnd.Token)));
+        var job = await jobs.NextAsync();
+        Assert.Equal(("echo hello", deploymentId), (job.Script, job.DeploymentId));
+        await watchEnd.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watch);
+        await host.Call<DeploymentServiceImpl, Ack>(s => s.ReportDeploymentResult(new DeploymentResult
+        {
+            DeploymentId = deploymentId, ComputerId = computerId, AgentToken = agentToken, Succeeded = false, Output = "boom", ExitCode = 3
+        }, GrpcServiceHost.Anonymous(V1 + "DeploymentService/ReportDeploymentResult")));
+        target = await TargetAsync();
+        Assert.Equal((true, 3, "failed"), (target.HasExitCode, target.ExitCode, target.Status));
+
+        async Task<DeploymentTargetStatus> TargetAsync() => (await host.Call<DeploymentServiceImpl, ListDeploymentsResponse>(
+            s => s.ListDeployments(new(), Admin("DeploymentService/ListDeployments")))).Deployments.Single(d => d.DeploymentId == deploymentId).Targets.Single();
 
         var status = await host.Call<LicenseServiceImpl, LicenseStatusInfo>(s => s.GetLicenseStatus(new(), Admin("LicenseService/GetLicenseStatus")));
         Assert.Equal("trial", status.Type);
@@ -187,6 +234,20 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         var org = await host.Call<ServerSettingsServiceImpl, OrganizationInfo>(s => s.GetOrganization(new(), Admin("ServerSettingsService/GetOrganization")));
         Assert.Equal("Grpc Test Org", org.DisplayName);
         await host.Call<ServerSettingsServiceImpl, ServerSettingsInfo>(s => s.GetServerSettings(new(), Admin("ServerSettingsService/GetServerSettings")));
+        foreach (var unconfirmed in new Func<ServerSettingsServiceImpl, Task<ServerOperationResult>>[]
+        {
+            s => s.RotateEnrollmentToken(new(), Admin("ServerSettingsService/RotateEnrollmentToken")),
+            s => s.RestartServer(new(), Admin("ServerSettingsService/RestartServer")),
+        })
+            Assert.Equal(StatusCode.FailedPrecondition, (await Assert.ThrowsAsync<RpcException>(() => host.Call(unconfirmed))).StatusCode);
+        Assert.True((await host.Call<ServerSettingsServiceImpl, ServerOperationResult>(s => s.RotateEnrollmentToken(
+            new RotateEnrollmentTokenRequest { Confirm = true }, Admin("ServerSettingsService/RotateEnrollmentToken")))).Success);
+        var tooLarge = await Assert.ThrowsAsync<RpcException>(() => host.Call<ServerSettingsServiceImpl, ServerOperationResult>(s => s.ImportServerCertificate(
+            new ImportServerCertificateRequest { Pfx = ByteString.CopyFrom(new byte[ServerSettingsServiceImpl.MaxPfxBytes + 1]) },
+            Admin("ServerSettingsService/ImportServerCertificate"))));
+        Assert.Equal(StatusCode.InvalidArgument, tooLarge.StatusCode);
+        Assert.True((await host.Call<ServerSettingsServiceImpl, ServerOperationResult>(s => s.BackupDatabase(new(), Admin("ServerSettingsService/BackupDatabase")))).Success);
+        Assert.Single((await host.Call<ServerSettingsServiceImpl, ListBackupsResponse>(s => s.ListBackups(new(), Admin("ServerSettingsService/ListBackups")))).Backups);
     }
 
     [Fact]
