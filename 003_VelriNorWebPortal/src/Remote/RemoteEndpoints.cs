@@ -127,7 +127,13 @@ public static class RemoteEndpoints
         using var done = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var outbound = Task.Run(() => toBrowser(done.Token), done.Token);
         var inbound = Task.Run(() => fromBrowser(done.Token), done.Token);
-        if (await Task.WhenAny(outbound, inbound) == outbound && !ct.IsCancellationRequested)
+        var first = await Task.WhenAny(outbound, inbound);
+        if (first == inbound)
+        {
+            // The browser closed: answer its close now, before the computer's side winds down.
+            await CloseAsync(socket, WebSocketCloseStatus.NormalClosure, "ended", outputOnly: true);
+        }
+        else if (!ct.IsCancellationRequested)
         {
             var failure = outbound.Exception?.GetBaseException();
             await CloseAsync(socket,

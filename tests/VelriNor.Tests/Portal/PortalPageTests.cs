@@ -1,4 +1,10 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using Bunit;
+using Google.Protobuf;
+using Grpc.Core;
+using Grpc.Net.Client;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Hosting;
 using NSubstitute;
@@ -6,7 +12,10 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VelriNor.Console.Services;
+using VelriNor.Shared.Contracts.Grpc;
+using VelriNor.Shared.Security;
 using VelriNor.Tests.Support;
+using VelriNor.WebPortal.Remote;
 using VelriNor.WebPortal;
 using VelriNor.WebPortal.Components.Pages;
 
@@ -93,5 +102,56 @@ public class PortalPageTests(PortalServerHost host) : IClassFixture<PortalServer
         Shows<ServerSettings>("Enrollment token");
         _ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("remote-sessions");
         Shows<ComingSoon>("Start a session from a computer");
+    }
+
+    [Fact]
+    public async Task Remote_screen_socket_carries_frames_to_the_browser_and_keys_to_the_computer()
+    {
+        await host.OperatorAsync();
+        using var browser = host.OpenBrowser();
+        var signIn = await browser.SubmitAsync("/account/login", "/account/login", "login",
+            ("Input.Email", PostgresDatabase.AdminEmail), ("Input.Password", PortalServerHost.OperatorPassword));
+        Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
+
+        // The computer's half, as an agent runs it: it waits for the invite, then publishes its screen.
+        using var channel = GrpcChannel.ForAddress(host.BaseAddress, new GrpcChannelOptions
+        {
+            HttpHandler = ServerCertificatePin.CreateHandler(() => [host.Pin], null),
+        });
+        var broker = new SessionBrokerService.SessionBrokerServiceClient(channel);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var invites = broker.WatchSessionRequests(new WatchSessionRequestsRequest
+        {
+            ComputerId = _computerId, AgentToken = PortalServerHost.AgentToken,
+        }, cancellationToken: timeout.Token);
+        await Task.Delay(500);
+
+        using var socket = new ClientWebSocket();
+        socket.Options.Cookies = browser.Cookies;
+        socket.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+        await socket.ConnectAsync(new Uri(RemoteEndpoints.SocketUrl(host.BaseAddress.AbsoluteUri, RemoteEndpoints.ScreenPath, _computerId)), timeout.Token);
+
+        Assert.True(await invites.ResponseStream.MoveNext(timeout.Token));
+        var invite = invites.ResponseStream.Current;
+        Assert.Equal("remote_control", invite.SessionType);
+        using var screen = broker.PublishScreen(new Metadata
+        {
+            { "session-token", invite.SessionToken }, { "computer-id", _computerId }, { "agent-token", PortalServerHost.AgentToken },
+        }, cancellationToken: timeout.Token);
+
+        var buffer = new byte[1024];
+        var first = await socket.ReceiveAsync(buffer, timeout.Token);
+        Assert.Equal("{\"t\":\"connected\"}", Encoding.UTF8.GetString(buffer, 0, first.Count));
+
+        await screen.RequestStream.WriteAsync(new ScreenFrame { JpegData = ByteString.CopyFrom(1, 2, 3), Width = 1, Height = 1 });
+        var frame = await socket.ReceiveAsync(buffer, timeout.Token);
+        Assert.Equal(WebSocketMessageType.Binary, frame.MessageType);
+        Assert.Equal([1, 2, 3], buffer[..frame.Count]);
+
+        await socket.SendAsync(Encoding.UTF8.GetBytes("""{"t":"key","code":"KeyA","down":true}"""), WebSocketMessageType.Text, true, timeout.Token);
+        Assert.True(await screen.ResponseStream.MoveNext(timeout.Token));
+        Assert.Equal((0x41, true), (screen.ResponseStream.Current.Keyboard.VkCode, screen.ResponseStream.Current.Keyboard.KeyDown));
+
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout.Token);
     }
 }

@@ -41,6 +41,7 @@ public sealed class PortalServerHost : IAsyncLifetime
 
     public const string Hostname = "PORTAL-PC-1";
     public const string OperatorPassword = "Portal-Pages-Passw0rd!";
+    public const string AgentToken = "portal-agent-token";
 
     private Task<(AuthTokens Tokens, string ComputerId)>? _operator;
 
@@ -143,7 +144,7 @@ public sealed class PortalServerHost : IAsyncLifetime
         // The licence here refuses enrolment, so the computer is stored as an enrolled agent's row would be.
         var computer = new Computer
         {
-            TenantId = PostgresDatabase.TenantId, Hostname = Hostname, AgentTokenHash = TokenHasher.Hash("portal-agent-token"),
+            TenantId = PostgresDatabase.TenantId, Hostname = Hostname, AgentTokenHash = TokenHasher.Hash(AgentToken),
             OsName = "Windows", OsVersion = "11", IpAddress = "10.0.0.7",
         };
         computer.RecordHeartbeat("1.2.3", 12, 34);
