@@ -4,7 +4,6 @@ using System.Text;
 using Bunit;
 using Google.Protobuf;
 using Grpc.Core;
-using Grpc.Net.Client;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Hosting;
 using NSubstitute;
@@ -13,7 +12,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VelriNor.Console.Services;
 using VelriNor.Shared.Contracts.Grpc;
-using VelriNor.Shared.Security;
 using VelriNor.Tests.Support;
 using VelriNor.WebPortal.Remote;
 using VelriNor.WebPortal;
@@ -104,8 +102,12 @@ public class PortalPageTests(PortalServerHost host) : IClassFixture<PortalServer
         Shows<ComingSoon>("Start a session from a computer");
     }
 
-    [Fact]
-    public async Task Remote_screen_socket_carries_frames_to_the_browser_and_keys_to_the_computer()
+    /// <summary>
+    /// A signed-in browser opens one of the portal's remote sockets while the computer's half waits
+    /// for the invite, as an agent does; returns the socket and the invite's session token.
+    /// </summary>
+    private async Task<(ClientWebSocket Socket, string SessionToken)> OpenRemoteSocketAsync(
+        SessionBrokerService.SessionBrokerServiceClient broker, string path, string sessionType, CancellationToken ct)
     {
         await host.OperatorAsync();
         using var browser = host.OpenBrowser();
@@ -113,44 +115,73 @@ public class PortalPageTests(PortalServerHost host) : IClassFixture<PortalServer
             ("Input.Email", PostgresDatabase.AdminEmail), ("Input.Password", PortalServerHost.OperatorPassword));
         Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
 
-        // The computer's half, as an agent runs it: it waits for the invite, then publishes its screen.
-        using var channel = GrpcChannel.ForAddress(host.BaseAddress, new GrpcChannelOptions
-        {
-            HttpHandler = ServerCertificatePin.CreateHandler(() => [host.Pin], null),
-        });
-        var broker = new SessionBrokerService.SessionBrokerServiceClient(channel);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         using var invites = broker.WatchSessionRequests(new WatchSessionRequestsRequest
         {
             ComputerId = _computerId, AgentToken = PortalServerHost.AgentToken,
-        }, cancellationToken: timeout.Token);
-        await Task.Delay(500);
+        }, cancellationToken: ct);
+        await Task.Delay(500, ct);
 
-        using var socket = new ClientWebSocket();
+        var socket = new ClientWebSocket();
         socket.Options.Cookies = browser.Cookies;
         socket.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
-        await socket.ConnectAsync(new Uri(RemoteEndpoints.SocketUrl(host.BaseAddress.AbsoluteUri, RemoteEndpoints.ScreenPath, _computerId)), timeout.Token);
+        await socket.ConnectAsync(new Uri(RemoteEndpoints.SocketUrl(host.BaseAddress.AbsoluteUri, path, _computerId)), ct);
 
-        Assert.True(await invites.ResponseStream.MoveNext(timeout.Token));
-        var invite = invites.ResponseStream.Current;
-        Assert.Equal("remote_control", invite.SessionType);
-        using var screen = broker.PublishScreen(new Metadata
-        {
-            { "session-token", invite.SessionToken }, { "computer-id", _computerId }, { "agent-token", PortalServerHost.AgentToken },
-        }, cancellationToken: timeout.Token);
+        Assert.True(await invites.ResponseStream.MoveNext(ct));
+        Assert.Equal(sessionType, invites.ResponseStream.Current.SessionType);
+        return (socket, invites.ResponseStream.Current.SessionToken);
+    }
 
-        var buffer = new byte[1024];
-        var first = await socket.ReceiveAsync(buffer, timeout.Token);
-        Assert.Equal("{\"t\":\"connected\"}", Encoding.UTF8.GetString(buffer, 0, first.Count));
+    private Metadata AgentHeaders(string sessionToken) => new()
+    {
+        { "session-token", sessionToken }, { "computer-id", _computerId }, { "agent-token", PortalServerHost.AgentToken },
+    };
 
+    private static async Task<(WebSocketMessageType Type, byte[] Data)> ReceiveAsync(ClientWebSocket socket, CancellationToken ct)
+    {
+        var buffer = new byte[4096];
+        var message = await socket.ReceiveAsync(buffer, ct);
+        return (message.MessageType, buffer[..message.Count]);
+    }
+
+    [Fact]
+    public async Task Remote_screen_socket_carries_frames_to_the_browser_and_keys_to_the_computer()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var channel = host.AgentChannel();
+        var broker = new SessionBrokerService.SessionBrokerServiceClient(channel);
+        var (socket, token) = await OpenRemoteSocketAsync(broker, RemoteEndpoints.ScreenPath, "remote_control", timeout.Token);
+        using var _ = socket;
+        using var screen = broker.PublishScreen(AgentHeaders(token), cancellationToken: timeout.Token);
+
+        Assert.Equal("{\"t\":\"connected\"}", Encoding.UTF8.GetString((await ReceiveAsync(socket, timeout.Token)).Data));
         await screen.RequestStream.WriteAsync(new ScreenFrame { JpegData = ByteString.CopyFrom(1, 2, 3), Width = 1, Height = 1 });
-        var frame = await socket.ReceiveAsync(buffer, timeout.Token);
-        Assert.Equal(WebSocketMessageType.Binary, frame.MessageType);
-        Assert.Equal([1, 2, 3], buffer[..frame.Count]);
+        Assert.Equal((WebSocketMessageType.Binary, "010203"), await ReceiveAsync(socket, timeout.Token) is var (type, data) ? (type, Convert.ToHexString(data)) : default);
 
         await socket.SendAsync(Encoding.UTF8.GetBytes("""{"t":"key","code":"KeyA","down":true}"""), WebSocketMessageType.Text, true, timeout.Token);
         Assert.True(await screen.ResponseStream.MoveNext(timeout.Token));
         Assert.Equal((0x41, true), (screen.ResponseStream.Current.Keyboard.VkCode, screen.ResponseStream.Current.Keyboard.KeyDown));
+
+        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout.Token);
+    }
+
+    [Fact]
+    public async Task Call_socket_carries_audio_both_ways()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var channel = host.AgentChannel();
+        var (socket, token) = await OpenRemoteSocketAsync(
+            new SessionBrokerService.SessionBrokerServiceClient(channel), RemoteEndpoints.CallPath, "voice_call", timeout.Token);
+        using var _ = socket;
+        using var agent = new VoiceCallService.VoiceCallServiceClient(channel).PublishAudio(AgentHeaders(token), cancellationToken: timeout.Token);
+
+        Assert.Equal("{\"t\":\"oncall\"}", Encoding.UTF8.GetString((await ReceiveAsync(socket, timeout.Token)).Data));
+        await socket.SendAsync(new byte[] { 7, 8 }, WebSocketMessageType.Binary, true, timeout.Token);
+        Assert.True(await agent.ResponseStream.MoveNext(timeout.Token));
+        Assert.Equal(("0708", 16000, 1), (Convert.ToHexString(agent.ResponseStream.Current.PcmData.ToByteArray()),
+            agent.ResponseStream.Current.SampleRate, agent.ResponseStream.Current.Channels));
+
+        await agent.RequestStream.WriteAsync(new AudioChunk { PcmData = ByteString.CopyFrom(5, 6), SampleRate = 16000, Channels = 1 });
+        Assert.Equal((WebSocketMessageType.Binary, "0506"), await ReceiveAsync(socket, timeout.Token) is var (type, data) ? (type, Convert.ToHexString(data)) : default);
 
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", timeout.Token);
     }

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
+using Grpc.Net.Client;
 using MediatR;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Builder;
@@ -157,6 +158,12 @@ public sealed class PortalServerHost : IAsyncLifetime
 
         return (new AuthTokens(session.AccessToken!, session.RefreshToken!, session.AccessTokenExpiresAt, session.DisplayName ?? ""), computer.Id.ToString());
     }
+
+    /// <summary>A channel an agent would use: the server's certificate trusted by its pin.</summary>
+    public GrpcChannel AgentChannel() => GrpcChannel.ForAddress(BaseAddress, new GrpcChannelOptions
+    {
+        HttpHandler = ServerCertificatePin.CreateHandler(() => [Pin], null),
+    });
 
     public async Task DisposeAsync()
     {
