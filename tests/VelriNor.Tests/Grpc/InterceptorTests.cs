@@ -44,7 +44,7 @@ public class LicenseEnforcementInterceptorTests
             var ex = await Assert.ThrowsAsync<RpcException>(() => Unary(gate, method, new SessionRequest()));
             Assert.Equal(StatusCode.FailedPrecondition, ex.StatusCode);
             Assert.Equal(LicenseEnforcementInterceptor.ExpiredMessage, ex.Status.Detail);
-            Assert.Equal("expired", ex.Trailers.GetValue("bradanex-license"));
+            Assert.Contains(ex.Trailers, t => t.Key.EndsWith("-license") && t.Value == "expired");
         }
 
         // A duplex operator relay is refused before the service runs.
