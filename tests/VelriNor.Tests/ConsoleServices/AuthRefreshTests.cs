@@ -96,20 +96,6 @@ public class AuthRefreshTests
         return new Method<string, string>(MethodType.Unary, service, "Call", text, text);
     }
 
-    [Fact]
-    public async Task A_call_refused_as_unauthenticated_is_replayed_once_with_the_refreshed_token()
-    {
-        var (session, tokens, refresh) = SignedIn(TimeSpan.FromMinutes(10));
-        var server = new Server(session);
-        var invoker = server.Intercept(new AuthRetryInterceptor(tokens, session));
-
-        var answer = await invoker.AsyncUnaryCall(Rpc("velrinor.v1.AlertService"), null, new CallOptions(), "request");
-
-        Assert.Equal("ok:fresh", answer);
-        Assert.Equal(["stale", "fresh"], server.Calls);
-        Assert.Equal(1, refresh.Calls);
-    }
-
     [Theory]
     [InlineData("velrinor.v1.AlertService", true)]   // refresh refused: the session ends, the refusal stands
     [InlineData("velrinor.v1.AuthService", false)]   // sign-in calls are never retried

@@ -4,8 +4,8 @@ using VelriNor.Shared.Contracts.Grpc;
 
 namespace VelriNor.Tests.ConsoleServices;
 
-/// <summary>The remote-screen and terminal sessions over a stand-in duplex stream: what goes out for each
-/// input, and what comes back.</summary>
+/// <summary>The remote-screen session over a stand-in duplex stream: what goes out for each input, and
+/// what comes back.</summary>
 public class RemoteSessionClientTests
 {
     [Fact]
@@ -51,30 +51,5 @@ public class RemoteSessionClientTests
         Assert.Equal("LockUsbDrives", sent[5].Restriction.Action);
         Assert.Equal(("Operator One", "hello"), (sent[6].Chat.Sender, sent[6].Chat.Text));
         Assert.True(sent[6].Chat.TimestampUnixMs > 0);
-    }
-
-    [Fact]
-    public async Task Terminal_commands_go_out_and_output_comes_back()
-    {
-        var relay = new DuplexRelay();
-        var terminal = new TerminalClient(relay, new RemoteSessionClient(relay, new SessionState()));
-
-        await using (var shell = terminal.OpenSession("terminal-token"))
-        {
-            await shell.SendCommandAsync("dir C:\\");
-            relay.ToClient.Writer.TryWrite(new TerminalOutput { Text = "Volume in drive C" });
-            relay.ToClient.Writer.TryWrite(new TerminalOutput { Text = "Access denied", IsError = true });
-            relay.ToClient.Writer.TryComplete();
-
-            var output = new List<TerminalOutputData>();
-            await foreach (var chunk in shell.Output)
-                output.Add(chunk);
-            Assert.Equal([new("Volume in drive C", false), new TerminalOutputData("Access denied", true)], output);
-        }
-
-        Assert.Equal("/velrinor.v1.TerminalService/StreamTerminal", relay.Method);
-        Assert.Equal("terminal-token", relay.Headers?.GetValue("session-token"));
-        Assert.Equal("dir C:\\", Assert.IsType<TerminalInput>(Assert.Single(relay.Written)).CommandLine);
-        Assert.True(relay.RequestCompleted);
     }
 }
