@@ -112,6 +112,8 @@ builder.Services.AddHostedService<ScheduledTaskRunner>();
 builder.Services.AddHostedService<AlertRuleEngine>();
 
 var jwtSection = builder.Configuration.GetSection("Jwt");
+var jwtOptions = new VelriNor.Server.Infrastructure.Auth.JwtOptions { SigningKey = jwtSection["SigningKey"]! };
+jwtSection.Bind(jwtOptions);
 
 builder.Services
     .AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
@@ -123,9 +125,9 @@ builder.Services
             ValidateAudience = true,
             ValidateLifetime = true,
             ValidateIssuerSigningKey = true,
-            ValidIssuer = jwtSection["Issuer"],
-            ValidAudience = jwtSection["Audience"],
-            IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtSection["SigningKey"]!)),
+            ValidIssuer = jwtOptions.Issuer,
+            ValidAudience = jwtOptions.Audience,
+            IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtOptions.SigningKey)),
         };
     });
 
