@@ -36,6 +36,10 @@ public class PostgresDatabase : IAsyncLifetime
 
     public PostgresDatabase() : this(null, null) { }
 
+    /// <summary>Outside a class fixture (xunit wants one public constructor there); call InitializeAsync, then DisposeAsync.</summary>
+    public static PostgresDatabase Create(IDictionary<string, string?>? settings = null, Action<IServiceCollection>? configure = null)
+        => new(settings, configure);
+
     protected PostgresDatabase(IDictionary<string, string?>? settings, Action<IServiceCollection>? configure)
     {
         _configure = configure;
