@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# VelriNor commands: ./run.sh test | server | console | agent
+# VelriNor commands: ./run.sh test | server
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -30,8 +30,15 @@ case "${1:-}" in
     ensure_postgres
     dotnet test VelriNor.slnx
     ;;
+  server)
+    # The server on https://localhost:5295 with the licence-service stand-in (stubs/) on 127.0.0.1:5399.
+    ensure_postgres
+    pgrep -f license_service_stand_in.py >/dev/null ||
+      (python3 stubs/LicenseServiceStandIn/license_service_stand_in.py 5399 >/dev/null 2>&1 &)
+    dotnet run --project 009_Host/VelriNor.Server.Host.csproj
+    ;;
   *)
-    echo "usage: ./run.sh test" >&2
+    echo "usage: ./run.sh test | server" >&2
     exit 2
     ;;
 esac
