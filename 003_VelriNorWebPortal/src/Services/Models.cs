@@ -152,13 +152,17 @@ public sealed class ToastService
     }
 }
 
-/// <summary>Serves console settings built from the configured <see cref="WebPortalOptions.ServerAddress"/>;
-/// saving does nothing.</summary>
+/// <summary>Serves console settings built from the configured <see cref="WebPortalOptions.ServerAddress"/> and
+/// <see cref="WebPortalOptions.ServerCertificatePin"/>; saving does nothing.</summary>
 public sealed class WebConsoleSettingsStore : IConsoleSettingsStore
 {
     private readonly ConsoleSettings _settings;
     public WebConsoleSettingsStore(Microsoft.Extensions.Options.IOptions<WebPortalOptions> options)
-        => _settings = new ConsoleSettings { ServerAddress = options.Value.ServerAddress };
+        => _settings = new ConsoleSettings
+        {
+            ServerAddress = options.Value.ServerAddress,
+            TrustedServerPins = options.Value.ServerCertificatePin is { Length: > 0 } pin ? [pin] : [],
+        };
     public ConsoleSettings Load() => _settings;
     public void Save(ConsoleSettings settings) { }
 }
