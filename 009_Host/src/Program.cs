@@ -150,6 +150,7 @@ builder.Services.AddWebPortal(options =>
 {
     options.ServerAddress = $"https://localhost:{serverPort}";
     options.SessionLifetime = TimeSpan.FromHours(webSessionHours);
+    options.ServerCertificatePin = tls.Pin;
 });
 
 var app = builder.Build();
