@@ -35,7 +35,9 @@ case "${1:-}" in
     ensure_postgres
     pgrep -f license_service_stand_in.py >/dev/null ||
       (python3 stubs/LicenseServiceStandIn/license_service_stand_in.py 5399 >/dev/null 2>&1 &)
-    dotnet run --project 009_Host/VelriNor.Server.Host.csproj
+    # Published, so that the portal's static assets stand in the server's web root as in production.
+    dotnet publish 009_Host/VelriNor.Server.Host.csproj -c Release -o out/server --nologo -v quiet
+    cd out/server && exec dotnet VelriNor.Server.Host.dll
     ;;
   *)
     echo "usage: ./run.sh test | server" >&2

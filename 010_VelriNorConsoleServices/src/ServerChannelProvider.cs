@@ -45,6 +45,8 @@ public sealed class ServerChannelProvider : IServerChannelProvider, IDisposable
                 _channel = GrpcChannel.ForAddress(address, new GrpcChannelOptions
                 {
                     HttpHandler = CreateHandler(),
+                    // Callers stop their calls with a token and expect OperationCanceledException then.
+                    ThrowOperationCanceledOnCancellation = true,
                     Credentials = ChannelCredentials.Create(ChannelCredentials.SecureSsl,
                         CallCredentials.FromInterceptor(AttachTokenAsync)),
                 });

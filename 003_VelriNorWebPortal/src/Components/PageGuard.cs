@@ -42,6 +42,9 @@ public class PageGuard : ComponentBase, IDisposable
     /// <remarks>The permission the page requires, if any.</remarks>
     private string? _permission;
 
+    /// <remarks>True while the licence is read, so no page starts before its gate is known.</remarks>
+    private bool _readingLicense;
+
     /// <inheritdoc />
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -66,6 +69,10 @@ public class PageGuard : ComponentBase, IDisposable
             builder.OpenComponent<RedirectTo>(5);
             builder.AddComponentParameter(6, nameof(RedirectTo.Url), "/account/change-password");
             builder.CloseComponent();
+        }
+        else if (_readingLicense)
+        {
+            // Nothing yet: a page started now would be torn down by its gate mid-load.
         }
         else if (LicenseGate.Evaluate(License.Current, RouteData.PageType, Navigation.ToBaseRelativePath(Navigation.Uri)) is var (gate, feature) && gate != LicenseGateKind.Open)
         {
@@ -129,8 +136,10 @@ public class PageGuard : ComponentBase, IDisposable
         if (_anonymous || !User.IsSignedIn || User.MustChangePassword)
             return;
 
+        _readingLicense = true;
         try { await License.GetAsync(TimeSpan.FromMinutes(1)); }
         catch { /* treat as unlicensed: the gate shows its upgrade prompt */ }
+        finally { _readingLicense = false; }
     }
 
     /// <summary>Re-evaluates the gate when a poll, or a successful activation on this page, updates the cached license.</summary>
