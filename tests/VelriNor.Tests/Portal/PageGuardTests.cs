@@ -90,6 +90,25 @@ public class PageGuardTests
     }
 
     [Fact]
+    public void No_page_starts_before_its_licence_is_read()
+    {
+        var expired = PortalRulesTests.License("expired", "web_portal", "deployments");
+        var read = new TaskCompletionSource<LicenseStatusData?>();
+        using var ctx = Portal(Operator("deployments.execute"), null);
+        var monitor = ctx.Services.GetRequiredService<ILicenseStatusMonitor>();
+        monitor.GetAsync(Arg.Any<TimeSpan>(), Arg.Any<CancellationToken>()).Returns(read.Task);
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("deployments");
+        var cut = Open(ctx, typeof(Deployments));
+        Assert.Empty(cut.FindComponents<Deployments>());
+
+        monitor.Current.Returns(expired);
+        read.SetResult(expired);
+
+        cut.WaitForAssertion(() => Assert.Single(cut.FindComponents<LicenseExpiredNotice>()));
+        Assert.Empty(cut.FindComponents<Deployments>());
+    }
+
+    [Fact]
     public void Anonymous_visitor_is_sent_to_sign_in_with_the_page_to_return_to()
     {
         using var ctx = Portal(null, Full);
