@@ -48,6 +48,16 @@ public class ConsoleServerTests(ConsoleServerHost server)
         Assert.True(session.AccessTokenExpiresAt > DateTimeOffset.UtcNow);
     }
     [Fact]
+    public async Task A_call_stopped_by_its_token_ends_in_OperationCanceledException()
+    {
+        var console = await server.Connect().SignedInAsync();
+        using var stop = new CancellationTokenSource();
+        stop.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new DashboardClient(console.Channel).GetSummaryAsync(stop.Token));
+    }
+
+    [Fact]
     public async Task Each_client_makes_its_calls_on_a_seeded_database()
     {
         var console = await server.Connect().SignedInAsync();
