@@ -1,0 +1,5 @@
+namespace VelriNor.Console.ViewModels.Chat;
+
+public partial class ChatPageViewModel : PageViewModel
+{
+}

@@ -1,0 +1,5 @@
+namespace VelriNor.Console.ViewModels.Pages;
+
+public partial class ReportsViewModel : PageViewModel
+{
+}
