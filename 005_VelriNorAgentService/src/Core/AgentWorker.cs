@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using Grpc.Core;
 using Microsoft.Extensions.Configuration;
@@ -27,8 +26,7 @@ internal sealed class AgentWorker(
 {
     private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan EnrollRetryInterval = TimeSpan.FromMinutes(1);
-    private static readonly string Version =
-        typeof(AgentWorker).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
+    private static readonly string Version = typeof(AgentWorker).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
 
     private readonly SystemLoad _load = new();
 
