@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# VelriNor commands: ./run.sh test | server
+# VelriNor commands: ./run.sh test | server | agent
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -39,8 +39,16 @@ case "${1:-}" in
     dotnet publish 009_Host/VelriNor.Server.Host.csproj -c Release -o out/server --nologo -v quiet
     cd out/server && exec dotnet VelriNor.Server.Host.dll
     ;;
+  agent)
+    # The agent against the server of `./run.sh server`: 005's install.json (that server's address and the enrolment
+    # token of 009_Host/appsettings.json) in the agent's folder, and the server's pin from its pin file.
+    pin=/usr/share/VelriNor/Server/tls/server-pin.txt
+    [ -f "$pin" ] || { echo "no $pin: start the server first (./run.sh server)" >&2; exit 1; }
+    install -D -m 600 005_VelriNorAgentService/install.json /var/lib/velrinor/agent/install.json
+    exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin")"
+    ;;
   *)
-    echo "usage: ./run.sh test | server" >&2
+    echo "usage: ./run.sh test | server | agent" >&2
     exit 2
     ;;
 esac
