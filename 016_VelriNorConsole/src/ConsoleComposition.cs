@@ -1,0 +1,73 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels;
+using VelriNor.Console.ViewModels.Chat;
+using VelriNor.Console.ViewModels.Pages;
+using VelriNor.Console.ViewModels.Shell;
+
+namespace VelriNor.Console;
+
+/// <summary>
+/// The console's services: one channel to the configured server shared by every client, the
+/// session and its token renewal, the settings store, the page view models and the shell.
+/// </summary>
+public static class ConsoleComposition
+{
+    public static IServiceCollection AddConsole(this IServiceCollection services)
+    {
+        // A test may register its own settings store first.
+        services.TryAddSingleton<IConsoleSettingsStore, ConsoleSettingsStore>();
+        services.AddSingleton<ISessionStore, LocalFileSessionStore>();
+        services.AddSingleton<ISessionState, SessionState>();
+        services.AddSingleton<IAuthTokenManager>(sp => new AuthTokenManager(
+            sp.GetRequiredService<ISessionState>(), () => sp.GetRequiredService<IAuthRefreshClient>()));
+        // The channel attaches the token and replays a call refused for an expired one (AuthRetryInterceptor).
+        services.AddSingleton<ServerChannelProvider>();
+        services.AddSingleton<IServerChannelProvider>(sp => sp.GetRequiredService<ServerChannelProvider>());
+
+        services.AddSingleton<AuthClient>();
+        services.AddSingleton<IAuthClient>(sp => sp.GetRequiredService<AuthClient>());
+        services.AddSingleton<IAuthRefreshClient>(sp => sp.GetRequiredService<AuthClient>());
+        services.AddSingleton<IAgentCommandClient, AgentCommandClient>();
+        services.AddSingleton<IAgentSetupClient, AgentSetupClient>();
+        services.AddSingleton<IAlertClient, AlertClient>();
+        services.AddSingleton<IChatClient, ChatClient>();
+        services.AddSingleton<IComputerDirectoryClient, ComputerDirectoryClient>();
+        services.AddSingleton<IDashboardClient, DashboardClient>();
+        services.AddSingleton<IDeploymentClient, DeploymentClient>();
+        services.AddSingleton<IFileTransferClient, FileTransferClient>();
+        services.AddSingleton<ILicenseClient, LicenseClient>();
+        services.AddSingleton<IRemoteSessionClient, RemoteSessionClient>();
+        services.AddSingleton<IServerSettingsClient, ServerSettingsClient>();
+        services.AddSingleton<ITerminalClient, TerminalClient>();
+        services.AddSingleton<IThumbnailClient, ThumbnailClient>();
+        services.AddSingleton<IUserAdminClient, UserAdminClient>();
+        services.AddSingleton<IUserClient, UserClient>();
+        services.AddSingleton<IVoiceCallClient, VoiceCallClient>();
+        services.AddSingleton<ILicenseStatusMonitor>(sp => new LicenseStatusMonitor(sp.GetRequiredService<ILicenseClient>()));
+        services.AddSingleton<INetworkScanner>(_ => new NetworkScanner());
+
+        // The shell and its pages; each page is one instance that the shell shows again and again.
+        services.AddSingleton<ShellViewModel>();
+        services.AddSingleton<IShellNavigator>(sp => sp.GetRequiredService<ShellViewModel>());
+        services.AddSingleton<ChatViewModel>();
+        services.AddSingleton<ChatPageViewModel>();
+        services.AddSingleton<DashboardViewModel>();
+        services.AddSingleton<ComputersViewModel>();
+        services.AddSingleton<MonitoringViewModel>();
+        services.AddSingleton<RemoteSessionsViewModel>();
+        services.AddSingleton<DeploymentsViewModel>();
+        services.AddSingleton<InventoryViewModel>();
+        services.AddSingleton<PoliciesViewModel>();
+        services.AddSingleton<ReportsViewModel>();
+        services.AddSingleton<UsersViewModel>();
+        services.AddSingleton<RolesViewModel>();
+        services.AddSingleton<LicensingViewModel>();
+        services.AddSingleton<NetworkScannerViewModel>();
+        services.AddSingleton<SettingsViewModel>();
+        services.AddSingleton<ServerSettingsViewModel>();
+        services.AddSingleton<SupportViewModel>();
+        return services;
+    }
+}
