@@ -18,7 +18,7 @@ public class ConsoleSettingsStore : IConsoleSettingsStore
     private ConsoleSettings? _loaded;
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "VelriNor", "Console", "settings.json");
 
     public ConsoleSettings Load()

@@ -14,7 +14,7 @@ public class LocalFileSessionStore : ISessionStore
     private LocalSession? _loaded;
 
     private static string FilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         VelriNor.Shared.DataFolder.Name, "Console", "session.json");
 
     public LocalSession? Load()

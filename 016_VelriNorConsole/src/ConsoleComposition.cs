@@ -16,9 +16,9 @@ public static class ConsoleComposition
 {
     public static IServiceCollection AddConsole(this IServiceCollection services)
     {
-        // A test may register its own settings store first.
+        // A test may register its own settings and session stores first.
         services.TryAddSingleton<IConsoleSettingsStore, ConsoleSettingsStore>();
-        services.AddSingleton<ISessionStore, LocalFileSessionStore>();
+        services.TryAddSingleton<ISessionStore, LocalFileSessionStore>();
         services.AddSingleton<ISessionState, SessionState>();
         services.AddSingleton<IAuthTokenManager>(sp => new AuthTokenManager(
             sp.GetRequiredService<ISessionState>(), () => sp.GetRequiredService<IAuthRefreshClient>()));

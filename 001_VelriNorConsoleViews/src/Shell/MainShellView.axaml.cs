@@ -16,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Navigation;
 using VelriNor.Console.ViewModels.Shell;
@@ -27,6 +28,25 @@ namespace VelriNor.Console.Views.Shell;
 
 public partial class MainShellView : UserControl
 {
+    public MainShellView()
+    {
+        InitializeComponent();
+        // Ctrl+K, as the search box's placeholder says, jumps to the search from anywhere in the shell.
+        AddHandler(KeyDownEvent, OnShellKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    public ShellViewModel? ViewModel => DataContext as ShellViewModel;
+
+    private void OnShellKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.K && e.KeyModifiers.HasFlag(KeyModifiers.Control))
+        {
+            SearchBox.Focus();
+            SearchBox.SelectAll();
+            e.Handled = true;
+        }
+    }
+
     /// <summary>
     /// Assigned while the tree is built in InitializeComponent. The key handler and menu click
     /// handler rely on that having run first.
@@ -70,11 +90,13 @@ public partial class MainShellView : UserControl
     }
 
     /// <summary>
-    /// Hides the account flyout after any of its menu entries is clicked.
+    /// Hides the account flyout after any of its menu entries is clicked. The hide waits until the
+    /// click's command has run: a hidden flyout's entries lose the shell's DataContext, and with it
+    /// their command.
     /// </summary>
     private void OnProfileMenuClicked(object? sender, RoutedEventArgs e)
     {
-        ProfileButton.Flyout?.Hide();
+        Dispatcher.UIThread.Post(() => ProfileButton.Flyout?.Hide());
     }
 
     /// <summary>
@@ -916,4 +938,170 @@ public partial class MainShellView : UserControl
     /// </summary>
     private static void BindResource(Control control, AvaloniaProperty property, string key) =>
         control.Bind(property, control.GetResourceObservable(key));
+    /// <summary>
+    /// One search result (ported from the XAML compiler's output for it, MainShellView.cs): the status
+    /// dot beside the computer's name over its category caption; the highlighted class follows the
+    /// keyboard highlight.
+    /// </summary>
+    private static Control BuildSearchResultItem()
+    {
+        var button = new Button();
+        button.Classes.Add("nav-item");
+        button.Classes.Add("search-result");
+        button.BindClass("highlighted", new Binding("IsHighlighted"), null!);
+        button.Bind(Button.CommandProperty, new Binding("Command"));
+
+        // The Auto column takes only the dot's width and the star column the rest, so both texts
+        // trim with an ellipsis instead of overflowing.
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
+        button.Content = grid;
+
+        var statusDot = new StatusDot { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
+        statusDot.Bind(StatusDot.StatusProperty, new Binding("Status") { Converter = StatusStringToComputerStatusConverter.Instance });
+        grid.Children.Add(statusDot);
+
+        var nameText = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        BindResource(nameText, TextBlock.ForegroundProperty, "Brush.TextPrimary");
+
+        var categoryText = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        categoryText.Classes.Add("caption");
+        categoryText.Bind(TextBlock.TextProperty, new Binding("Category"));
+
+        var itemPanel = new StackPanel
+        {
+            Spacing = 1,
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { nameText, categoryText }
+        };
+        Grid.SetColumn(itemPanel, 1);
+        grid.Children.Add(itemPanel);
+        return button;
+    }
+
+    /// <summary>
+    /// A sidebar entry: icon, label, unread badge (inline beside the label, or on the icon in the
+    /// collapsed rail) and a lock for an entry the role or the licence does not open.
+    /// </summary>
+    private static Control BuildNavItem()
+    {
+        var icon = new Path { Width = 18, Height = 18, VerticalAlignment = VerticalAlignment.Center };
+        icon.Classes.Add("icon");
+        icon.Bind(Path.DataProperty, new Binding("IconKey") { Converter = StringKeyToResourceConverter.Instance });
+        icon.Bind(Shape.StrokeProperty, ParentButtonForeground());
+
+        var railBadge = new Panel
+        {
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, -6, -8, 0),
+            Children = { BuildNavBadge() }
+        };
+        railBadge.Classes.Add("nav-rail-badge");
+
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+        label.Classes.Add("nav-label");
+        label.Bind(TextBlock.TextProperty, new Binding("Title"));
+        Grid.SetColumn(label, 1);
+
+        var lockIcon = new Path { Width = 13, Height = 13, Data = FindIcon("Icon.Lock"), VerticalAlignment = VerticalAlignment.Center };
+        lockIcon.Classes.Add("icon");
+        lockIcon.Bind(Shape.StrokeProperty, ParentButtonForeground());
+        lockIcon.Bind(IsVisibleProperty, new Binding("IsLocked"));
+
+        var inlineBadge = new Panel
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(8, 0, 0, 0),
+            Children = { new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { BuildNavBadge(), lockIcon } } }
+        };
+        inlineBadge.Classes.Add("nav-inline-badge");
+        Grid.SetColumn(inlineBadge, 2);
+
+        var button = new Button
+        {
+            Content = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+                Children = { new Panel { Children = { icon, railBadge } }, label, inlineBadge }
+            }
+        };
+        button.Classes.Add("nav-item");
+        button.BindClass("active", new Binding("IsActive"), null!);
+        button.BindClass("locked", new Binding("IsLocked"), null!);
+        button.Bind(Button.CommandProperty, new Binding("Command"));
+        button.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        return button;
+    }
+
+    private static Border BuildNavBadge()
+    {
+        var text = new TextBlock();
+        text.Classes.Add("unread-badge-text");
+        text.Bind(TextBlock.TextProperty, new Binding("BadgeCount"));
+        var badge = new Border { Child = text };
+        badge.Classes.Add("unread-badge");
+        badge.Bind(IsVisibleProperty, new Binding("HasBadge"));
+        return badge;
+    }
+
+    /// <summary>The toasts stack upwards from the page's bottom-right corner.</summary>
+    private static Panel BuildToastPanel() => new StackPanel { Spacing = 10, VerticalAlignment = VerticalAlignment.Bottom };
+
+    /// <summary>
+    /// A chat toast (the card MainShellView.axaml held): chat glyph and title, the message in up to
+    /// three lines, then Dismiss and Open chat.
+    /// </summary>
+    private static Control BuildToastItem()
+    {
+        var chatIcon = new Path { Width = 16, Height = 16, Data = FindIcon("Icon.Chat"), VerticalAlignment = VerticalAlignment.Center };
+        chatIcon.Classes.Add("icon");
+        BindResource(chatIcon, Shape.StrokeProperty, "Brush.Primary");
+
+        var title = new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        var body = new TextBlock { TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = TextTrimming.CharacterEllipsis };
+        body.Classes.Add("caption");
+        body.Bind(TextBlock.TextProperty, new Binding("Body"));
+
+        var card = new Border
+        {
+            Padding = new Thickness(14),
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { chatIcon, title } },
+                    body,
+                    new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 8,
+                        HorizontalAlignment = HorizontalAlignment.Right,
+                        Children =
+                        {
+                            CreateCommandButton("ghost", "Dismiss", "DismissCommand"),
+                            CreateCommandButton("primary", "Open chat", "OpenCommand")
+                        }
+                    }
+                }
+            }
+        };
+        card.Classes.Add("card");
+        BindResource(card, Border.BackgroundProperty, "Brush.SurfaceElevated");
+        return card;
+    }
+
+    /// <summary>One feature the upgrade adds: a success check beside its name (MainShellView.axaml's CheckedItemTemplate).</summary>
+    private static Control BuildFeatureItem()
+    {
+        var check = new Path { Width = 14, Height = 14, Data = FindIcon("Icon.CircleCheck"), VerticalAlignment = VerticalAlignment.Center };
+        check.Classes.Add("icon");
+        BindResource(check, Shape.StrokeProperty, "Brush.Success");
+        var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        text.Bind(TextBlock.TextProperty, new Binding("."));
+        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 2), Children = { check, text } };
+    }
 }
