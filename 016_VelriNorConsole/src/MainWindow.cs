@@ -4,6 +4,7 @@ using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Auth;
+using VelriNor.Console.ViewModels.Pages;
 using VelriNor.Console.ViewModels.Shell;
 using VelriNor.Console.Views.Auth;
 using VelriNor.Console.Views.Shell;
@@ -37,7 +38,9 @@ public sealed class MainWindow : Window
             if (!_session.IsAuthenticated && Content is MainShellView)
                 ShowLogin();
         });
-        _shell.PropertyChanged += OnShellPropertyChanged;
+        // The shell's theme button and the Settings page both save the theme, then change their IsDarkTheme.
+        _shell.PropertyChanged += OnThemeChanged;
+        services.GetRequiredService<SettingsViewModel>().PropertyChanged += OnThemeChanged;
 
         var login = ShowLogin();
         _ = login.TryResumeAsync();
@@ -58,9 +61,12 @@ public sealed class MainWindow : Window
         _ = _shell.StartAsync();
     }
 
-    private void OnShellPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void OnThemeChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(ShellViewModel.IsDarkTheme))
-            App.ApplyTheme(_shell.IsDarkTheme ? "Dark" : "Light");
+        if (e.PropertyName != nameof(ShellViewModel.IsDarkTheme))
+            return;
+        var theme = _services.GetRequiredService<IConsoleSettingsStore>().Load().Theme;
+        App.ApplyTheme(theme);
+        _shell.IsDarkTheme = !string.Equals(theme, "Light", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -302,10 +302,11 @@ public partial class ShellViewModel : ObservableObject, IShellNavigator
     [RelayCommand]
     private void ToggleTheme()
     {
-        IsDarkTheme = !IsDarkTheme;
+        // Saved first: the window applies the stored theme when IsDarkTheme changes.
         var settings = _settings.Load();
-        settings.Theme = IsDarkTheme ? "Dark" : "Light";
+        settings.Theme = IsDarkTheme ? "Light" : "Dark";
         _settings.Save(settings);
+        IsDarkTheme = !IsDarkTheme;
     }
 
     [RelayCommand]
