@@ -46,6 +46,9 @@ public sealed class ConsoleServerHost : IAsyncLifetime
     public string Address { get; private set; } = string.Empty;
     private WebApplication _app = null!;
 
+    /// <summary>The server's services, for state only its own singletons hold (e.g. the fleet trend).</summary>
+    public IServiceProvider Services => _app.Services;
+
     private static X509Certificate2 SelfSigned()
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
