@@ -17,8 +17,8 @@ public partial class DashboardViewModel : PageViewModel
 
     private readonly IDashboardClient _dashboard;
     private readonly IAlertClient _alerts;
-    private readonly KpiViewModel _online = new("Online", "Icon.CircleCheck", "success");
-    private readonly KpiViewModel _offline = new("Offline", "Icon.Monitor", "warning");
+    private readonly KpiViewModel _online = new("Online", "Icon.Online", "success");
+    private readonly KpiViewModel _offline = new("Offline", "Icon.Offline", "warning");
     private readonly KpiViewModel _total = new("Computers", "Icon.Computers", "primary");
     private readonly KpiViewModel _sessions = new("Active sessions", "Icon.RemoteSessions", "secondary");
     private CancellationTokenSource? _shown;
