@@ -13,6 +13,7 @@ public partial class ComputerRowViewModel : ObservableObject
 
     public string ComputerId => Data.ComputerId;
     public string Hostname => Data.Hostname;
+    public string Name => Data.Hostname;
     public string Status => Data.Status;
     public string OperatingSystem => $"{Data.OsName} {Data.OsVersion}".Trim();
     public string IpAddress => Data.IpAddress;
