@@ -42,6 +42,6 @@ public partial class BulkActionBar : UserControl
 
         var composed = await MessageComposeDialog.ShowAsync(window, vm.SelectedCount);
         if (composed.HasValue)
-            await vm.SendMessageAsync(composed.Value.title, composed.Value.text);
+            await vm.SendMessageAsync(composed.Value.Title, composed.Value.Body);
     }
 }

@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VelriNor.Console.ViewModels.Pages;
@@ -582,4 +583,84 @@ public partial class ComputersView : UserControl
     /// null Geometry and an empty icon rather than an exception.
     /// </summary>
     private static object? FindAppResource(string key) => Application.Current?.FindResource(key);
+
+    /// <summary>Ticks the row for the bulk bar.</summary>
+    private static CheckBox CreateSelectionCell()
+    {
+        var check = new CheckBox { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        ToolTip.SetTip(check, "Select for bulk actions");
+        return check;
+    }
+
+    private static StackPanel CreateStatusCell()
+    {
+        var dot = new StatusDot { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
+        dot.Bind(StatusDot.StatusProperty, new Binding("Status") { Converter = StatusStringToComputerStatusConverter.Instance });
+        var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        if (FindAppResource("FontSize.Caption") is double captionSize)
+            text.FontSize = captionSize;
+        text.Bind(TextBlock.TextProperty, new Binding("Status"));
+        text.Bind(TextBlock.ForegroundProperty, new Binding("Status") { Converter = StatusStringToBrushConverter.Instance });
+        return new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            VerticalAlignment = VerticalAlignment.Center,
+            Children = { dot, text }
+        };
+    }
+
+    private static Panel? CreateThumbnailPanel() => new WrapPanel();
+
+    /// <summary>A card: the live thumbnail with its bulk-selection box; a click selects the computer for the detail.</summary>
+    private Border CreateThumbnailCard()
+    {
+        var check = new CheckBox
+        {
+            Margin = new Thickness(8, 4, 0, 0),
+            HorizontalAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Top
+        };
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        ToolTip.SetTip(check, "Select for bulk actions");
+
+        var card = new Border
+        {
+            Margin = new Thickness(6),
+            Cursor = new Cursor(StandardCursorType.Hand),
+            Child = new Panel { Children = { new LiveThumbnail(), check } }
+        };
+        card.PointerPressed += OnCardPointerPressed;
+        return card;
+    }
+
+    /// <summary>One disk: name and free space over a meter of the space used.</summary>
+    private static Border CreateDiskRow()
+    {
+        var name = new TextBlock { FontWeight = FontWeight.SemiBold };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        var size = new TextBlock { Classes = { "caption" } };
+        Grid.SetColumn(size, 1);
+        size.Bind(TextBlock.TextProperty, new Binding("SizeText"));
+
+        var fill = new Border { HorizontalAlignment = HorizontalAlignment.Left };
+        fill.Bind(WidthProperty, new Binding("UsedFraction") { Converter = FractionToWidthConverter.Instance, ConverterParameter = "180" });
+
+        return new Border
+        {
+            Classes = { "card-row" },
+            Margin = new Thickness(0, 0, 0, 8),
+            Padding = new Thickness(12),
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { name, size } },
+                    new Border { Classes = { "meter" }, Width = 180, HorizontalAlignment = HorizontalAlignment.Left, Child = fill }
+                }
+            }
+        };
+    }
 }

@@ -87,7 +87,7 @@ public partial class RemoteSessionsView : UserControl
             {
                 // Bounds is relative to the parent, so start at the origin and let the transform
                 // place the rect in scroll coordinates.
-                var pos = default(global::Avalonia.Rect).WithSize(thumb.Bounds.Size);
+                var pos = new Rect(thumb.Bounds.Size);
                 var pos2 = pos.TransformToAABB(transform.Value);
                 inView = viewport.Intersects(pos2);
             }
