@@ -28,8 +28,9 @@ public partial class ComputerSetupDialogViewModel : ObservableObject
         StatusText = "Downloading agent setup…";
         try
         {
-            // p is a fraction, e.g. 0.42 shows as 42 %.
-            await _setup.DownloadSetupAsync(destination, new Progress<double>(p =>
+            // Reported where the download runs, so no late report can overwrite the outcome below. p is a
+            // fraction, e.g. 0.42 shows as 42 %.
+            await _setup.DownloadSetupAsync(destination, new Reporter(p =>
             {
                 Progress = p;
                 StatusText = $"Downloading agent setup… {p:P0}";
@@ -46,5 +47,10 @@ public partial class ComputerSetupDialogViewModel : ObservableObject
         {
             IsDownloading = false;
         }
+    }
+
+    private sealed class Reporter(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
     }
 }
