@@ -42,6 +42,7 @@ public abstract class FleetPageViewModel : PageViewModel
         {
             foreach (var row in await _directory.ListComputersAsync(watch.Token))
                 Take(row);
+            IsLocked = false;
         }
         catch (RpcException ex)
         {
