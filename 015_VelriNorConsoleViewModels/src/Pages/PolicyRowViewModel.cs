@@ -3,7 +3,7 @@ using VelriNor.Console.Services;
 
 namespace VelriNor.Console.ViewModels.Pages;
 
-/// <summary>A rule as the console's card reads it: "Alert when " <b>CPU usage</b> " is " <b>above 90%</b>.</summary>
+/// <summary>A rule as the console's card reads it: "Alert when" <b>CPU usage</b> "is" <b>above 90%</b> (the view spaces the runs).</summary>
 public sealed record PolicyRuleSentence(string Prefix, string Metric, string Comparator, string Threshold);
 
 /// <summary>
@@ -43,7 +43,7 @@ public partial class PolicyRowViewModel : ObservableObject
         get
         {
             var s = PolicyText.Sentence(Data.Metric, Data.Comparator, Data.Threshold);
-            return new(s.Lead, s.Subject, s.Link, s.Condition);
+            return new(s.Lead.Trim(), s.Subject, s.Link.Trim(), s.Condition);
         }
     }
 

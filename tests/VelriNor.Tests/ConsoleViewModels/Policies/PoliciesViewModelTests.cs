@@ -38,10 +38,10 @@ public class PoliciesViewModelTests(ConsoleServerHost server)
         await page.CreatePolicyAsync(new PolicyEditorViewModel(null) { SelectedMetric = editor.Metrics[^1] }.ToDraft());
 
         var memory = Assert.Single(page.Rules, r => r.Summary == "Memory usage at or above 66%");
-        Assert.Equal(("Alert when ", "Memory usage", " is ", "at or above 66%"), Parts(memory.Sentence));
+        Assert.Equal(("Alert when", "Memory usage", "is", "at or above 66%"), Parts(memory.Sentence));
         Assert.Equal(("Icon.Memory", false, "Warning", true), (memory.DataKey, memory.IsCritical, memory.SeverityLabel, memory.IsEnabled));
         var offline = Assert.Single(page.Rules, r => r.ToDraft() == new PolicyDraft("agent_offline", "==", 0));
-        Assert.Equal(("Alert when ", "a computer", " goes ", "offline"), Parts(offline.Sentence));
+        Assert.Equal(("Alert when", "a computer", "goes", "offline"), Parts(offline.Sentence));
         Assert.Equal((true, "Critical"), (offline.IsCritical, offline.SeverityLabel));
         Assert.Equal(page.Rules.Count(r => r.IsEnabled), page.ActiveCount);
         Assert.True(page.HasRules && !page.IsEmpty);
