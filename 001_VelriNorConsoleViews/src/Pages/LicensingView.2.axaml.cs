@@ -6,12 +6,14 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Pages;
 using VelriNor.Console.Views.Converters;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace VelriNor.Console.Views.Pages;
 
@@ -74,8 +76,8 @@ public partial class LicensingView : UserControl
         plans.Children.Add(new TextBlock { Classes = { "section" }, Text = "Plans" });
         var planList = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel>(BuildPlansPanel),
-            ItemTemplate = new FuncDataTemplate<LicensePlanItem>((plan, _) => BuildPlanCard(plan)),
+            ItemsPanel = ItemsPanelLayout,
+            ItemTemplate = new FuncDataTemplate<LicensePlanItem>((_, _) => (Control)XamlClosure_15.Build_2(null!)),
         };
         planList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Plans"));
         plans.Children.Add(planList);
@@ -361,7 +363,7 @@ public partial class LicensingView : UserControl
         {
             Header = "LICENSE",
             Width = new DataGridLength(130),
-            CellTemplate = new FuncDataTemplate<LicenseHistoryRowViewModel>((row, _) => BuildLicenseCell(row)),
+            CellTemplate = new FuncDataTemplate<LicenseHistoryRowViewModel>((_, _) => BuildKeyItem()),
         });
         history.Columns.Add(TextColumn("TYPE", "TypeLabel", new DataGridLength(110)));
         history.Columns.Add(TextColumn("TIER", "Tier", new DataGridLength(110)));
@@ -505,9 +507,7 @@ public partial class LicensingView : UserControl
     {
         var root = view.VisualRoot;
         if (root is null) return;
-        var clipboard = global::Avalonia.VisualTree.VisualExtensions.GetVisualRoot(view) is global::Avalonia.Controls.TopLevel top
-            ? top.Clipboard
-            : null;
+        var clipboard = TopLevel.GetTopLevel(view)?.Clipboard;
         if (clipboard is not null) await clipboard.SetTextAsync(text);
     }
 

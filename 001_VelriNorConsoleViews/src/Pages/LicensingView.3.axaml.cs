@@ -12,10 +12,5 @@ namespace VelriNor.Console.Views.Pages
             ItemSpacing = 12d,
             LineSpacing = 12d
         });
-
-        public LicensingView()
-        {
-            InitializeComponent();
-        }
     }
 }

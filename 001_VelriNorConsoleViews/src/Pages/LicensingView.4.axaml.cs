@@ -11,11 +11,6 @@ namespace VelriNor.Console.Views.Pages;
 
 public partial class LicensingView : UserControl
 {
-    public LicensingView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildFeatureItem()
     {
         var feature = new TextBlock
@@ -46,7 +41,7 @@ public partial class LicensingView : UserControl
         id.Classes.Add("mono");
         id.Bind(TextBlock.TextProperty, new Binding("ShortId"));
         // The row shows only ShortId, and the full key value is available through the tooltip.
-        id.Bind(ToolTip.TipProperty, new Binding("Key.Value"));
+        id.Bind(ToolTip.TipProperty, new Binding("LicenseId"));
         panel.Children.Add(id);
 
         var badge = new Border

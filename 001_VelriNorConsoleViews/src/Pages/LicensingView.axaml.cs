@@ -19,11 +19,6 @@ public partial class LicensingView : UserControl
         Patterns = new[] { "*.dvmlic" }
     };
 
-    public LicensingView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// This is an async void handler, so every awaited step sits inside the try; a failure becomes
     /// an error message instead of escaping the handler.
@@ -63,33 +58,8 @@ public partial class LicensingView : UserControl
         catch (Exception ex)
         {
             // Any exception from picking, opening or loading the file ends up here.
-            vm.ApplyIsError = true;
+            vm.ApplyFailed = true;
             vm.ApplyMessage = $"Could not open the file: {ex.Message}";
-        }
-    }
-
-    private async void OnCopyInstallationIdClicked(object? sender, RoutedEventArgs e)
-    {
-        // Without an installation id, the click does nothing and the label is left unchanged.
-        if (DataContext is not LicensingViewModel vm || vm.InstallationId is not { } id)
-        {
-            return;
-        }
-
-        IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
-        if (clipboard == null)
-        {
-            return;
-        }
-
-        try
-        {
-            await clipboard.SetTextAsync(id);
-            CopyLabel.Text = "Copied";
-        }
-        catch (Exception)
-        {
-            CopyLabel.Text = "Copy failed";
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -33,14 +34,14 @@ namespace VelriNor.Console.Views.Pages {
 
                 var tagline = new TextBlock();
                 tagline.Classes.Add("caption");
-                tagline.Bind(TextBlock.TextProperty, new Binding("Tagline"));
+                tagline.Bind(TextBlock.TextProperty, new Binding("TierLabel"));
                 header.Children.Add(tagline);
 
                 var pricePanel = new StackPanel { Spacing = 1d };
                 content.Children.Add(pricePanel);
 
                 var price = new TextBlock();
-                price.Bind(TextBlock.TextProperty, new Binding("Price"));
+                price.Bind(TextBlock.TextProperty, new Binding("PriceText"));
                 price.FontSize = 22d;
                 price.FontWeight = FontWeight.SemiBold;
                 // DynamicResource lets the price colour follow theme changes.
@@ -49,10 +50,10 @@ namespace VelriNor.Console.Views.Pages {
 
                 var priceNote = new TextBlock();
                 priceNote.Classes.Add("caption");
-                priceNote.Bind(TextBlock.TextProperty, new Binding("PriceNote"));
+                priceNote.Bind(TextBlock.TextProperty, new Binding("TaxText"));
                 // Hidden when null or empty, so an absent note does not leave a blank row plus
                 // spacing.
-                priceNote.Bind(Visual.IsVisibleProperty, new Binding("PriceNote") { Converter = StringConverters.IsNotNullOrEmpty });
+                priceNote.Bind(Visual.IsVisibleProperty, new Binding("TaxText") { Converter = StringConverters.IsNotNullOrEmpty });
                 pricePanel.Children.Add(priceNote);
 
                 var details = new StackPanel { Spacing = 3d };
@@ -61,23 +62,23 @@ namespace VelriNor.Console.Views.Pages {
                 // The first and second detail lines have no visibility binding, so they always
                 // take space even when empty.
                 var firstDetail = new TextBlock();
-                firstDetail.Bind(TextBlock.TextProperty, new Binding("FirstDetail"));
+                firstDetail.Bind(TextBlock.TextProperty, new Binding("SeatsText"));
                 details.Children.Add(firstDetail);
 
                 var secondDetail = new TextBlock();
-                secondDetail.Bind(TextBlock.TextProperty, new Binding("SecondDetail"));
+                secondDetail.Bind(TextBlock.TextProperty, new Binding("TermText"));
                 details.Children.Add(secondDetail);
 
                 var extraDetail = new TextBlock();
-                extraDetail.Bind(TextBlock.TextProperty, new Binding("ExtraDetail"));
-                extraDetail.Bind(Visual.IsVisibleProperty, new Binding("ExtraDetail") { Converter = StringConverters.IsNotNullOrEmpty });
+                extraDetail.Bind(TextBlock.TextProperty, new Binding("SupportText"));
+                extraDetail.Bind(Visual.IsVisibleProperty, new Binding("SupportText") { Converter = StringConverters.IsNotNullOrEmpty });
                 details.Children.Add(extraDetail);
 
                 var features = new ItemsControl();
                 features.Bind(ItemsControl.ItemsSourceProperty, new Binding("Features"));
                 // The factory ignores the item and its arguments, and FuncDataTemplate<string>
                 // only matches string items, so Features must hold strings.
-                features.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_3(provider));
+                features.ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildFeatureItem());
                 content.Children.Add(features);
 
                 var note = new TextBlock();
