@@ -77,6 +77,7 @@ public partial class LicensingView : UserControl
         var planList = new ItemsControl
         {
             ItemsPanel = ItemsPanelLayout,
+            // The plan card (.design) builds from bindings alone; it asks no services of its provider.
             ItemTemplate = new FuncDataTemplate<LicensePlanItem>((_, _) => (Control)XamlClosure_15.Build_2(null!)),
         };
         planList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Plans"));

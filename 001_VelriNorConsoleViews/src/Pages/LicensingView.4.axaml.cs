@@ -40,7 +40,7 @@ public partial class LicensingView : UserControl
         };
         id.Classes.Add("mono");
         id.Bind(TextBlock.TextProperty, new Binding("ShortId"));
-        // The row shows only ShortId, and the full key value is available through the tooltip.
+        // The row shows only ShortId, and the full licence id is available through the tooltip.
         id.Bind(ToolTip.TipProperty, new Binding("LicenseId"));
         panel.Children.Add(id);
 
