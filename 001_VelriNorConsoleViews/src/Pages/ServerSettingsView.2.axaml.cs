@@ -13,8 +13,6 @@ namespace VelriNor.Console.Views.Pages;
 
 public partial class ServerSettingsView : UserControl
 {
-    public ServerSettingsView() => InitializeComponent();
-
     public static FuncDataTemplate<object> SettingRowTemplate { get; } = new((_, _) => BuildSettingRow());
 
     public static FuncDataTemplate<object> EntryRowTemplate { get; } = new((_, _) => BuildEntryRow());
