@@ -39,13 +39,13 @@ public partial class SettingsViewModel : PageViewModel
     [ObservableProperty] private string _connectedServerUrl = string.Empty;
 
     public SettingsViewModel(IConsoleSettingsStore store, ISessionState session, IUserClient users, IAlertClient alerts,
-        IServerSettingsClient serverSettings)
+        ServerSettingsViewModel server)
     {
         _store = store;
         _session = session;
         _users = users;
         _alerts = alerts;
-        Server = new ServerSettingsViewModel(serverSettings);
+        Server = server;
         TrustedPins.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasTrustedPins));
         ShowSettings(store.Load());
     }

@@ -17,7 +17,8 @@ public class SettingsPageTests(ConsoleServerHost server)
     }
 
     private static SettingsViewModel Page(ConsoleServerHost.Operator op, MemoryStore store) =>
-        new(store, op.Session, new UserClient(op.Channel, op.Session), new AlertClient(op.Channel), new ServerSettingsClient(op.Channel));
+        new(store, op.Session, new UserClient(op.Channel, op.Session), new AlertClient(op.Channel),
+            new ServerSettingsViewModel(new ServerSettingsClient(op.Channel)));
 
     [Fact]
     public async Task Settings_show_the_account_and_keep_theme_pins_and_server_address()
