@@ -47,6 +47,7 @@ public static class ConsoleComposition
         services.AddSingleton<IVoiceCallClient, VoiceCallClient>();
         services.AddSingleton<ILicenseStatusMonitor>(sp => new LicenseStatusMonitor(sp.GetRequiredService<ILicenseClient>()));
         services.AddSingleton<INetworkScanner>(_ => new NetworkScanner());
+        services.AddSingleton<ViewModels.Sessions.ISessionWindows, SessionWindows>();
 
         // The shell and its pages; each page is one instance that the shell shows again and again.
         services.AddSingleton<ShellViewModel>();

@@ -7,6 +7,7 @@ using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Sessions;
 using VelriNor.Console.Views.Controls;
 using System.Runtime.InteropServices;
+using FLASHWINFO = VelriNor.Console.Views.Shell.MainShellView.FlashWInfo;
 
 namespace VelriNor.Console.Views.Sessions;
 
@@ -25,7 +26,7 @@ public partial class RemoteSessionWindow : Window
     /// </summary>
     private static readonly HashSet<PowerActionKind> DisruptiveActions = new()
     {
-        PowerActionKind.ShutDown,
+        PowerActionKind.PowerOff,
         PowerActionKind.Reboot,
         PowerActionKind.Standby,
         PowerActionKind.Hibernate,
@@ -47,6 +48,11 @@ public partial class RemoteSessionWindow : Window
     /// This is null when DataContext is unset or is another type, and every handler tolerates that.
     /// </summary>
     private RemoteSessionViewModel? ViewModel => DataContext as RemoteSessionViewModel;
+
+    public RemoteSessionWindow()
+    {
+        InitializeComponent();
+    }
 
     /// <summary>
     /// Closes the window directly -- for use when a new window is replacing this one for the same session, so the usual
@@ -83,7 +89,7 @@ public partial class RemoteSessionWindow : Window
             bool confirmed = await ConfirmDialog.ShowAsync(this,
                 title: "End session",
                 message: $"End the remote session with {ViewModel.Hostname}?",
-                confirmText: "End session");
+                confirmLabel: "End session");
             if (confirmed)
             {
                 // Close() re-enters OnClosing, and this flag lets that second pass through without
@@ -115,6 +121,9 @@ public partial class RemoteSessionWindow : Window
         RemoteImage.Focus();
         if (ViewModel is not null)
         {
+            // Once per window however often it is activated.
+            ViewModel.RemoteClipboardChanged -= OnRemoteClipboardChanged;
+            ViewModel.NewIncomingChatMessage -= OnNewIncomingChatMessage;
             ViewModel.RemoteClipboardChanged += OnRemoteClipboardChanged;
             ViewModel.NewIncomingChatMessage += OnNewIncomingChatMessage;
         }
@@ -212,6 +221,12 @@ public partial class RemoteSessionWindow : Window
             return;
         }
 
+        // FlashWindowEx is the Windows taskbar's; elsewhere nothing is flashed.
+        if (!OperatingSystem.IsWindows())
+        {
+            return;
+        }
+
         // There is no native handle when no platform window exists, and then nothing is flashed.
         nint hwnd = TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
         if (hwnd == IntPtr.Zero)
@@ -221,7 +236,7 @@ public partial class RemoteSessionWindow : Window
 
         FLASHWINFO info = new FLASHWINFO
         {
-            cbSize = Marshal.SizeOf<FLASHWINFO>(),
+            cbSize = (uint)Marshal.SizeOf<FLASHWINFO>(),
             hwnd = hwnd,
             dwFlags = FLASHW_ALL | FLASHW_TIMERNOFG,   // flash the taskbar button until the window regains foreground, then stop
             uCount = 5,
@@ -283,6 +298,20 @@ public partial class RemoteSessionWindow : Window
 
     private void OnCloseClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Close();
 
+    private void OnSettingsButtonClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Drawer.IsVisible = !Drawer.IsVisible;
+
+    private async void OnSendLocalClipboardClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
+        string? text = clipboard is not null ? await clipboard.TryGetTextAsync() : null;
+        if (!string.IsNullOrEmpty(text) && ViewModel is not null)
+        {
+            await ViewModel.SendClipboardToRemoteAsync(text);
+        }
+    }
+
+    private void OnCheckRemoteClipboardClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => ViewModel?.CheckRemoteClipboard();
+
     private async void OnPowerActionClicked(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string actionName } || ViewModel is null)
@@ -298,7 +327,7 @@ public partial class RemoteSessionWindow : Window
             bool confirmed = await ConfirmDialog.ShowAsync(this,
                 title: "Confirm action",
                 message: $"This will {ActionDescription(action)} on {ViewModel.Hostname} immediately, without warning the person using it. Continue?",
-                confirmText: ActionDescription(action));
+                confirmLabel: ActionDescription(action));
             if (!confirmed)
             {
                 return;
@@ -310,7 +339,7 @@ public partial class RemoteSessionWindow : Window
 
     private static string ActionDescription(PowerActionKind action) => action switch
     {
-        PowerActionKind.ShutDown => "power off",
+        PowerActionKind.PowerOff => "power off",
         PowerActionKind.Reboot => "reboot",
         PowerActionKind.Standby => "put to standby",
         PowerActionKind.Hibernate => "hibernate",

@@ -9,8 +9,9 @@ public partial class MainShellView : UserControl
 {
     /// <summary>
     /// Fields mirror the native FLASHWINFO layout; keep their order and types unchanged.
+    /// RemoteSessionWindow flashes the taskbar with it.
     /// </summary>
-    private struct FlashWInfo
+    internal struct FlashWInfo
     {
         public uint cbSize;
         public nint hwnd;

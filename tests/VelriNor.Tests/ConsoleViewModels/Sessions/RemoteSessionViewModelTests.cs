@@ -35,7 +35,6 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
     /// <summary>The window's view model connected, and the computer's screen half joined.</summary>
     private async Task<Session> OpenAsync(string hostname)
     {
-        SessionAgent.UseHeadlessAvalonia();
         var agent = await SessionAgent.StartAsync(server, hostname);
         var console = agent.Console;
         var window = new RemoteSessionViewModel(new RemoteSessionClient(console.Channel, console.Session),
@@ -49,7 +48,7 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
     }
 
     [Fact]
-    public async Task The_computers_frames_become_the_windows_picture()
+    public Task The_computers_frames_become_the_windows_picture() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-frames");
 
@@ -57,10 +56,10 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
 
         await SessionAgent.UntilAsync(() => session.Window.CurrentFrame is not null);
         Assert.True(session.Window.IsConnected);
-    }
+    });
 
     [Fact]
-    public async Task Mouse_and_keys_reach_the_computer_as_the_window_maps_them()
+    public Task Mouse_and_keys_reach_the_computer_as_the_window_maps_them() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-input");
         var window = session.Window;
@@ -84,10 +83,10 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
             released.Add((await session.NextAsync()).Keyboard);
         Assert.Equal([0xA0, 0xA1, 0xA2, 0xA3, 0xA4, 0xA5, 0x5B, 0x5C], released.Select(k => k.VkCode));
         Assert.DoesNotContain(released, k => k.KeyDown);
-    }
+    });
 
     [Fact]
-    public async Task Clipboard_power_and_restriction_actions_reach_the_computer_and_are_reported()
+    public Task Clipboard_power_and_restriction_actions_reach_the_computer_and_are_reported() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-actions");
         var window = session.Window;
@@ -102,10 +101,10 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
 
         await window.SendRestrictionActionAsync(RestrictionActionKind.DisableCtrlAltDel);
         Assert.Equal("DisableCtrlAltDel", (await session.NextAsync()).Restriction.Action);
-    }
+    });
 
     [Fact]
-    public async Task A_chat_message_from_the_computers_user_shows_in_the_window_and_asks_for_attention()
+    public Task A_chat_message_from_the_computers_user_shows_in_the_window_and_asks_for_attention() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-chat");
         var flashes = 0;
@@ -122,10 +121,10 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
         Assert.True(flashes > 0);
         Assert.Equal("User: Could you look at my printer?", session.Window.ChatStatus);
         Assert.Equal("info", session.Window.ChatStatusTone);
-    }
+    });
 
     [Fact]
-    public async Task The_window_shows_when_the_computer_ends_the_session()
+    public Task The_window_shows_when_the_computer_ends_the_session() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-leave");
 
@@ -136,10 +135,10 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
         Assert.Equal("The remote session ended.", session.Window.LastActionMessage);
         await session.Window.SendPowerActionAsync(PowerActionKind.Reboot);
         Assert.Equal("The remote session ended.", session.Window.LastActionMessage);
-    }
+    });
 
     [Fact]
-    public async Task Closing_the_window_ends_the_session_for_the_computer()
+    public Task Closing_the_window_ends_the_session_for_the_computer() => SessionAgent.OnUiThreadAsync(async () =>
     {
         await using var session = await OpenAsync("pc-rs-close");
 
@@ -153,5 +152,5 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
         }
         await ClosedAsync().WaitAsync(SessionAgent.Patience);
         Assert.False(session.Window.IsConnected);
-    }
+    });
 }

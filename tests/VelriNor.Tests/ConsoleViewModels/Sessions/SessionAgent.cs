@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Headless;
 using Grpc.Core;
 using VelriNor.Console.Services;
@@ -65,18 +64,11 @@ internal sealed class SessionAgent(
         }
     }
 
-    /// <summary>Avalonia's headless platform, for view models that build bitmaps.</summary>
-    public static void UseHeadlessAvalonia()
+    /// <summary>Runs <paramref name="test"/> on the UI thread of Avalonia's headless platform, as the windows run their view models.</summary>
+    public static async Task OnUiThreadAsync(Func<Task> test)
     {
-        lock (typeof(SessionAgent))
-        {
-            if (Avalonia.Application.Current is not null)
-                return;
-            // The setup puts Avalonia's dispatcher context on this thread, where nothing runs it.
-            var context = SynchronizationContext.Current;
-            AppBuilder.Configure<Avalonia.Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithoutStarting();
-            SynchronizationContext.SetSynchronizationContext(context);
-        }
+        using var ui = HeadlessUnitTestSession.StartNew(typeof(Avalonia.Application));
+        await ui.Dispatch(async () => { await test(); return true; }, CancellationToken.None);
     }
 
     public void Dispose() => invites.Dispose();
