@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# VelriNor commands: ./run.sh test | server | agent
+# VelriNor commands: ./run.sh test | server | console | agent
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -39,6 +39,15 @@ case "${1:-}" in
     dotnet publish 009_Host/VelriNor.Server.Host.csproj -c Release -o out/server --nologo -v quiet
     cd out/server && exec dotnet VelriNor.Server.Host.dll
     ;;
+  console)
+    # The desktop console; on a machine without a display it runs under Xvfb (Debian's xvfb, installed when missing).
+    dotnet build 016_VelriNorConsole/VelriNor.Console.csproj -c Release --nologo -v quiet
+    if [ -z "${DISPLAY:-}" ]; then
+      command -v xvfb-run >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xvfb xauth >/dev/null; }
+      exec xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project 016_VelriNorConsole -c Release --no-build
+    fi
+    exec dotnet run --project 016_VelriNorConsole -c Release --no-build
+    ;;
   agent)
     # The agent against the server of `./run.sh server`: 005's install.json (that server's address and the enrolment
     # token of 009_Host/appsettings.json) in the agent's folder, and the server's pin from its pin file.
@@ -48,7 +57,7 @@ case "${1:-}" in
     exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin")"
     ;;
   *)
-    echo "usage: ./run.sh test | server | agent" >&2
+    echo "usage: ./run.sh test | server | console | agent" >&2
     exit 2
     ;;
 esac

@@ -129,6 +129,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigator
         UpdateLicense();
         Navigate(typeof(DashboardViewModel));
         _ = WatchFleetAsync(ct);
+        Chat.Start();
         _license.Start(TimeSpan.FromMinutes(5));
         await Task.WhenAll(LoadUserAsync(ct), _license.GetAsync(TimeSpan.FromMinutes(1), ct));
         UpdateLicense();
@@ -140,6 +141,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigator
         _running?.Cancel();
         _running = null;
         _session.Changed -= OnSessionChanged;
+        Chat.Stop();
         CurrentPage?.OnNavigatedFrom();
         CurrentPage = null;
         Toasts.Items.Clear();
