@@ -1,5 +1,9 @@
+using Grpc.Core;
+using NSubstitute;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Pages;
+using VelriNor.Server.Grpc;
+using VelriNor.Shared.Contracts.Grpc;
 using VelriNor.Tests.ConsoleServices;
 
 namespace VelriNor.Tests.ConsoleViewModels.Settings;
@@ -83,7 +87,7 @@ public class ServerSettingsPageTests(ConsoleServerHost server)
     }
 
     [Fact]
-    public async Task An_operator_without_server_management_gets_no_server_tab()
+    public async Task An_operator_without_server_management_gets_no_server_tab_and_a_licence_refusal_shows_on_it()
     {
         var admin = new UserAdminClient((await server.Connect().SignedInAsync()).Channel);
         var role = await admin.CreateRoleAsync("Chat only", "", ["computers.remote_control"]);
@@ -96,5 +100,16 @@ public class ServerSettingsPageTests(ConsoleServerHost server)
 
         Assert.False(page.IsAdmin);
         Assert.Null(page.ResultMessage);
+
+        // Refused by the licence gate instead: the tab shows why.
+        var gated = Substitute.For<IServerSettingsClient>();
+        gated.GetAsync(default).ReturnsForAnyArgs(Task.FromException<ServerSettingsInfo>(
+            new RpcException(new Status(StatusCode.FailedPrecondition, LicenseEnforcementInterceptor.ExpiredMessage))));
+        page = new ServerSettingsViewModel(gated);
+
+        await page.LoadAsync();
+
+        Assert.True(page.IsAdmin);
+        Assert.Equal((true, LicenseEnforcementInterceptor.ExpiredMessage), (page.ResultIsError, page.ResultMessage));
     }
 }
