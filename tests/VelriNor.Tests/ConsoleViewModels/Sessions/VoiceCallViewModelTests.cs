@@ -70,6 +70,9 @@ public class VoiceCallViewModelTests(ConsoleServerHost server)
     public async Task Hanging_up_ends_the_call_for_the_computer()
     {
         await using var call = await RingAsync("pc-vc-hangup");
+        // Hang up once the call is placed ("Calling…" gone): closed before that, the console never joins and the
+        // relay waits for it.
+        await SessionAgent.UntilAsync(() => call.Window.StatusText != "Calling…");
 
         await call.Window.DisposeAsync();
 
