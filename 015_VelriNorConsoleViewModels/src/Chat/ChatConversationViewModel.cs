@@ -1,8 +1,8 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Grpc.Core;
 using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels.Sessions;
 
 namespace VelriNor.Console.ViewModels.Chat;
 
@@ -62,7 +62,7 @@ public partial class ChatConversationViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ErrorMessage = IsDenied(ex)
+            ErrorMessage = SessionErrors.IsDenied(ex)
                 ? "You don't have permission to read this conversation."
                 : "Couldn't load the chat history.";
         }
@@ -145,7 +145,7 @@ public partial class ChatConversationViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            ErrorMessage = IsDenied(ex)
+            ErrorMessage = SessionErrors.IsDenied(ex)
                 ? "You don't have permission to send messages."
                 : "Message not sent. Check the connection and try again.";
         }
@@ -157,6 +157,4 @@ public partial class ChatConversationViewModel : ObservableObject
 
     /// <summary>Stops this conversation's calls; another conversation was opened or the page was left.</summary>
     public void Close() => _cts.Cancel();
-
-    internal static bool IsDenied(Exception ex) => ex is RpcException { StatusCode: StatusCode.PermissionDenied };
 }

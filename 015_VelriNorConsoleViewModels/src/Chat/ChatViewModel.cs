@@ -96,7 +96,7 @@ public partial class ChatViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            LoadError = ChatConversationViewModel.IsDenied(ex)
+            LoadError = SessionErrors.IsDenied(ex)
                 ? "You don't have permission to use chat."
                 : "Couldn't load conversations. Retrying…";
         }

@@ -1,4 +1,3 @@
-using Grpc.Core;
 using VelriNor.Console.ViewModels.Sessions;
 
 namespace VelriNor.Console.ViewModels.Pages;
@@ -6,9 +5,7 @@ namespace VelriNor.Console.ViewModels.Pages;
 /// <summary>The line the Users, Roles and Licensing pages show for a failed call, worded as the portal's pages word it.</summary>
 internal static class AdminErrors
 {
-    public static bool IsDenied(Exception ex) => ex is RpcException { StatusCode: StatusCode.PermissionDenied };
-
-    public static string Describe(Exception ex, string action) => IsDenied(ex)
+    public static string Describe(Exception ex, string action) => SessionErrors.IsDenied(ex)
         ? $"You don't have permission to {action}."
         : $"Could not {action}: {SessionErrors.Describe(ex)}";
 }

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Grpc.Core;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Sessions;
 using VelriNor.Shared.Common;
@@ -156,7 +155,7 @@ public partial class DeploymentsViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            ErrorMessage = "Could not create the deployment: " + Describe(ex, Denied);
+            ErrorMessage = "Could not create the deployment: " + SessionErrors.Describe(ex, Denied);
         }
         finally
         {
@@ -182,7 +181,7 @@ public partial class DeploymentsViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            ErrorMessage = Describe(ex, "You don't have permission to view computers, so no targets can be listed.");
+            ErrorMessage = SessionErrors.Describe(ex, "You don't have permission to view computers, so no targets can be listed.");
         }
     }
 
@@ -200,8 +199,8 @@ public partial class DeploymentsViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            IsLocked = ex is RpcException { StatusCode: StatusCode.PermissionDenied };
-            ErrorMessage = "Could not load deployments: " + Describe(ex, Denied);
+            IsLocked = SessionErrors.IsDenied(ex);
+            ErrorMessage = "Could not load deployments: " + SessionErrors.Describe(ex, Denied);
         }
         finally
         {
@@ -222,9 +221,6 @@ public partial class DeploymentsViewModel : PageViewModel
             // The page was left.
         }
     }
-
-    private static string Describe(Exception ex, string denied) =>
-        ex is RpcException { StatusCode: StatusCode.PermissionDenied } ? denied : SessionErrors.Describe(ex);
 
     private static string FormatSize(long bytes) => bytes switch
     {

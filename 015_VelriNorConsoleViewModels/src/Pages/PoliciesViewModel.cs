@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Grpc.Core;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Sessions;
 
@@ -69,7 +68,7 @@ public partial class PoliciesViewModel : PageViewModel
             }
             catch (Exception ex)
             {
-                IsLocked = ex is RpcException { StatusCode: StatusCode.PermissionDenied };
+                IsLocked = SessionErrors.IsDenied(ex);
                 ErrorText = Describe(ex, "view policies");
                 return;
             }
@@ -141,9 +140,7 @@ public partial class PoliciesViewModel : PageViewModel
 
     /// <summary>The message for a failed call: a permission line for a denial, otherwise the server's own words.</summary>
     internal static string Describe(Exception ex, string action) =>
-        ex is RpcException { StatusCode: StatusCode.PermissionDenied }
-            ? $"You don't have permission to {action}."
-            : SessionErrors.Describe(ex);
+        SessionErrors.Describe(ex, $"You don't have permission to {action}.");
 
     private void OnRulesChanged()
     {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels.Sessions;
 
 namespace VelriNor.Console.ViewModels.Pages;
 
@@ -51,7 +52,7 @@ public partial class RolesViewModel(IUserAdminClient admin) : PageViewModel
         catch (Exception ex)
         {
             // Without users.manage the shell shows its permission notice over the page.
-            IsLocked = AdminErrors.IsDenied(ex);
+            IsLocked = SessionErrors.IsDenied(ex);
             StatusText = AdminErrors.Describe(ex, "load roles");
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels.Sessions;
 
 namespace VelriNor.Console.ViewModels.Pages;
 
@@ -27,7 +28,7 @@ public partial class UsersViewModel(IUserAdminClient admin, IUserClient users) :
         catch (Exception ex)
         {
             // Without users.manage the shell shows its permission notice over the page.
-            IsLocked = AdminErrors.IsDenied(ex);
+            IsLocked = SessionErrors.IsDenied(ex);
             StatusText = AdminErrors.Describe(ex, "load users");
         }
     }

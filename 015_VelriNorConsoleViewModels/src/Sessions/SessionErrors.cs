@@ -18,4 +18,9 @@ public static class SessionErrors
         _ when !string.IsNullOrWhiteSpace(ex.Message) => ex.Message,
         _ => "Something went wrong.",
     };
+
+    public static bool IsDenied(Exception ex) => ex is RpcException { StatusCode: StatusCode.PermissionDenied };
+
+    /// <summary><paramref name="denied"/> for a permission denial, otherwise <see cref="Describe(Exception)"/>.</summary>
+    public static string Describe(Exception ex, string denied) => IsDenied(ex) ? denied : Describe(ex);
 }
