@@ -4,6 +4,7 @@ using Microsoft.Extensions.Hosting;
 using VelriNor.Agent.Core;
 using VelriNor.Agent.Grpc;
 using VelriNor.Agent.Inventory;
+using VelriNor.Agent.SessionHost;
 
 namespace VelriNor.Agent.Service;
 
@@ -25,6 +26,7 @@ internal static class AgentHost
 
         builder.Services.AddWindowsService(options => options.ServiceName = "VelriNorAgent");
         builder.Services.AddSingleton(EmbeddedHelperExtractor.Resolve());
+        builder.Services.AddSingleton(_ => new SessionDesktop(Console.Out, Console.In));
         builder.Services.AddSingleton<AgentState>();
         var serverAddress = builder.Configuration["Agent:ServerAddress"]
             ?? throw new InvalidOperationException($"Agent:ServerAddress is not set (install.json: {AgentInstaller.ConfigPath}).");

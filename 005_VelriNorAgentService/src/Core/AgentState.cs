@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Grpc.Core;
 using Microsoft.Extensions.Configuration;
 using VelriNor.Shared.Contracts.Grpc;
 
@@ -31,6 +32,9 @@ internal sealed class AgentState
     public string? ComputerId { get; private set; }
     public string? AgentToken { get; private set; }
     public bool IsEnrolled => ComputerId is not null && AgentToken is not null;
+
+    /// <summary>The identity the server reads from metadata on the agent's streams and reports.</summary>
+    public Metadata Headers => new() { { "computer-id", ComputerId! }, { "agent-token", AgentToken! } };
 
     /// <summary>The pins the channel accepts the server by, read on every TLS handshake.</summary>
     public IReadOnlyCollection<string> Pins => _pins;
