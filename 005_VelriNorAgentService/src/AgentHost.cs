@@ -41,6 +41,8 @@ internal static class AgentHost
             builder.Services.AddSingleton<ISoftwareInventoryCollector, SoftwareInventoryCollector>();
         }
         builder.Services.AddHostedService<AgentWorker>();
+        builder.Services.AddHostedService<SessionWorker>();
+        builder.Services.AddHostedService<ThumbnailWorker>();
         return builder;
     }
 }
