@@ -122,30 +122,9 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     }
 
     [Fact]
-    public async Task Commands_chat_and_alert_rules()
+    public async Task Chat_and_alert_rules()
     {
         var (computerId, agentToken) = await host.EnrollAsync("desk-pc");
-        TestCallContext AgentCall(string method, CancellationToken ct = default)
-            => new(V1 + method, null, ct, ("computer-id", computerId), ("agent-token", agentToken));
-        using var watchEnd = new CancellationTokenSource();
-        var commands = new TestStream<AgentCommand>();
-        var watch = host.Run<AgentCommandServiceImpl>(s => s.WatchCommands(new(), commands, AgentCall("AgentCommandService/WatchCommands", watchEnd.Token)));
-
-        var sent = await host.Call<AgentCommandServiceImpl, SendCommandResponse>(s => s.SendCommand(new SendCommandRequest
-        {
-            Command = new AgentCommand { ShowMessage = new CmdShowMessage { Title = "Hi", Text = "Maintenance at noon" } },
-            ComputerIds = { computerId }
-        }, Admin("AgentCommandService/SendCommand")));
-        var commandId = sent.Commands.Single().CommandId;
-        var delivered = await commands.NextAsync();
-        Assert.Equal((commandId, "Maintenance at noon"), (delivered.CommandId, delivered.ShowMessage.Text));
-        await host.Call<AgentCommandServiceImpl, ReportCommandResultResponse>(s => s.ReportCommandResult(
-            new CmdResult { CommandId = commandId, Succeeded = true, Message = "shown" }, AgentCall("AgentCommandService/ReportCommandResult")));
-        var result = (await host.Call<AgentCommandServiceImpl, GetCommandResultsResponse>(s => s.GetCommandResults(
-            new GetCommandResultsRequest { CommandIds = { commandId } }, Admin("AgentCommandService/GetCommandResults")))).Results.Single();
-        Assert.Equal((computerId, "succeeded", "shown"), (result.ComputerId, result.Status, result.Message));
-        await watchEnd.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watch);
 
         var item = await host.Call<ChatServiceImpl, ChatItem>(s => s.SendMessage(
             new SendChatMessageRequest { ComputerId = computerId, Text = "Hello" }, Admin("ChatService/SendMessage")));

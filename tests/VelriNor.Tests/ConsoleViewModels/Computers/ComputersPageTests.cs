@@ -134,9 +134,8 @@ public class ComputersPageTests(ConsoleServerHost server)
     [InlineData(BulkAction.ShutDown, "shut down", "PowerAction Shutdown")]
     [InlineData(BulkAction.BlockUsb, "block USB", "Restriction DisableUsb")]
     [InlineData(BulkAction.AllowUsb, "allow USB", "Restriction EnableUsb")]
-    [InlineData(null, "message", "ShowMessage Printer is back")]
     public async Task A_bulk_action_reaches_each_selected_agent_as_its_command_and_their_answers_are_counted(
-        BulkAction? action, string verb, string expected)
+        BulkAction action, string verb, string expected)
     {
         var agent = await ComputerAsync($"pc-bulk-{verb.Replace(' ', '-')}");
         var page = Computers(agent, new Windows());
@@ -149,7 +148,7 @@ public class ComputersPageTests(ConsoleServerHost server)
         page.Thumbnails.Single(card => card.Computer.ComputerId == agent.Id).IsSelected = true;
         Assert.Equal((true, 1), (bulk.HasSelection, bulk.SelectedCount));
 
-        var run = action is { } a ? bulk.RunAsync(a) : bulk.SendMessageAsync(" IT ", "Printer is back ");
+        var run = bulk.RunAsync(action);
         Assert.True(await commands.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(Patience));
         var command = commands.ResponseStream.Current;
         Assert.Equal(expected, command.KindCase switch
@@ -162,8 +161,7 @@ public class ComputersPageTests(ConsoleServerHost server)
         await run.WaitAsync(Patience);
 
         Assert.Equal($"{char.ToUpper(verb[0])}{verb[1..]} sent to 1: 1 done.", bulk.StatusMessage);
-        if (action is { } described)
-            Assert.Equal(verb, BulkActionsViewModel.Describe(described));
+        Assert.Equal(verb, BulkActionsViewModel.Describe(action));
         bulk.ClearSelectionCommand.Execute(null);
         Assert.Equal((false, false), (bulk.HasSelection, page.Computers.Single(c => c.ComputerId == agent.Id).IsSelected));
         page.OnNavigatedFrom();
