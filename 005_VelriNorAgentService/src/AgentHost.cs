@@ -41,6 +41,7 @@ internal static class AgentHost
             builder.Services.AddSingleton<ISoftwareInventoryCollector, SoftwareInventoryCollector>();
         }
         builder.Services.AddHostedService<AgentWorker>();
+        builder.Services.AddHostedService<CommandWorker>();
         builder.Services.AddHostedService<SessionWorker>();
         builder.Services.AddHostedService<ThumbnailWorker>();
         return builder;
