@@ -1,5 +1,6 @@
 using Google.Protobuf;
 using Grpc.Core;
+using Microsoft.Extensions.Logging;
 using VelriNor.Agent.SessionHost;
 using VelriNor.Shared.Contracts.Grpc;
 
@@ -7,10 +8,11 @@ namespace VelriNor.Agent.Core;
 
 /// <summary>
 /// One remote-control session (PublishScreen): the desktop as JPEG frames, at the size and quality the operator last
-/// asked, sent whenever the picture changed; the operator's mouse, keys and clipboard applied to the desktop. It ends
-/// when the operator leaves or the server ends the session.
+/// asked, sent whenever the picture changed; the operator's mouse, keys and clipboard applied to the desktop, and the
+/// power and restriction actions run as the commands run them (<see cref="CommandRunner"/>; the outcome is logged, as
+/// the session carries no answer). It ends when the operator leaves or the server ends the session.
 /// </summary>
-internal sealed class ScreenSession(SessionDesktop desktop)
+internal sealed class ScreenSession(SessionDesktop desktop, ILogger logger)
 {
     private static readonly TimeSpan FramePeriod = TimeSpan.FromMilliseconds(100);
 
@@ -74,6 +76,15 @@ internal sealed class ScreenSession(SessionDesktop desktop)
             case ControlMessage.KindOneofCase.Clipboard:
                 desktop.Clipboard = control.Clipboard.Text;
                 break;
+            case ControlMessage.KindOneofCase.PowerAction:
+                Log(control.PowerAction.Action, CommandRunner.RunPowerAction(desktop, control.PowerAction.Action));
+                break;
+            case ControlMessage.KindOneofCase.Restriction:
+                Log(control.Restriction.Action, CommandRunner.RunRestrictionAction(control.Restriction.Action));
+                break;
         }
     }
+
+    private void Log(string action, (bool Succeeded, string Message) outcome)
+        => logger.LogInformation("{Action} from the remote session {Outcome}: {Message}", action, outcome.Succeeded ? "done" : "failed", outcome.Message);
 }

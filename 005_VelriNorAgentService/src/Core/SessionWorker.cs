@@ -47,7 +47,7 @@ internal sealed class SessionWorker(
         {
             Func<Task>? session = type switch
             {
-                "remote_control" => () => new ScreenSession(desktop).RunAsync(channel, headers, ct),
+                "remote_control" => () => new ScreenSession(desktop, logger).RunAsync(channel, headers, ct),
                 "file_transfer" => () => FileTransferSession.RunAsync(channel, headers, ct),
                 "voice_call" => () => VoiceSession.RunAsync(channel, headers, ct),
                 _ => null,

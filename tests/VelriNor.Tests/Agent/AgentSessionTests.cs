@@ -8,6 +8,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using VelriNor.Agent.Core;
 using VelriNor.Agent.Service;
+using VelriNor.Agent.SessionHost;
 using VelriNor.Console.Services;
 using VelriNor.Server.Application.VoiceCalls;
 using VelriNor.Shared.Contracts.Grpc;
@@ -18,10 +19,11 @@ namespace VelriNor.Tests.Agent;
 
 /// <summary>
 /// The agent's remote sessions and thumbnails: the real agent (005 AgentHost) under a stored computer's identity, with
-/// its desktop stand-in, against the console test host, driven by the console's own session clients.
+/// its desktop stand-in (on no console), against the console test host, driven by the console's own session clients.
+/// AgentInstaller.ConfigDir is one folder for the whole process, so these run in AgentStartTests' collection.
 /// </summary>
-[Collection(ConsoleServerCollection.Name)]
-public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
+[Collection("Test collection for VelriNor.Tests.Agent.AgentStartTests")]
+public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IDisposable
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
     private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
@@ -29,10 +31,15 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private sealed record Agent(IHost Host, ConsoleServerHost.Operator Console, string ComputerId) : IDisposable
+    private sealed record Agent(IHost Host, ConsoleServerHost.Operator Console, string ComputerId) : IAsyncDisposable
     {
         public RemoteSessionClient Sessions => new(Console.Channel, Console.Session);
-        public void Dispose() => Host.Dispose();
+
+        public async ValueTask DisposeAsync()
+        {
+            await Host.StopAsync();
+            Host.Dispose();
+        }
     }
 
     /// <summary>The agent started with its session watch in place (invites reach only a watch already open: a terminal
@@ -44,6 +51,7 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
         new AgentState(new ConfigurationBuilder().Build()).SaveIdentity(id.ToString(), token);
         File.WriteAllText(AgentInstaller.ConfigPath, JsonSerializer.Serialize(new { Agent = new { ServerAddress = server.Address, ServerPin = server.Pin } }));
         var builder = AgentHost.CreateBuilder([]);
+        builder.Services.AddSingleton(new SessionDesktop(TextWriter.Null, TextReader.Null));
         builder.Logging.ClearProviders().AddProvider(new LogList(_log));
         var agent = new Agent(builder.Build(), await server.Connect().SignedInAsync(), id.ToString());
         await agent.Host.StartAsync();
@@ -77,9 +85,9 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
     }
 
     [Fact]
-    public async Task A_remote_session_shows_the_desktop_at_the_asked_size_and_its_frames_follow_the_input()
+    public async Task A_remote_session_shows_the_desktop_at_the_asked_size_its_frames_follow_the_input_and_actions_run()
     {
-        using var agent = await StartAsync("pc-agent-screen");
+        await using var agent = await StartAsync("pc-agent-screen");
         await using var screen = agent.Sessions.OpenSession(await agent.Sessions.RequestSessionAsync(agent.ComputerId));
         await using var frames = screen.Frames.GetAsyncEnumerator();
 
@@ -94,12 +102,18 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
         Assert.NotEqual(frame.JpegData, clicked.JpegData);
         await screen.SendKeyboardAsync(0x41, keyDown: true);
         Assert.NotEqual(clicked.JpegData, (await NextAsync(frames)).JpegData);
+
+        // Power and restriction actions run as the commands run them.
+        await screen.SendPowerActionAsync(PowerActionKind.LockWorkstation);
+        await screen.SendRestrictionActionAsync(RestrictionActionKind.DisableCtrlAltDel);
+        await Until(() => Logged("LockWorkstation from the remote session done: Locked.")
+            && Logged("DisableCtrlAltDel from the remote session failed: DisableCtrlAltDel is not carried out by this agent."));
     }
 
     [Fact]
     public async Task The_agent_pushes_a_thumbnail_of_its_desktop()
     {
-        using var agent = await StartAsync("pc-agent-thumbnail");
+        await using var agent = await StartAsync("pc-agent-thumbnail");
         using var stop = new CancellationTokenSource(Patience);
         await using var thumbnails = new ThumbnailClient(agent.Console.Channel).WatchThumbnailAsync(agent.ComputerId, stop.Token).GetAsyncEnumerator();
 
@@ -110,7 +124,7 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
     [Fact]
     public async Task Files_are_listed_downloaded_and_uploaded_with_their_hashes()
     {
-        using var agent = await StartAsync("pc-agent-files");
+        await using var agent = await StartAsync("pc-agent-files");
         var files = new FileTransferClient(agent.Console.Channel, agent.Sessions);
         var content = RandomNumberGenerator.GetBytes(150_000);
         var report = Path.Combine(_dir, "report.bin");
@@ -134,7 +148,7 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
     [Fact]
     public async Task An_upload_with_a_wrong_hash_and_a_missing_path_are_refused_with_their_reason()
     {
-        using var agent = await StartAsync("pc-agent-refusals");
+        await using var agent = await StartAsync("pc-agent-refusals");
         var missing = Path.Combine(_dir, "missing");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => new FileTransferClient(agent.Console.Channel, agent.Sessions).ListDirectoryAsync(agent.ComputerId, missing));
@@ -157,7 +171,7 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IDisposable
     [Fact]
     public async Task A_voice_call_is_hung_up_by_either_side()
     {
-        using var agent = await StartAsync("pc-agent-voice");
+        await using var agent = await StartAsync("pc-agent-voice");
         var relays = server.Services.GetRequiredService<IVoiceCallRelayStore>();
         async Task<IVoiceCall> CallAsync()
         {
