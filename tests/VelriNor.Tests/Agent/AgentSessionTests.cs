@@ -189,7 +189,9 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         call.Ended += () => ended.TrySetResult();
         await agent.Host.StopAsync();
         await ended.Task.WaitAsync(Patience);
-        Assert.False(Logged("session failed"));
+        // On its stop the agent hung up by completing its stream, and its session ended without a fault.
+        lock (_log)
+            Assert.Equal(2, _log.Count(l => l == "The voice_call session ended."));
     }
 
     private sealed class LogList(List<string> lines) : ILoggerProvider, ILogger
