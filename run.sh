@@ -54,6 +54,9 @@ case "${1:-}" in
     pin=/usr/share/VelriNor/Server/tls/server-pin.txt
     [ -f "$pin" ] || { echo "no $pin: start the server first (./run.sh server)" >&2; exit 1; }
     install -D -m 600 005_VelriNorAgentService/install.json /var/lib/velrinor/agent/install.json
+    # PowerShell deployments run in pwsh off Windows: the PowerShell dotnet tool, installed when missing.
+    export PATH="$PATH:$HOME/.dotnet/tools"
+    command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 7.6.10 >/dev/null
     exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin")"
     ;;
   *)

@@ -41,6 +41,7 @@ internal static class AgentHost
             builder.Services.AddSingleton<ISoftwareInventoryCollector, SoftwareInventoryCollector>();
         }
         builder.Services.AddHostedService<AgentWorker>();
+        builder.Services.AddHostedService<DeploymentWorker>();
         return builder;
     }
 }

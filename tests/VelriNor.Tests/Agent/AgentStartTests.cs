@@ -22,8 +22,12 @@ namespace VelriNor.Tests.Agent;
 /// loopback HTTPS port without the licence gate (<see cref="ConsoleServerHost"/>, which reports no active certificate,
 /// so a heartbeat names only the pending pin).
 /// </summary>
+[Collection(Collection)]
 public sealed class AgentStartTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IDisposable
 {
+    /// <summary>The agent's tests run one at a time: its folder (<see cref="AgentInstaller.ConfigDir"/>) is one for the process.</summary>
+    public const string Collection = "Agent";
+
     private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
     private readonly List<string> _log = [];
 

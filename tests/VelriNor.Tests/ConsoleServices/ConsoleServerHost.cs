@@ -17,7 +17,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
 using VelriNor.Console.Services;
+using Microsoft.AspNetCore.Http;
 using VelriNor.Server.Application.Computers;
+using VelriNor.Server.Application.Deployments;
 using VelriNor.Server.Application.ServerSettings;
 using VelriNor.Server.Grpc;
 using VelriNor.Server.Infrastructure;
@@ -95,6 +97,7 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         _app.MapGrpcService<AgentCommandServiceImpl>();
         _app.MapGrpcService<ChatServiceImpl>();
         _app.MapGrpcService<ServerSettingsServiceImpl>();
+        _app.MapGet("/packages/{packageId:guid}", DownloadPackageAsync);
         await _app.StartAsync();
         Address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
 
@@ -103,6 +106,22 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         var outcome = await first.Auth.LoginAsync(PostgresDatabase.AdminEmail, PostgresDatabase.AdminPassword);
         Assert.True(outcome is { Success: true, MustChangePassword: true }, outcome.ErrorMessage);
         await new UserClient(first.Channel, first.Session).ChangePasswordAsync(PostgresDatabase.AdminPassword, Password);
+    }
+
+    /// <summary>
+    /// GET /packages/{id} as 009 Program.cs maps it (whose code, in its top-level statements, can't be called from
+    /// here), less its licence check: 401 unless a known agent asks, 404 unless its deployment of the package is under way.
+    /// </summary>
+    private static async Task<IResult> DownloadPackageAsync(Guid packageId, HttpRequest http, IMediator mediator)
+    {
+        string Read(string name) => new[] { "x-" + name, name }.Select(n => http.Headers[n].ToString()).FirstOrDefault(v => v != "") ?? "";
+        var token = Read("agent-token");
+        if (!Guid.TryParse(Read("computer-id"), out var computerId) || token == "" || !await mediator.Send(new ValidateAgentTokenQuery(computerId, token)))
+            return Results.Unauthorized();
+        var package = await mediator.Send(new GetPackageDownloadQuery(packageId, computerId));
+        return package is not null && File.Exists(package.FilePath)
+            ? Results.File(package.FilePath, "application/octet-stream", package.FileName, enableRangeProcessing: true)
+            : Results.NotFound();
     }
 
     /// <summary>The administrator's password once the first one is replaced.</summary>

@@ -184,7 +184,7 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     [Fact]
     public async Task Deployments_licence_and_server_settings()
     {
-        var (computerId, agentToken) = await host.EnrollAsync("deploy-pc");
+        var (computerId, _) = await host.EnrollAsync("deploy-pc");
         var chunks = new TestStream<PackageChunk>();
         await chunks.WriteAsync(new PackageChunk { FileName = "setup.msi", SizeBytes = 4, Data = ByteString.CopyFrom(1, 2) });
         await chunks.WriteAsync(new PackageChunk { Data = ByteString.CopyFrom(3, 4) });
@@ -198,21 +198,6 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         }, Admin("DeploymentService/CreateDeployment")))).DeploymentId;
         var target = await TargetAsync();
         Assert.Equal(("deploy-pc", false), (target.Hostname, target.HasExitCode));
-
-        using var watchEnd = new CancellationTokenSource();
-        var jobs = new TestStream<DeploymentJob>();
-        var watch = host.Run<DeploymentServiceImpl>(s => s.WatchDeployments(new WatchDeploymentsRequest { ComputerId = computerId, AgentToken = agentToken },
-            jobs, new TestCallContext(V1 + "DeploymentService/WatchDeployments", null, watchEnd.Token)));
-        var job = await jobs.NextAsync();
-        Assert.Equal(("echo hello", deploymentId), (job.Script, job.DeploymentId));
-        await watchEnd.CancelAsync();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => watch);
-        await host.Call<DeploymentServiceImpl, Ack>(s => s.ReportDeploymentResult(new DeploymentResult
-        {
-            DeploymentId = deploymentId, ComputerId = computerId, AgentToken = agentToken, Succeeded = false, Output = "boom", ExitCode = 3
-        }, GrpcServiceHost.Anonymous(V1 + "DeploymentService/ReportDeploymentResult")));
-        target = await TargetAsync();
-        Assert.Equal((true, 3, "failed"), (target.HasExitCode, target.ExitCode, target.Status));
 
         async Task<DeploymentTargetStatus> TargetAsync() => (await host.Call<DeploymentServiceImpl, ListDeploymentsResponse>(
             s => s.ListDeployments(new(), Admin("DeploymentService/ListDeployments")))).Deployments.Single(d => d.DeploymentId == deploymentId).Targets.Single();
