@@ -11,7 +11,8 @@ namespace VelriNor.Agent.Service;
 /// <summary>
 /// The agent's start: install.json (<see cref="AgentInstaller.ConfigPath"/>, optional), then environment and command
 /// line over it; the address upgrade and the token unwrap before anything reads them; the session helper; the pinned
-/// channel (installer pins, then the heartbeat's); the inventory collectors on Windows; and the one worker.
+/// channel (installer pins, then the heartbeat's); the inventory collectors on Windows; and the workers: enrolment and
+/// heartbeat, commands, sessions, thumbnails and deployments.
 /// </summary>
 internal static class AgentHost
 {
@@ -44,6 +45,7 @@ internal static class AgentHost
         builder.Services.AddHostedService<CommandWorker>();
         builder.Services.AddHostedService<SessionWorker>();
         builder.Services.AddHostedService<ThumbnailWorker>();
+        builder.Services.AddHostedService<DeploymentWorker>();
         return builder;
     }
 }

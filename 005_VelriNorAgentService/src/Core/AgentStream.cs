@@ -24,9 +24,9 @@ internal static class AgentStream
                 }
                 await Task.Delay(ReconnectDelay, ct);
             }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            catch (Exception ex) when (ex is OperationCanceledException or RpcException && ct.IsCancellationRequested)
             {
-                return;
+                return; // gRPC reports a call cut short by the agent's stop as Cancelled
             }
             catch (RpcException ex) when (!ct.IsCancellationRequested)
             {

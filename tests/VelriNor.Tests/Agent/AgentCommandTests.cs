@@ -23,7 +23,7 @@ namespace VelriNor.Tests.Agent;
 /// against the console test host, sent as the console sends them. AgentInstaller.ConfigDir is one folder for the whole
 /// process, so these run in AgentStartTests' collection (xunit names a class's own collection so), one at a time.
 /// </summary>
-[Collection("Test collection for VelriNor.Tests.Agent.AgentStartTests")]
+[Collection(AgentStartTests.Collection)]
 public sealed class AgentCommandTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;

@@ -22,7 +22,7 @@ namespace VelriNor.Tests.Agent;
 /// its desktop stand-in (on no console), against the console test host, driven by the console's own session clients.
 /// AgentInstaller.ConfigDir is one folder for the whole process, so these run in AgentStartTests' collection.
 /// </summary>
-[Collection("Test collection for VelriNor.Tests.Agent.AgentStartTests")]
+[Collection(AgentStartTests.Collection)]
 public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IDisposable
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
