@@ -1,10 +1,6 @@
 using System.IO.Pipes;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using VelriNor.Agent.Core;
-using VelriNor.Agent.Service;
 using VelriNor.Agent.SessionHost;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Pages;
@@ -13,7 +9,6 @@ using VelriNor.Server.Application.Chat;
 using VelriNor.Server.Domain;
 using VelriNor.Shared.Contracts.Grpc;
 using VelriNor.Tests.ConsoleServices;
-using VelriNor.Tests.Infrastructure;
 using VelriNor.Tests.Support;
 
 namespace VelriNor.Tests.Agent;
@@ -21,15 +16,14 @@ namespace VelriNor.Tests.Agent;
 /// <summary>
 /// Commands and chat through the real agent (005 AgentHost, its desktop stand-in on a writer and a pipe of the test's)
 /// against the console test host, sent as the console sends them. AgentInstaller.ConfigDir is one folder for the whole
-/// process, so these run in AgentStartTests' collection (xunit names a class's own collection so), one at a time.
+/// process, so these run in AgentStartTests' collection, one at a time.
 /// </summary>
 [Collection(AgentStartTests.Collection)]
 public sealed class AgentCommandTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
+    private readonly AgentRun _agent = new(server);
     private readonly StringWriter _screen = new();
     private readonly AnonymousPipeServerStream _keyboard = new(PipeDirection.Out);
-    private readonly List<string> _log = [];
     private IHost? _host;
 
     public Task InitializeAsync() => Task.CompletedTask;
@@ -42,33 +36,20 @@ public sealed class AgentCommandTests(ConsoleServerHost server) : IClassFixture<
             _host.Dispose();
         }
         _keyboard.Dispose();
-        Directory.Delete(_dir, recursive: true);
+        _agent.Dispose();
     }
 
     private async Task<(string Id, ConsoleServerHost.Operator Console)> StartAsync(string hostname)
     {
-        var (id, token) = await ComputerTests.AddComputerAsync(server.Database, hostname);
-        AgentInstaller.ConfigDir = _dir;
-        new AgentState(new ConfigurationBuilder().Build()).SaveIdentity(id.ToString(), token);
-        var builder = AgentHost.CreateBuilder([$"--Agent:ServerAddress={server.Address}", $"--Agent:ServerPin={server.Pin}"]);
-        builder.Services.AddSingleton(new SessionDesktop(_screen,
+        var id = await _agent.AddComputerAsync(hostname);
+        _host = _agent.Start(desktop: new SessionDesktop(_screen,
             new StreamReader(new AnonymousPipeClientStream(PipeDirection.In, _keyboard.ClientSafePipeHandle))));
-        builder.Logging.ClearProviders().AddProvider(new LogList(_log));
-        _host = builder.Build();
-        await _host.StartAsync();
-        return (id.ToString(), await server.Connect().SignedInAsync());
+        return (id, await server.Connect().SignedInAsync());
     }
 
     private string Screen
     {
         get { lock (_screen) return _screen.ToString(); }
-    }
-
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 80 && !await condition(); i++)
-            await Task.Delay(250);
-        Assert.True(await condition());
     }
 
     [Fact]
@@ -91,12 +72,12 @@ public sealed class AgentCommandTests(ConsoleServerHost server) : IClassFixture<
         var chat = new ChatClient(console.Channel);
 
         var sent = await chat.SendMessageAsync(id, "Is the printer working?");
-        await Until(() => Task.FromResult(Screen.Contains(": Is the printer working?")));
+        await _agent.UntilAsync(() => Screen.Contains(": Is the printer working?"));
         using (var keyboard = new StreamWriter(_keyboard, leaveOpen: true))
             await keyboard.WriteLineAsync("Yes, thanks");
 
         IReadOnlyList<ChatMessage> history = [];
-        await Until(async () => (history = await server.Database.With<IChatRepository, IReadOnlyList<ChatMessage>>(
+        await _agent.UntilAsync(async () => (history = await server.Database.With<IChatRepository, IReadOnlyList<ChatMessage>>(
             r => r.GetHistoryAsync(PostgresDatabase.TenantId, Guid.Parse(id), null, 10))).Count == 2);
         Assert.NotNull(history.Single(m => m.Id.ToString() == sent.Id).DeliveredAt);
         Assert.Equal("Yes, thanks", history.Single(m => m.Direction == ChatDirection.In).Text);
@@ -121,30 +102,11 @@ public sealed class AgentCommandTests(ConsoleServerHost server) : IClassFixture<
         // A command the server can't read fails its stream in the middle, as a dropped connection would.
         server.Services.GetRequiredService<IAgentCommandQueue>().Enqueue(new QueuedAgentCommand(
             Guid.NewGuid(), PostgresDatabase.TenantId, Guid.Parse(id), "show_message", [0xFF], DateTimeOffset.UtcNow));
-        await Until(() => Task.FromResult(Logged("WatchCommands dropped")));
+        await _agent.UntilLoggedAsync("WatchCommands dropped");
 
         var result = await new AgentCommandClient(console.Channel).SendAndWaitAsync(id,
             new AgentCommand { ShowMessage = new CmdShowMessage { Title = "IT", Text = "Back again" } }, TimeSpan.FromSeconds(20));
 
         Assert.Equal(("succeeded", "Shown."), (result?.Status, result?.Message));
-    }
-
-    private bool Logged(string text)
-    {
-        lock (_log)
-            return _log.Any(l => l.Contains(text, StringComparison.Ordinal));
-    }
-
-    private sealed class LogList(List<string> lines) : ILoggerProvider, ILogger
-    {
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            lock (lines)
-                lines.Add(formatter(state, exception));
-        }
-        public void Dispose() { }
     }
 }

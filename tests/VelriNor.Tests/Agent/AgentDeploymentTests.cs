@@ -1,15 +1,11 @@
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using VelriNor.Agent.Core;
-using VelriNor.Agent.Service;
 using VelriNor.Console.Services;
 using VelriNor.Server.Application.Deployments;
 using VelriNor.Server.Application.ServerSettings;
 using VelriNor.Server.Domain;
 using VelriNor.Tests.ConsoleServices;
-using VelriNor.Tests.Infrastructure;
 
 namespace VelriNor.Tests.Agent;
 
@@ -20,45 +16,26 @@ namespace VelriNor.Tests.Agent;
 [Collection(AgentStartTests.Collection)]
 public sealed class AgentDeploymentTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
+    private readonly AgentRun _agent = new(server);
     private IDeploymentClient _deployments = null!;
     private string _computer = "";
 
     public async Task InitializeAsync()
     {
         _deployments = new DeploymentClient((await server.Connect().SignedInAsync()).Channel);
-        var (id, token) = await ComputerTests.AddComputerAsync(server.Database, "deploy-pc");
-        _computer = id.ToString();
-        AgentInstaller.ConfigDir = _dir;
-        new AgentState(new ConfigurationBuilder().Build()).SaveIdentity(_computer, token);
+        _computer = await _agent.AddComputerAsync("deploy-pc");
     }
 
     public Task DisposeAsync()
     {
-        Directory.Delete(_dir, recursive: true);
+        _agent.Dispose();
         return Task.CompletedTask;
-    }
-
-    private IHost Start()
-    {
-        AgentInstaller.ConfigDir = _dir;
-        var builder = AgentHost.CreateBuilder([$"--Agent:ServerAddress={server.Address}", $"--Agent:ServerPin={server.Pin}"]);
-        builder.Logging.ClearProviders();
-        var host = builder.Build();
-        host.Start();
-        return host;
-    }
-
-    private static async Task Until(Func<Task<bool>> condition, int seconds = 30)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(seconds); !await condition(); await Task.Delay(250))
-            Assert.True(DateTime.UtcNow < end, "Timed out.");
     }
 
     private async Task<(string Status, int? ExitCode, string Message)> TargetAsync(string deploymentId, string[] until, int seconds = 30)
     {
         DeploymentTargetData target = null!;
-        await Until(async () =>
+        await _agent.UntilAsync(async () =>
         {
             target = (await _deployments.ListDeploymentsAsync()).Single(d => d.DeploymentId == deploymentId).Targets.Single();
             return until.Contains(target.Status);
@@ -72,20 +49,20 @@ public sealed class AgentDeploymentTests(ConsoleServerHost server) : IClassFixtu
     public async Task A_script_runs_and_its_result_is_reported_and_a_job_cut_short_by_a_restart_is_reported_failed()
     {
         var cut = await _deployments.CreateDeploymentAsync("Wait", "script", "sleep 600", [_computer]);
-        using (var host = Start())
+        using (var host = _agent.Start())
         {
             await TargetAsync(cut, ["installing"]);
             await host.StopAsync();
         }
         var script = await _deployments.CreateDeploymentAsync("Say hello", "script", "echo hello; exit 3", [_computer]);
 
-        using (var host = Start())
+        using (var host = _agent.Start())
         {
             Assert.Equal(("failed", -1, "The agent stopped before the deployment finished."), await TargetAsync(cut, Final));
             Assert.Equal(("failed", 3, "hello"), await TargetAsync(script, Final));
             await host.StopAsync();
         }
-        Assert.False(File.Exists(Path.Combine(_dir, "deployment.json")));
+        Assert.False(File.Exists(Path.Combine(_agent.Dir, "deployment.json")));
     }
 
     [Fact]
@@ -100,11 +77,11 @@ public sealed class AgentDeploymentTests(ConsoleServerHost server) : IClassFixtu
         var matching = await _deployments.CreateInstallerDeploymentAsync("Install tool", good.PackageId, "", [_computer]);
         var tampered = await _deployments.CreateInstallerDeploymentAsync("Install tampered tool", bad.PackageId, "", [_computer]);
 
-        using var host = Start();
+        using var host = _agent.Start();
         // Its hash matched, so it reached the installer, which runs on Windows only.
         Assert.Equal(("failed", -1, "Installers (.msi, .exe) run on Windows only."), await TargetAsync(matching, Final));
         Assert.Contains($"not {bad.Sha256}: it was not run.", (await TargetAsync(tampered, Final)).Message);
-        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_dir, "deployments")));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(_agent.Dir, "deployments")));
         await host.StopAsync();
     }
 
@@ -112,9 +89,9 @@ public sealed class AgentDeploymentTests(ConsoleServerHost server) : IClassFixtu
     public async Task A_job_past_the_policys_deployment_timeout_is_stopped_and_reported_failed()
     {
         await server.Database.With<IServerSettingsStore, ServerSetting>(s => s.UpdateAsync(x => x.AgentDeploymentTimeoutMinutes = 1));
-        using var host = Start();
+        using var host = _agent.Start();
         var state = host.Services.GetRequiredService<AgentState>();
-        await Until(() => Task.FromResult(state.Policy?.DeploymentTimeoutMinutes == 1));
+        await _agent.UntilAsync(() => state.Policy?.DeploymentTimeoutMinutes == 1);
 
         var hang = await _deployments.CreateDeploymentAsync("Hang", "script", "echo started; sleep 600", [_computer]);
         Assert.Equal(("failed", -1, "Stopped after 1 minute(s): the deployment timeout."), await TargetAsync(hang, Final, seconds: 90));

@@ -1,19 +1,12 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using Google.Protobuf;
 using Grpc.Core;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using VelriNor.Agent.Core;
-using VelriNor.Agent.Service;
-using VelriNor.Agent.SessionHost;
 using VelriNor.Console.Services;
 using VelriNor.Server.Application.VoiceCalls;
 using VelriNor.Shared.Contracts.Grpc;
 using VelriNor.Tests.ConsoleServices;
-using VelriNor.Tests.Infrastructure;
 
 namespace VelriNor.Tests.Agent;
 
@@ -26,10 +19,9 @@ namespace VelriNor.Tests.Agent;
 public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IDisposable
 {
     private static readonly TimeSpan Patience = TimeSpan.FromSeconds(15);
-    private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
-    private readonly List<string> _log = [];
+    private readonly AgentRun _agent = new(server);
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _agent.Dispose();
 
     private sealed record Agent(IHost Host, ConsoleServerHost.Operator Console, string ComputerId) : IAsyncDisposable
     {
@@ -46,36 +38,10 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
     /// session, which the agent only logs, is asked for until one is logged), and a signed-in console.</summary>
     private async Task<Agent> StartAsync(string hostname)
     {
-        var (id, token) = await ComputerTests.AddComputerAsync(server.Database, hostname);
-        AgentInstaller.ConfigDir = _dir;
-        new AgentState(new ConfigurationBuilder().Build()).SaveIdentity(id.ToString(), token);
-        File.WriteAllText(AgentInstaller.ConfigPath, JsonSerializer.Serialize(new { Agent = new { ServerAddress = server.Address, ServerPin = server.Pin } }));
-        var builder = AgentHost.CreateBuilder([]);
-        builder.Services.AddSingleton(new SessionDesktop(TextWriter.Null, TextReader.Null));
-        builder.Logging.ClearProviders().AddProvider(new LogList(_log));
-        var agent = new Agent(builder.Build(), await server.Connect().SignedInAsync(), id.ToString());
-        await agent.Host.StartAsync();
-        await Until(() => Logged("A terminal session"), () => agent.Sessions.RequestSessionAsync(agent.ComputerId, "terminal"));
+        var id = await _agent.AddComputerAsync(hostname);
+        var agent = new Agent(_agent.Start(), await server.Connect().SignedInAsync(), id);
+        await _agent.UntilAsync(() => _agent.Logged("A terminal session"), meanwhile: () => agent.Sessions.RequestSessionAsync(agent.ComputerId, "terminal"));
         return agent;
-    }
-
-    private bool Logged(string text)
-    {
-        lock (_log)
-            return _log.Any(l => l.Contains(text, StringComparison.Ordinal));
-    }
-
-    private async Task Until(Func<bool> condition, Func<Task>? meanwhile = null)
-    {
-        var deadline = DateTime.UtcNow + Patience;
-        while (!condition() && DateTime.UtcNow < deadline)
-        {
-            if (meanwhile is not null)
-                await meanwhile();
-            await Task.Delay(200);
-        }
-        lock (_log)
-            Assert.True(condition(), string.Join("\n", _log));
     }
 
     private static async Task<T> NextAsync<T>(IAsyncEnumerator<T> items)
@@ -106,8 +72,8 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         // Power and restriction actions run as the commands run them.
         await screen.SendPowerActionAsync(PowerActionKind.LockWorkstation);
         await screen.SendRestrictionActionAsync(RestrictionActionKind.DisableCtrlAltDel);
-        await Until(() => Logged("LockWorkstation from the remote session done: Locked.")
-            && Logged("DisableCtrlAltDel from the remote session failed: DisableCtrlAltDel is not carried out by this agent."));
+        await _agent.UntilAsync(() => _agent.Logged("LockWorkstation from the remote session done: Locked.")
+            && _agent.Logged("DisableCtrlAltDel from the remote session failed: DisableCtrlAltDel is not carried out by this agent."));
     }
 
     [Fact]
@@ -127,12 +93,12 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         await using var agent = await StartAsync("pc-agent-files");
         var files = new FileTransferClient(agent.Console.Channel, agent.Sessions);
         var content = RandomNumberGenerator.GetBytes(150_000);
-        var report = Path.Combine(_dir, "report.bin");
+        var report = Path.Combine(_agent.Dir, "report.bin");
         File.WriteAllBytes(report, content);
 
         Assert.Contains((await files.ListDirectoryAsync(agent.ComputerId, "")).Entries,
-            e => e.IsDirectory && e.Name == Path.GetPathRoot(_dir)!.TrimEnd('\\'));
-        var listed = Assert.Single((await files.ListDirectoryAsync(agent.ComputerId, _dir)).Entries, e => e.Name == "report.bin");
+            e => e.IsDirectory && e.Name == Path.GetPathRoot(_agent.Dir)!.TrimEnd('\\'));
+        var listed = Assert.Single((await files.ListDirectoryAsync(agent.ComputerId, _agent.Dir)).Entries, e => e.Name == "report.bin");
         Assert.Equal((false, 150_000), (listed.IsDirectory, listed.SizeBytes));
 
         // The console's client checks the download against the SHA-256 of its last chunk.
@@ -140,16 +106,16 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         await files.DownloadFileAsync(agent.ComputerId, report, downloaded);
         Assert.Equal(content, downloaded.ToArray());
 
-        var (succeeded, message) = await files.UploadFileAsync(agent.ComputerId, Path.Combine(_dir, "uploaded.bin"), new MemoryStream(content));
+        var (succeeded, message) = await files.UploadFileAsync(agent.ComputerId, Path.Combine(_agent.Dir, "uploaded.bin"), new MemoryStream(content));
         Assert.True(succeeded, message);
-        Assert.Equal(content, File.ReadAllBytes(Path.Combine(_dir, "uploaded.bin")));
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(_agent.Dir, "uploaded.bin")));
     }
 
     [Fact]
     public async Task An_upload_with_a_wrong_hash_and_a_missing_path_are_refused_with_their_reason()
     {
         await using var agent = await StartAsync("pc-agent-refusals");
-        var missing = Path.Combine(_dir, "missing");
+        var missing = Path.Combine(_agent.Dir, "missing");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => new FileTransferClient(agent.Console.Channel, agent.Sessions).ListDirectoryAsync(agent.ComputerId, missing));
         Assert.Contains(missing, error.Message);
@@ -159,13 +125,13 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
             .StreamFileOps(new Metadata { { "session-token", token } });
         await upload.RequestStream.WriteAsync(new FileOpRequest
         {
-            UploadChunk = new UploadFileChunk { Path = Path.Combine(_dir, "tampered.bin"), Data = ByteString.CopyFrom(1, 2, 3), IsFinal = true, Sha256 = new string('0', 64) },
+            UploadChunk = new UploadFileChunk { Path = Path.Combine(_agent.Dir, "tampered.bin"), Data = ByteString.CopyFrom(1, 2, 3), IsFinal = true, Sha256 = new string('0', 64) },
         });
         await upload.RequestStream.CompleteAsync();
         Assert.True(await upload.ResponseStream.MoveNext(CancellationToken.None).WaitAsync(Patience));
         Assert.False(upload.ResponseStream.Current.UploadAck.Succeeded);
         Assert.Contains("SHA-256", upload.ResponseStream.Current.UploadAck.Message);
-        Assert.Equal(["install.json", "state.json"], Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
+        Assert.Equal(["install.json", "state.json"], Directory.GetFiles(_agent.Dir).Select(Path.GetFileName).Order());
     }
 
     [Fact]
@@ -177,12 +143,12 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         {
             var token = await agent.Sessions.RequestSessionAsync(agent.ComputerId, "voice_call");
             var call = new VoiceCallClient(agent.Console.Channel).StartCall(token);
-            await Until(() => relays.TryGet(token, out var relay) && relay.AgentJoined && relay.ConsoleJoined);
+            await _agent.UntilAsync(() => relays.TryGet(token, out var relay) && relay.AgentJoined && relay.ConsoleJoined);
             return call;
         }
 
         await (await CallAsync()).DisposeAsync();
-        await Until(() => Logged("The voice_call session ended."));
+        await _agent.UntilLoggedAsync("The voice_call session ended.");
 
         var ended = new TaskCompletionSource();
         await using var call = await CallAsync();
@@ -190,20 +156,6 @@ public sealed class AgentSessionTests(ConsoleServerHost server) : IClassFixture<
         await agent.Host.StopAsync();
         await ended.Task.WaitAsync(Patience);
         // On its stop the agent hung up by completing its stream, and its session ended without a fault.
-        lock (_log)
-            Assert.Equal(2, _log.Count(l => l == "The voice_call session ended."));
-    }
-
-    private sealed class LogList(List<string> lines) : ILoggerProvider, ILogger
-    {
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            lock (lines)
-                lines.Add(formatter(state, exception));
-        }
-        public void Dispose() { }
+        Assert.Equal(2, _agent.CountLogged("The voice_call session ended."));
     }
 }

@@ -1,12 +1,9 @@
-using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 using VelriNor.Agent.Core;
 using VelriNor.Agent.Grpc;
 using VelriNor.Agent.Inventory;
-using VelriNor.Agent.Service;
 using VelriNor.Server.Application.Computers;
 using VelriNor.Server.Application.ServerSettings;
 using VelriNor.Server.Domain;
@@ -28,67 +25,35 @@ public sealed class AgentStartTests(ConsoleServerHost server) : IClassFixture<Co
     /// <summary>The agent's tests run one at a time: its folder (<see cref="AgentInstaller.ConfigDir"/>) is one for the process.</summary>
     public const string Collection = "Agent";
 
-    private readonly string _dir = Directory.CreateTempSubdirectory("velrinor-agent-").FullName;
-    private readonly List<string> _log = [];
+    private readonly AgentRun _agent = new(server);
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private IHost Start(string address, string pins, string enrollmentToken)
-    {
-        AgentInstaller.ConfigDir = _dir;
-        File.WriteAllText(AgentInstaller.ConfigPath, JsonSerializer.Serialize(new
-        {
-            Agent = new { ServerAddress = address, ServerPin = pins, EnrollmentToken = enrollmentToken },
-        }));
-        var builder = AgentHost.CreateBuilder([]);
-        builder.Logging.ClearProviders().AddProvider(new LogList(_log));
-        var host = builder.Build();
-        host.Start();
-        return host;
-    }
+    public void Dispose() => _agent.Dispose();
 
     private async Task<ComputerSummaryDto?> ComputerAsync(Guid id)
         => (await server.Database.Handle<ListComputersQuery, IReadOnlyList<ComputerSummaryDto>>(new(PostgresDatabase.TenantId)))
             .SingleOrDefault(c => c.ComputerId == id);
 
-    private async Task Until(Func<Task<bool>> condition)
-    {
-        for (var i = 0; i < 120 && !await condition(); i++)
-            await Task.Delay(250);
-        var met = await condition();
-        lock (_log)
-            Assert.True(met, string.Join("\n", _log));
-    }
-
-    private Task UntilLogged(string text) => Until(() => Task.FromResult(Logged(text)));
-
-    private bool Logged(string text)
-    {
-        lock (_log)
-            return _log.Any(l => l.Contains(text, StringComparison.Ordinal));
-    }
-
     [Fact]
     public async Task Start_upgrades_the_address_and_unwraps_the_token_before_they_are_read()
     {
         // An http:// address would fail against the HTTPS port; a token left wrapped would be refused as invalid.
-        using var host = Start(server.Address.Replace("https://", "http://"), server.Pin,
+        using var host = _agent.Start(server.Address.Replace("https://", "http://"), server.Pin,
             AgentDataProtection.Protect(PostgresDatabase.EnrollmentToken));
 
         Assert.Equal(PostgresDatabase.EnrollmentToken, host.Services.GetRequiredService<IConfiguration>()["Agent:EnrollmentToken"]);
         Assert.Contains(server.Address, File.ReadAllText(AgentInstaller.ConfigPath));
         // The token is taken, so enrolment reaches the licence, which fails verification here: refused, reported, nothing kept.
-        await UntilLogged("Enrolment refused (Unknown): Exception was thrown by handler.");
-        Assert.False(Logged("Invalid enrollment token."));
-        Assert.False(File.Exists(Path.Combine(_dir, "state.json")));
+        await _agent.UntilLoggedAsync("Enrolment refused (Unknown): Exception was thrown by handler.");
+        Assert.False(_agent.Logged("Invalid enrollment token."));
+        Assert.False(File.Exists(Path.Combine(_agent.Dir, "state.json")));
         await host.StopAsync();
     }
 
     [Fact]
     public async Task A_wrong_enrolment_token_is_refused_with_the_servers_message()
     {
-        using var host = Start(server.Address, server.Pin, "wrong-token");
-        await UntilLogged("Enrolment refused (Unauthenticated): Invalid enrollment token.");
+        using var host = _agent.Start(enrollmentToken: "wrong-token");
+        await _agent.UntilLoggedAsync("Enrolment refused (Unauthenticated): Invalid enrollment token.");
         Assert.False(host.Services.GetRequiredService<AgentState>().IsEnrolled);
         await host.StopAsync();
     }
@@ -96,17 +61,15 @@ public sealed class AgentStartTests(ConsoleServerHost server) : IClassFixture<Co
     [Fact]
     public async Task A_kept_identity_heartbeats_online_takes_the_servers_pins_and_survives_a_restart()
     {
-        var (id, token) = await ComputerTests.AddComputerAsync(server.Database, "agent-pc");
-        AgentInstaller.ConfigDir = _dir;
-        new AgentState(new ConfigurationBuilder().Build()).SaveIdentity(id.ToString(), token);
+        var id = Guid.Parse(await _agent.AddComputerAsync("agent-pc"));
         await server.Database.With<IServerSettingsStore, ServerSetting>(s => s.UpdateAsync(x => x.PendingCertificatePin = server.Pin));
         var computers = (await server.Database.Handle<ListComputersQuery, IReadOnlyList<ComputerSummaryDto>>(new(PostgresDatabase.TenantId))).Count;
 
-        using (var host = Start(server.Address, server.Pin + ",retired-pin", "not-used"))
+        using (var host = _agent.Start(pins: server.Pin + ",retired-pin"))
         {
-            await Until(async () => (await ComputerAsync(id))?.Status == ComputerStatus.Online);
+            await _agent.UntilAsync(async () => (await ComputerAsync(id))?.Status == ComputerStatus.Online);
             var state = host.Services.GetRequiredService<AgentState>();
-            await Until(() => Task.FromResult(state.Pins.SequenceEqual([server.Pin])));
+            await _agent.UntilAsync(() => state.Pins.SequenceEqual([server.Pin]));
             Assert.NotNull(state.Policy);
             await host.StopAsync();
         }
@@ -115,12 +78,12 @@ public sealed class AgentStartTests(ConsoleServerHost server) : IClassFixture<Co
         Assert.Equal(ComputerStatus.Offline, (await ComputerAsync(id))!.Status);
 
         // Restarted with only the retired installer pin: the kept identity and the heartbeat's pin carry it.
-        using (var host = Start(server.Address, "retired-pin", "not-used"))
+        using (var host = _agent.Start(pins: "retired-pin"))
         {
-            await Until(async () => (await ComputerAsync(id))?.Status == ComputerStatus.Online);
+            await _agent.UntilAsync(async () => (await ComputerAsync(id))?.Status == ComputerStatus.Online);
             await host.StopAsync();
         }
-        Assert.False(Logged("Enrolment"));
+        Assert.False(_agent.Logged("Enrolment"));
         Assert.Equal(computers, (await server.Database.Handle<ListComputersQuery, IReadOnlyList<ComputerSummaryDto>>(new(PostgresDatabase.TenantId))).Count);
     }
 
@@ -139,18 +102,5 @@ public sealed class AgentStartTests(ConsoleServerHost server) : IClassFixture<Co
         Assert.True((await new AgentRegistryService.AgentRegistryServiceClient(channel).ReportInventoryAsync(report)).Success);
         var detail = await server.Database.Handle<GetComputerDetailQuery, ComputerDetailDto?>(new(id, PostgresDatabase.TenantId));
         Assert.Equal(("C:", new DateOnly(2024, 3, 5)), (detail!.Disks.Single().Name, detail.Software.Single(s => s.Name == "Editor").InstalledAt));
-    }
-
-    private sealed class LogList(List<string> lines) : ILoggerProvider, ILogger
-    {
-        public ILogger CreateLogger(string categoryName) => this;
-        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-        public bool IsEnabled(LogLevel logLevel) => true;
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-        {
-            lock (lines)
-                lines.Add(formatter(state, exception));
-        }
-        public void Dispose() { }
     }
 }
