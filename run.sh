@@ -50,14 +50,16 @@ case "${1:-}" in
     ;;
   agent)
     # The agent against the server of `./run.sh server`: 005's install.json (that server's address and the enrolment
-    # token of 009_Host/appsettings.json) in the agent's folder, and the server's pin from its pin file.
+    # token of 009_Host/appsettings.json) in the agent's folder, and the server's pin from its pin file. Arguments after
+    # `agent` override them (e.g. --Agent:ServerAddress=https://127.0.0.1:PORT --Agent:ServerPin=PIN for a test host).
+    shift
     pin=/usr/share/VelriNor/Server/tls/server-pin.txt
-    [ -f "$pin" ] || { echo "no $pin: start the server first (./run.sh server)" >&2; exit 1; }
+    [ -f "$pin" ] || [ $# -gt 0 ] || { echo "no $pin: start the server first (./run.sh server)" >&2; exit 1; }
     install -D -m 600 005_VelriNorAgentService/install.json /var/lib/velrinor/agent/install.json
     # PowerShell deployments run in pwsh off Windows: the PowerShell dotnet tool, installed when missing.
     export PATH="$PATH:$HOME/.dotnet/tools"
     command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 7.6.10 >/dev/null
-    exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin")"
+    exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin" 2>/dev/null)" "$@"
     ;;
   *)
     echo "usage: ./run.sh test | server | console | agent" >&2
