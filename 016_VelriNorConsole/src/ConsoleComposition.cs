@@ -10,7 +10,8 @@ namespace VelriNor.Console;
 
 /// <summary>
 /// The console's services: one channel to the configured server shared by every client, the
-/// session and its token renewal, the settings store, the page view models and the shell.
+/// session and its token renewal, the settings store; and, scoped to one sign-in (MainWindow opens a scope at
+/// each sign-in and disposes it at sign-out), the shell, its pages, the licence watch and the session windows.
 /// </summary>
 public static class ConsoleComposition
 {
@@ -45,30 +46,30 @@ public static class ConsoleComposition
         services.AddSingleton<IUserAdminClient, UserAdminClient>();
         services.AddSingleton<IUserClient, UserClient>();
         services.AddSingleton<IVoiceCallClient, VoiceCallClient>();
-        services.AddSingleton<ILicenseStatusMonitor>(sp => new LicenseStatusMonitor(sp.GetRequiredService<ILicenseClient>()));
         services.AddSingleton<INetworkScanner>(_ => new NetworkScanner());
-        services.AddSingleton<ViewModels.Sessions.ISessionWindows, SessionWindows>();
 
-        // The shell and its pages; each page is one instance that the shell shows again and again.
-        services.AddSingleton<ShellViewModel>();
-        services.AddSingleton<IShellNavigator>(sp => sp.GetRequiredService<ShellViewModel>());
-        services.AddSingleton<ChatViewModel>();
-        services.AddSingleton<ChatPageViewModel>();
-        services.AddSingleton<DashboardViewModel>();
-        services.AddSingleton<ComputersViewModel>();
-        services.AddSingleton<MonitoringViewModel>();
-        services.AddSingleton<RemoteSessionsViewModel>();
-        services.AddSingleton<DeploymentsViewModel>();
-        services.AddSingleton<InventoryViewModel>();
-        services.AddSingleton<PoliciesViewModel>();
-        services.AddSingleton<ReportsViewModel>();
-        services.AddSingleton<UsersViewModel>();
-        services.AddSingleton<RolesViewModel>();
-        services.AddSingleton<LicensingViewModel>();
-        services.AddSingleton<NetworkScannerViewModel>();
-        services.AddSingleton<SettingsViewModel>();
-        services.AddSingleton<ServerSettingsViewModel>();
-        services.AddSingleton<SupportViewModel>();
+        // One sign-in: the shell and its pages (each page one instance that the shell shows again and again).
+        services.AddScoped<ILicenseStatusMonitor>(sp => new LicenseStatusMonitor(sp.GetRequiredService<ILicenseClient>()));
+        services.AddScoped<ViewModels.Sessions.ISessionWindows, SessionWindows>();
+        services.AddScoped<ShellViewModel>();
+        services.AddScoped<IShellNavigator>(sp => sp.GetRequiredService<ShellViewModel>());
+        services.AddScoped<ChatViewModel>();
+        services.AddScoped<ChatPageViewModel>();
+        services.AddScoped<DashboardViewModel>();
+        services.AddScoped<ComputersViewModel>();
+        services.AddScoped<MonitoringViewModel>();
+        services.AddScoped<RemoteSessionsViewModel>();
+        services.AddScoped<DeploymentsViewModel>();
+        services.AddScoped<InventoryViewModel>();
+        services.AddScoped<PoliciesViewModel>();
+        services.AddScoped<ReportsViewModel>();
+        services.AddScoped<UsersViewModel>();
+        services.AddScoped<RolesViewModel>();
+        services.AddScoped<LicensingViewModel>();
+        services.AddScoped<NetworkScannerViewModel>();
+        services.AddScoped<SettingsViewModel>();
+        services.AddScoped<ServerSettingsViewModel>();
+        services.AddScoped<SupportViewModel>();
         return services;
     }
 }

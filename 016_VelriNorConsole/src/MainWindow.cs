@@ -19,13 +19,12 @@ public sealed class MainWindow : Window
 {
     private readonly IServiceProvider _services;
     private readonly ISessionState _session;
-    private readonly ShellViewModel _shell;
+    private IServiceScope? _signedIn;
 
     public MainWindow(IServiceProvider services)
     {
         _services = services;
         _session = services.GetRequiredService<ISessionState>();
-        _shell = services.GetRequiredService<ShellViewModel>();
         Title = "VelriNor Console";
         Width = 1280;
         Height = 800;
@@ -38,27 +37,39 @@ public sealed class MainWindow : Window
             if (!_session.IsAuthenticated && Content is MainShellView)
                 ShowLogin();
         });
-        // The shell's theme button and the Settings page both save the theme, then change their IsDarkTheme.
-        _shell.PropertyChanged += OnThemeChanged;
-        services.GetRequiredService<SettingsViewModel>().PropertyChanged += OnThemeChanged;
-
         var login = ShowLogin();
         _ = login.TryResumeAsync();
     }
 
     private LoginViewModel ShowLogin()
     {
-        _shell.Stop();
+        EndSignIn();
         var login = ActivatorUtilities.CreateInstance<LoginViewModel>(_services);
         login.LoggedIn += ShowShell;
         Content = new LoginView { DataContext = login };
         return login;
     }
 
+    /// <summary>Opens the shell from a scope of its own: its pages hold nothing of an earlier sign-in.</summary>
     private void ShowShell()
     {
-        Content = new MainShellView { DataContext = _shell };
-        _ = _shell.StartAsync();
+        _signedIn = _services.CreateScope();
+        var shell = Shell!;
+        // The shell's theme button and the Settings page both save the theme, then change their IsDarkTheme.
+        shell.PropertyChanged += OnThemeChanged;
+        _signedIn.ServiceProvider.GetRequiredService<SettingsViewModel>().PropertyChanged += OnThemeChanged;
+        Content = new MainShellView { DataContext = shell };
+        _ = shell.StartAsync();
+    }
+
+    private ShellViewModel? Shell => _signedIn?.ServiceProvider.GetRequiredService<ShellViewModel>();
+
+    /// <summary>Stops the signed-in shell's watches and disposes its scope (its licence watch and session windows with it).</summary>
+    private void EndSignIn()
+    {
+        Shell?.Stop();
+        _signedIn?.Dispose();
+        _signedIn = null;
     }
 
     private void OnThemeChanged(object? sender, PropertyChangedEventArgs e)
@@ -67,6 +78,7 @@ public sealed class MainWindow : Window
             return;
         var theme = _services.GetRequiredService<IConsoleSettingsStore>().Load().Theme;
         App.ApplyTheme(theme);
-        _shell.IsDarkTheme = !string.Equals(theme, "Light", StringComparison.OrdinalIgnoreCase);
+        if (Shell is { } shell)
+            shell.IsDarkTheme = !string.Equals(theme, "Light", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -9,11 +9,13 @@ namespace VelriNor.Console;
 
 /// <summary>
 /// Opens the session windows over the main window: one remote session window per computer (opening it
-/// again replaces the open one without asking) and a voice call window per call.
+/// again replaces the open one without asking) and a voice call window per call. Signing out (the end of
+/// the sign-in's scope) closes them all.
 /// </summary>
-public sealed class SessionWindows(IServiceProvider services) : ISessionWindows
+public sealed class SessionWindows(IServiceProvider services) : ISessionWindows, IDisposable
 {
     private readonly Dictionary<string, RemoteSessionWindow> _remote = [];
+    private readonly List<VoiceCallWindow> _calls = [];
 
     public void OpenRemoteSession(string computerId, string hostname)
     {
@@ -35,8 +37,19 @@ public sealed class SessionWindows(IServiceProvider services) : ISessionWindows
     public void OpenVoiceCall(string computerId, string peerName)
     {
         var viewModel = ActivatorUtilities.CreateInstance<VoiceCallViewModel>(services, computerId, peerName);
-        Show(new VoiceCallWindow { DataContext = viewModel });
+        var window = new VoiceCallWindow { DataContext = viewModel };
+        _calls.Add(window);
+        window.Closed += (_, _) => _calls.Remove(window);
+        Show(window);
         _ = viewModel.StartAsync();
+    }
+
+    public void Dispose()
+    {
+        foreach (var window in _remote.Values.ToList())
+            window.CloseWithoutConfirmation();
+        foreach (var window in _calls.ToList())
+            window.Close();
     }
 
     private static void Show(Window window)

@@ -135,7 +135,7 @@ public partial class ShellViewModel : ObservableObject, IShellNavigator
         UpdateLicense();
     }
 
-    /// <summary>Stops the watches and leaves the page; the next operator starts afresh.</summary>
+    /// <summary>Stops the watches and leaves the page, at sign-out; the next sign-in has a shell and pages of its own.</summary>
     public void Stop()
     {
         _running?.Cancel();

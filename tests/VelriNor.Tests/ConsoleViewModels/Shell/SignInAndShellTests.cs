@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using VelriNor.Console;
 using VelriNor.Console.Services;
@@ -5,6 +8,7 @@ using VelriNor.Console.ViewModels.Auth;
 using VelriNor.Console.ViewModels.Pages;
 using VelriNor.Console.ViewModels.Shell;
 using VelriNor.Tests.ConsoleServices;
+using VelriNor.Tests.ConsoleViewModels.Sessions;
 using VelriNor.Tests.Support;
 
 namespace VelriNor.Tests.ConsoleViewModels.Shell;
@@ -140,6 +144,56 @@ public class SignInAndShellTests(ConsoleServerHost server)
         Assert.False(next.GetRequiredService<ISessionState>().IsAuthenticated);
         Assert.Null(remembered.Load());
         Assert.False(await ActivatorUtilities.CreateInstance<LoginViewModel>(Console(remembered: remembered)).TryResumeAsync());
+    }
+
+    [Fact]
+    public async Task A_sign_in_after_a_sign_out_to_another_server_shows_none_of_the_first_servers_rows()
+    {
+        await Infrastructure.ComputerTests.AddComputerAsync(server.Database, "pc-first-server");
+        var other = new ConsoleServerHost();  // a second server, with no computers
+        await other.InitializeAsync();
+        using var ui = HeadlessUnitTestSession.StartNew(typeof(App));
+        List<string> shown;
+        try
+        {
+            shown = await ui.Dispatch(async () =>
+            {
+                var window = new MainWindow(new ServiceCollection()
+                    .AddSingleton<IConsoleSettingsStore>(new MemorySettings(new ConsoleSettings { TrustedServerPins = [server.Pin, other.Pin] }))
+                    .AddSingleton<ISessionStore>(new MemorySessions())
+                    .AddConsole()
+                    .BuildServiceProvider());
+                ShellViewModel Shell() => (ShellViewModel)((Control)window.Content!).DataContext!;
+                async Task<ComputersViewModel> SignInAsync(string address)
+                {
+                    var login = (LoginViewModel)((Control)window.Content!).DataContext!;
+                    (login.ServerAddress, login.Email, login.Password) = (address, PostgresDatabase.AdminEmail, ConsoleServerHost.Password);
+                    await login.LoginCommand.ExecuteAsync(null);
+                    Shell().Navigate(typeof(ComputersViewModel));
+                    return (ComputersViewModel)Shell().CurrentPage!;
+                }
+                void SignOut()
+                {
+                    Shell().SignOutCommand.Execute(null);
+                    Dispatcher.UIThread.RunJobs();
+                }
+
+                var first = await SignInAsync(server.Address);
+                await SessionAgent.UntilAsync(() => first.Computers.Any(c => c.Hostname == "pc-first-server"));
+                SignOut();
+                var second = await SignInAsync(other.Address);
+                await SessionAgent.UntilAsync(() => Shell().FleetSummary == "No computers yet");
+                SignOut();
+                return second.Computers.Select(c => c.Hostname).ToList();
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            // A host left running holds the test process at its exit; awaiting its end also leaves the UI thread,
+            // which the session's disposal waits for.
+            await other.DisposeAsync();
+        }
+        Assert.Empty(shown);
     }
 
     [Fact]
