@@ -26,7 +26,7 @@ public partial class ComputersView : UserControl
     internal ItemsControl ThumbnailItems = null!;
 
     /// <summary>
-    /// Builds the whole tree in code. Header and bulk bar take their own height and the body gets
+    /// Builds the whole tree in code. Header, refusal line and bulk bar take their own height and the body gets
     /// the rest. Body columns are 2*,16,3*: at 1016 px wide, the 16 px gutter leaves 1000, split
     /// 400 for the list or grid and 600 for the detail pane. Names must be registered before the
     /// scope is completed.
@@ -37,20 +37,28 @@ public partial class ComputersView : UserControl
 
         var root = new Grid
         {
-            RowDefinitions = new RowDefinitions("Auto,Auto,*"),
+            RowDefinitions = new RowDefinitions("Auto,Auto,Auto,*"),
             Margin = new Thickness(28, 24)
         };
         Content = root;
 
         root.Children.Add(BuildHeader(nameScope));
 
+        // The server's refusal of the list, in the danger colour; hidden while there is none.
+        var error = new TextBlock { Classes = { "caption" }, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
+        error.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        error.Bind(TextBlock.ForegroundProperty, error.GetResourceObservable("Brush.Danger"));
+        error.Bind(IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        Grid.SetRow(error, 1);
+        root.Children.Add(error);
+
         var bulkActionBar = new BulkActionBar();
-        Grid.SetRow(bulkActionBar, 1);
+        Grid.SetRow(bulkActionBar, 2);
         bulkActionBar.Bind(DataContextProperty, new Binding("BulkActions"));
         root.Children.Add(bulkActionBar);
 
         var body = new Grid { ColumnDefinitions = new ColumnDefinitions("2*,16,3*") };
-        Grid.SetRow(body, 2);
+        Grid.SetRow(body, 3);
         body.Children.Add(BuildComputerList());
         body.Children.Add(BuildThumbnailGrid(nameScope));
         body.Children.Add(BuildDetailPane());

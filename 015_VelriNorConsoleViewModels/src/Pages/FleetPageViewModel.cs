@@ -1,17 +1,21 @@
 using System.ComponentModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Grpc.Core;
 using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels.Sessions;
 
 namespace VelriNor.Console.ViewModels.Pages;
 
 /// <summary>Computers and Remote sessions: one card per computer (its row and live thumbnail), kept current from
-/// the directory's events while the page is shown, and the bulk bar over the selected ones.</summary>
-public abstract class FleetPageViewModel : PageViewModel
+/// the directory's events while the page is shown, the bulk bar over the selected ones, and the server's refusal.</summary>
+public abstract partial class FleetPageViewModel : PageViewModel
 {
     private readonly IComputerDirectoryClient _directory;
     private readonly IThumbnailClient _thumbnails;
     private readonly Dictionary<string, ThumbnailCardViewModel> _cards = [];
     private CancellationTokenSource? _watch;
+
+    [ObservableProperty] private string? _errorMessage;
 
     protected FleetPageViewModel(IComputerDirectoryClient directory, IThumbnailClient thumbnails, IAgentCommandClient commands)
     {
@@ -43,10 +47,12 @@ public abstract class FleetPageViewModel : PageViewModel
             foreach (var row in await _directory.ListComputersAsync(watch.Token))
                 Take(row);
             IsLocked = false;
+            ErrorMessage = null;
         }
         catch (RpcException ex)
         {
-            IsLocked = ex.StatusCode == StatusCode.PermissionDenied;
+            IsLocked = SessionErrors.IsDenied(ex);
+            if (!IsLocked) ErrorMessage = SessionErrors.Describe(ex);
             return;
         }
         catch (OperationCanceledException)

@@ -5,7 +5,9 @@ using LiveChartsCore.SkiaSharpView;
 using Microsoft.Extensions.DependencyInjection;
 using NSubstitute;
 using VelriNor.Console.Services;
+using VelriNor.Console.ViewModels;
 using VelriNor.Console.ViewModels.Pages;
+using VelriNor.Console.ViewModels.Sessions;
 using VelriNor.Server.Application.Computers;
 using VelriNor.Server.Grpc;
 using VelriNor.Shared.Contracts.Grpc;
@@ -196,13 +198,18 @@ public class FleetPagesTests(ConsoleServerHost server)
         var dashboardPage = new DashboardViewModel(dashboard, alerts);
         var monitoringPage = new MonitoringViewModel(directory, alerts);
         var inventoryPage = new InventoryViewModel(directory);
+        var (thumbnails, commands, windows) = (Substitute.For<IThumbnailClient>(), Substitute.For<IAgentCommandClient>(), Substitute.For<ISessionWindows>());
+        var computersPage = new ComputersViewModel(directory, thumbnails, commands, windows);
+        var sessionsPage = new RemoteSessionsViewModel(directory, thumbnails, commands, windows, Substitute.For<IShellNavigator>());
         await dashboardPage.OnNavigatedToAsync(null);
         await monitoringPage.OnNavigatedToAsync(null);
         await inventoryPage.OnNavigatedToAsync(null);
+        await computersPage.OnNavigatedToAsync(null);
+        await sessionsPage.OnNavigatedToAsync(null);
         monitoringPage.OnNavigatedFrom();
 
-        Assert.All(new string?[] { dashboardPage.ErrorMessage, monitoringPage.ErrorMessage, inventoryPage.ErrorMessage },
+        Assert.All(new[] { dashboardPage.ErrorMessage, monitoringPage.ErrorMessage, inventoryPage.ErrorMessage, computersPage.ErrorMessage, sessionsPage.ErrorMessage },
             m => Assert.Equal(LicenseEnforcementInterceptor.ExpiredMessage, m));
-        Assert.Equal((false, true, false), (dashboardPage.IsLocked, monitoringPage.IsLocked, inventoryPage.IsLocked));
+        Assert.Equal((false, true, false, false), (dashboardPage.IsLocked, monitoringPage.IsLocked, inventoryPage.IsLocked, computersPage.IsLocked));
     }
 }
