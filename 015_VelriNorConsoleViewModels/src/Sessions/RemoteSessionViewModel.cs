@@ -39,6 +39,10 @@ public partial class RemoteSessionViewModel : ObservableObject, IAsyncDisposable
     [ObservableProperty]
     private string? _lastActionMessage;
 
+    /// <summary>What the screen shows while no picture has come: the wait for the computer, or why the session ended.</summary>
+    [ObservableProperty]
+    private string? _statusText;
+
     [ObservableProperty]
     private string? _chatStatus;
 
@@ -72,6 +76,7 @@ public partial class RemoteSessionViewModel : ObservableObject, IAsyncDisposable
     public async Task ConnectAsync()
     {
         var ct = _stop.Token;
+        StatusText = $"Connecting to {Hostname}…";
         _ = ChatWatch.RunAsync(_chat, OnChatEvent, () => Task.CompletedTask, ct);
         try
         {
@@ -88,24 +93,31 @@ public partial class RemoteSessionViewModel : ObservableObject, IAsyncDisposable
             var token = await _sessions.RequestSessionAsync(_computerId, "remote_control", ct);
             _session = _sessions.OpenSession(token, ct);
             IsConnected = true;
+            StatusText = $"Waiting for {Hostname} to show its screen…";
             await _session.SendQualityAsync(MaxDimension, JpegQuality);
             await foreach (var frame in _session.Frames.WithCancellation(ct))
             {
+                StatusText = null;
                 var previous = CurrentFrame;
                 using (var jpeg = new MemoryStream(frame.JpegData))
                     CurrentFrame = new Bitmap(jpeg);
                 previous?.Dispose();
             }
 
-            LastActionMessage = "The remote session ended.";
+            LastActionMessage = StatusText = "The remote session ended.";
         }
         catch (Exception) when (ct.IsCancellationRequested)
         {
             // The window closed.
         }
+        catch (OperationCanceledException)
+        {
+            // The channel reports the server's end of the wait (DeadlineExceeded) as a cancellation.
+            LastActionMessage = StatusText = $"{Hostname} did not join the session in time.";
+        }
         catch (Exception ex)
         {
-            LastActionMessage = SessionErrors.Describe(ex);
+            LastActionMessage = StatusText = SessionErrors.Describe(ex);
         }
         finally
         {

@@ -1,5 +1,6 @@
 using Google.Protobuf;
 using Grpc.Core;
+using NSubstitute;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Sessions;
 using VelriNor.Shared.Contracts.Grpc;
@@ -136,6 +137,33 @@ public class RemoteSessionViewModelTests(ConsoleServerHost server)
         await session.Window.SendPowerActionAsync(PowerActionKind.Reboot);
         Assert.Equal("The remote session ended.", session.Window.LastActionMessage);
     });
+
+    [Fact]
+    public async Task The_window_says_it_waits_for_the_computer_and_that_it_never_joined()
+    {
+        var frames = new TaskCompletionSource();
+        var screen = Substitute.For<IRemoteScreenSession>();
+        screen.Frames.Returns(FramesAfter(frames.Task));
+        var sessions = Substitute.For<IRemoteSessionClient>();
+        sessions.OpenSession(default!).ReturnsForAnyArgs(screen);
+        var directory = Substitute.For<IComputerDirectoryClient>();
+        directory.GetComputerDetailAsync(default!).ReturnsForAnyArgs(Task.FromException<ComputerDetailData>(new RpcException(Status.DefaultCancelled)));
+        await using var window = new RemoteSessionViewModel(sessions, directory, Substitute.For<IChatClient>(), "pc-id", "pc-rs-absent");
+
+        var running = window.ConnectAsync();
+        Assert.Equal("Waiting for pc-rs-absent to show its screen…", window.StatusText);
+
+        // The channel reports the server's end of the wait (DeadlineExceeded: the computer never joined) as a cancellation.
+        frames.SetException(new OperationCanceledException());
+        await running;
+        Assert.Equal("pc-rs-absent did not join the session in time.", window.StatusText);
+    }
+
+    private static async IAsyncEnumerable<ScreenFrameData> FramesAfter(Task end)
+    {
+        await end;
+        yield break;
+    }
 
     [Fact]
     public Task Closing_the_window_ends_the_session_for_the_computer() => SessionAgent.OnUiThreadAsync(async () =>
