@@ -81,22 +81,7 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         _app = builder.Build();
         _app.UseAuthentication();
         _app.UseAuthorization();
-        _app.MapGrpcService<AgentRegistryServiceImpl>();
-        _app.MapGrpcService<AuthServiceImpl>();
-        _app.MapGrpcService<ComputerDirectoryServiceImpl>();
-        _app.MapGrpcService<DashboardServiceImpl>();
-        _app.MapGrpcService<SessionBrokerServiceImpl>();
-        _app.MapGrpcService<ThumbnailServiceImpl>();
-        _app.MapGrpcService<FileTransferServiceImpl>();
-        _app.MapGrpcService<TerminalServiceImpl>();
-        _app.MapGrpcService<VoiceCallServiceImpl>();
-        _app.MapGrpcService<DeploymentServiceImpl>();
-        _app.MapGrpcService<AlertServiceImpl>();
-        _app.MapGrpcService<LicenseServiceImpl>();
-        _app.MapGrpcService<UserServiceImpl>();
-        _app.MapGrpcService<AgentCommandServiceImpl>();
-        _app.MapGrpcService<ChatServiceImpl>();
-        _app.MapGrpcService<ServerSettingsServiceImpl>();
+        MapServices(_app);
         _app.MapGet("/packages/{packageId:guid}", DownloadPackageAsync);
         await _app.StartAsync();
         Address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.Single();
@@ -106,6 +91,27 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         var outcome = await first.Auth.LoginAsync(PostgresDatabase.AdminEmail, PostgresDatabase.AdminPassword);
         Assert.True(outcome is { Success: true, MustChangePassword: true }, outcome.ErrorMessage);
         await new UserClient(first.Channel, first.Session).ChangePasswordAsync(PostgresDatabase.AdminPassword, Password);
+    }
+
+    /// <summary>The gRPC services as 009 Program.cs maps them (this host and the portal test host).</summary>
+    internal static void MapServices(WebApplication app)
+    {
+        app.MapGrpcService<AgentRegistryServiceImpl>();
+        app.MapGrpcService<AuthServiceImpl>();
+        app.MapGrpcService<ComputerDirectoryServiceImpl>();
+        app.MapGrpcService<DashboardServiceImpl>();
+        app.MapGrpcService<SessionBrokerServiceImpl>();
+        app.MapGrpcService<ThumbnailServiceImpl>();
+        app.MapGrpcService<FileTransferServiceImpl>();
+        app.MapGrpcService<TerminalServiceImpl>();
+        app.MapGrpcService<VoiceCallServiceImpl>();
+        app.MapGrpcService<DeploymentServiceImpl>();
+        app.MapGrpcService<AlertServiceImpl>();
+        app.MapGrpcService<LicenseServiceImpl>();
+        app.MapGrpcService<UserServiceImpl>();
+        app.MapGrpcService<AgentCommandServiceImpl>();
+        app.MapGrpcService<ChatServiceImpl>();
+        app.MapGrpcService<ServerSettingsServiceImpl>();
     }
 
     /// <summary>

@@ -100,22 +100,7 @@ public sealed class PortalServerHost : IAsyncLifetime
         _app.UseAuthentication();
         _app.UseAuthorization();
         _app.UseAntiforgery();
-        _app.MapGrpcService<AgentRegistryServiceImpl>();
-        _app.MapGrpcService<AuthServiceImpl>();
-        _app.MapGrpcService<ComputerDirectoryServiceImpl>();
-        _app.MapGrpcService<DashboardServiceImpl>();
-        _app.MapGrpcService<SessionBrokerServiceImpl>();
-        _app.MapGrpcService<ThumbnailServiceImpl>();
-        _app.MapGrpcService<FileTransferServiceImpl>();
-        _app.MapGrpcService<TerminalServiceImpl>();
-        _app.MapGrpcService<VoiceCallServiceImpl>();
-        _app.MapGrpcService<DeploymentServiceImpl>();
-        _app.MapGrpcService<AlertServiceImpl>();
-        _app.MapGrpcService<LicenseServiceImpl>();
-        _app.MapGrpcService<UserServiceImpl>();
-        _app.MapGrpcService<AgentCommandServiceImpl>();
-        _app.MapGrpcService<ChatServiceImpl>();
-        _app.MapGrpcService<ServerSettingsServiceImpl>();
+        ConsoleServices.ConsoleServerHost.MapServices(_app);
         _app.MapWebPortal();
         await _app.StartAsync();
 
