@@ -38,6 +38,9 @@ public partial class RemoteSessionWindow : Window
     // the remote session's input state out of whack.
     private readonly HashSet<Key> _forwardedKeys = [];
 
+    // Keys whose keydown is still waiting on the clipboard; a keyup arriving meanwhile is sent right after that keydown.
+    private readonly HashSet<Key> _keyDownsInFlight = [];
+
     private bool _closeConfirmed;
     private bool _confirmingClose;
 
@@ -179,8 +182,10 @@ public partial class RemoteSessionWindow : Window
         // Ctrl+V is special-cased: a Set Clipboard Text command goes out ahead of the keypress, so the remote clipboard gets the
         // local one's content before the "paste" keystroke reaches it -- otherwise the paste on the remote side picks up whatever
         // was last on the remote clipboard, not what's in ours right now.
+        bool releasedMeanwhile = false;
         if (e.Key == Key.V && e.KeyModifiers.HasFlag(KeyModifiers.Control))
         {
+            _keyDownsInFlight.Add(e.Key);
             try
             {
                 IClipboard? clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
@@ -195,13 +200,26 @@ public partial class RemoteSessionWindow : Window
                 // clipboard access isn't available on every platform / in every situation; paste just won't be forwarded rather
                 // than crashing the key handler.
             }
+
+            releasedMeanwhile = !_keyDownsInFlight.Remove(e.Key);
         }
 
         vm.OnKeyAsync(ToVirtualKeyCode(e.Key), isKeyDown: true);
+        if (releasedMeanwhile)
+        {
+            vm.OnKeyAsync(ToVirtualKeyCode(e.Key), isKeyDown: false);
+        }
     }
 
     private void OnKeyUp(object? sender, KeyEventArgs e)
     {
+        if (_keyDownsInFlight.Remove(e.Key))
+        {
+            _forwardedKeys.Remove(e.Key);
+            e.Handled = true;
+            return;
+        }
+
         // Keys that went to local UI, or that were pressed before the last deactivation cleared
         // the set, are never reported as released to the remote side.
         if (!_forwardedKeys.Remove(e.Key))
@@ -285,7 +303,7 @@ public partial class RemoteSessionWindow : Window
         // The release event no longer reports the button as pressed, so the initially pressed
         // button decides which "up" flag is set.
         bool isLeft = e.InitialPressMouseButton == MouseButton.Left;
-        ViewModel?.OnMouseButtonAsync(fx, fy, left: false, leftUp: isLeft, right: false, rightUp: !isLeft);
+        ViewModel?.OnMouseButtonAsync(fx, fy, left: false, leftUp: isLeft, right: false, rightUp: e.InitialPressMouseButton == MouseButton.Right);
     }
 
     private void OnPointerWheelChanged(object? sender, PointerWheelEventArgs e)
