@@ -594,7 +594,14 @@ public class Users : ComponentBase, IDisposable
                     email, _formName.Trim(),
                     _generatePassword ? null : _formPassword, _formRoleId, _cts.Token);
                 _status = "Added " + email + ".";
-                await RefreshUsersAsync();
+                try
+                {
+                    await RefreshUsersAsync();
+                }
+                catch (Exception e) when (!_cts.IsCancellationRequested)
+                {
+                    _error = "Could not reload users: " + RpcMessages.Describe(e, Denied);
+                }
                 _formPassword = string.Empty; // never left in the DOM past this point
                 if (temporary is not null)
                 {
