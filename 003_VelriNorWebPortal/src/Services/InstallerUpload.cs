@@ -95,6 +95,7 @@ public sealed class InstallerUpload : IDisposable
             await using var file = new FileStream(
                 filePath, FileMode.CreateNew, FileAccess.Write, FileShare.None, ChunkSize, useAsync: true);
             var written = await CopyInChunksAsync(source, file, size, progress, ct);
+            await file.DisposeAsync();
             return new InstallerUpload(directory, filePath, written, InstallerDetector.Detect(filePath));
         }
         catch

@@ -2,6 +2,7 @@ using Microsoft.Extensions.Options;
 using VelriNor.Console.Services;
 using VelriNor.Console.ViewModels.Chat;
 using VelriNor.Console.ViewModels.Sessions;
+using VelriNor.Shared.Common;
 using VelriNor.WebPortal;
 using VelriNor.WebPortal.Auth;
 using VelriNor.WebPortal.Services;
@@ -126,8 +127,8 @@ public class PortalSessionTests
                 InstallerUpload.ReceiveAsync(new MemoryStream(new byte[10]), "setup.exe", 5, null, default, root));
             Assert.Empty(Directory.GetFileSystemEntries(root));
 
-            using var upload = await InstallerUpload.ReceiveAsync(new MemoryStream(new byte[10]), "C:\\x\\..\\my setup.exe", 10, null, default, root);
-            Assert.Equal(("my setup.exe", 10L), (upload.FileName, upload.SizeBytes));
+            using var upload = await InstallerUpload.ReceiveAsync(new MemoryStream("Inno Setup"u8.ToArray()), "C:\\x\\..\\my setup.exe", 10, null, default, root);
+            Assert.Equal(("my setup.exe", 10L, InstallerKind.InnoSetup), (upload.FileName, upload.SizeBytes, upload.Kind));
         }
         finally
         {
