@@ -100,10 +100,12 @@ public class AlertServiceImpl(IAlertRepository repository, IAuditLogger auditLog
         var metric = string.IsNullOrEmpty(request.Metric) ? null : request.Metric;
         var comparator = string.IsNullOrEmpty(request.Comparator) ? null : request.Comparator;
 
-        // Validate only the fields that are being changed (proto3 optional semantics).
-        if (metric != null || comparator != null)
+        // Validate the submitted fields against the rule's effective metric (proto3 optional semantics).
+        var effectiveMetric = metric
+            ?? (await _repository.ListRulesAsync(tenantId)).FirstOrDefault(r => r.Id == ruleId)?.Metric;
+        if (effectiveMetric != null || comparator != null)
         {
-            ValidateRule(metric ?? "cpu_pct", comparator ?? ">", request.Threshold);
+            ValidateRule(effectiveMetric ?? "cpu_pct", comparator ?? ">", request.Threshold);
         }
 
         var updated = await _repository.UpdateRuleAsync(tenantId, ruleId, request.Threshold,

@@ -143,6 +143,9 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
             new UpdateAlertRuleRequest { RuleId = rule.RuleId, Threshold = 75, IsEnabled = false }, Admin("AlertService/UpdateAlertRule")));
         var updated = (await host.Call<AlertServiceImpl, ListAlertRulesResponse>(s => s.ListAlertRules(new(), Admin("AlertService/ListAlertRules")))).Rules.Single();
         Assert.Equal((75f, false, "cpu_pct"), (updated.Threshold, updated.IsEnabled, updated.Metric));
+        var outOfRange = await Assert.ThrowsAsync<RpcException>(() => host.Call<AlertServiceImpl, Ack>(s => s.UpdateAlertRule(
+            new UpdateAlertRuleRequest { RuleId = rule.RuleId, Threshold = 150 }, Admin("AlertService/UpdateAlertRule"))));
+        Assert.Equal(StatusCode.InvalidArgument, outOfRange.StatusCode);
         var invalid = await Assert.ThrowsAsync<RpcException>(() => host.Call<AlertServiceImpl, Ack>(s => s.CreateAlertRule(
             new CreateAlertRuleRequest { Metric = "disk_io", Comparator = ">", Threshold = 1 }, Admin("AlertService/CreateAlertRule"))));
         Assert.Equal(StatusCode.InvalidArgument, invalid.StatusCode);
