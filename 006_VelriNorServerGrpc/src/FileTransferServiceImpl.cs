@@ -77,6 +77,12 @@ public class FileTransferServiceImpl : FileTransferService.FileTransferServiceBa
         finally
         {
             relayStore.Remove(sessionToken);
+            // An agent that drops off ends the console's call too; one that completes its stream
+            // leaves the console to read the results still on their way.
+            if (context.CancellationToken.IsCancellationRequested)
+            {
+                relay.Teardown.Cancel();
+            }
             relay.Requests.Writer.TryComplete();
             relay.Results.Writer.TryComplete();
         }

@@ -252,6 +252,11 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
             "FileTransferService/StreamFileOps", (s, i, o, c) => s.StreamFileOps(i, o, c),
             new FileOpResult { DirectoryListing = new DirectoryListing { Path = "C:/", Entries = { new FileEntry { Name = "a.txt", SizeBytes = 3 } } } },
             new FileOpRequest { ListDirectory = new ListDirectoryOp { Path = "C:/" } });
+        await CarryAsync<FileTransferServiceImpl, FileOpResult, FileOpRequest>("file_transfer", computerId, agentToken,
+            "FileTransferService/PublishFileOps", (s, i, o, c) => s.PublishFileOps(i, o, c),
+            "FileTransferService/StreamFileOps", (s, i, o, c) => s.StreamFileOps(i, o, c),
+            new FileOpResult { Error = new OperationError { Message = "denied" } },
+            new FileOpRequest { DownloadFile = new DownloadFileOp { Path = "C:/a.txt" } }, agentLeaves: true);
         await CarryAsync<TerminalServiceImpl, TerminalOutput, TerminalInput>("terminal", computerId, agentToken,
             "TerminalService/PublishTerminal", (s, i, o, c) => s.PublishTerminal(i, o, c),
             "TerminalService/StreamTerminal", (s, i, o, c) => s.StreamTerminal(i, o, c),
@@ -264,18 +269,20 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
     }
 
     /// <summary>Requests a session of the type, joins the agent half and the operator half, carries one
-    /// message each way, checks the pair counts as an active session, then ends it from the operator side.</summary>
+    /// message each way, checks the pair counts as an active session, then ends it from the operator side,
+    /// or drops the agent while the operator's call is idle.</summary>
     private async Task CarryAsync<TService, TUp, TDown>(string sessionType, string computerId, string agentToken,
         string agentMethod, Func<TService, TestStream<TUp>, TestStream<TDown>, ServerCallContext, Task> agentHalf,
         string operatorMethod, Func<TService, TestStream<TDown>, TestStream<TUp>, ServerCallContext, Task> operatorHalf,
-        TUp up, TDown down, Func<string, Task>? onPaired = null)
+        TUp up, TDown down, Func<string, Task>? onPaired = null, bool agentLeaves = false)
         where TService : class where TUp : class where TDown : class
     {
         var token = (await host.Call<SessionBrokerServiceImpl, SessionResponse>(s => s.RequestSession(
             new SessionRequest { ComputerId = computerId, SessionType = sessionType }, Admin("SessionBrokerService/RequestSession")))).SessionToken;
 
         var (agentIn, agentOut) = (new TestStream<TUp>(), new TestStream<TDown>());
-        var agent = host.Run<TService>(s => agentHalf(s, agentIn, agentOut, new TestCallContext(V1 + agentMethod, null, default,
+        using var agentEnd = new CancellationTokenSource();
+        var agent = host.Run<TService>(s => agentHalf(s, agentIn, agentOut, new TestCallContext(V1 + agentMethod, null, agentEnd.Token,
             ("session-token", token), ("computer-id", computerId), ("agent-token", agentToken))));
         using var operatorEnd = new CancellationTokenSource();
         var (operatorIn, operatorOut) = (new TestStream<TDown>(), new TestStream<TUp>());
@@ -290,9 +297,18 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         var summary = await host.Call<DashboardServiceImpl, DashboardSummary>(s => s.GetSummary(new(), Admin("DashboardService/GetSummary")));
         Assert.Equal(1, summary.ActiveSessions);
 
-        await operatorEnd.CancelAsync(); // the console leaves
-        await console.WaitAsync(TimeSpan.FromSeconds(10));
-        await agent.WaitAsync(TimeSpan.FromSeconds(10));
+        if (agentLeaves)
+        {
+            await agentEnd.CancelAsync(); // the agent's connection drops
+            await console.WaitAsync(TimeSpan.FromSeconds(10));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => agent);
+        }
+        else
+        {
+            await operatorEnd.CancelAsync(); // the console leaves
+            await console.WaitAsync(TimeSpan.FromSeconds(10));
+            await agent.WaitAsync(TimeSpan.FromSeconds(10));
+        }
         var ended = await Assert.ThrowsAsync<RpcException>(() => host.Run<TService>(s => operatorHalf(s, new TestStream<TDown>(),
             new TestStream<TUp>(), host.Admin(V1 + operatorMethod, default, ("session-token", token)))));
         Assert.Equal(StatusCode.NotFound, ended.StatusCode);
