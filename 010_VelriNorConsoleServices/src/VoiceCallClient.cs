@@ -171,6 +171,7 @@ public class VoiceCallClient : IVoiceCallClient
         {
             _disposing = true;
             StopDevices();
+            await _writeLock.WaitAsync();
             try
             {
                 await _call.RequestStream.CompleteAsync();
@@ -178,6 +179,10 @@ public class VoiceCallClient : IVoiceCallClient
             catch
             {
                 // Already closing.
+            }
+            finally
+            {
+                _writeLock.Release();
             }
 
             try
