@@ -36,30 +36,30 @@ case "${1:-}" in
     pgrep -f license_service_stand_in.py >/dev/null ||
       (python3 stubs/LicenseServiceStandIn/license_service_stand_in.py 5399 >/dev/null 2>&1 &)
     # Published, so that the portal's static assets stand in the server's web root as in production.
-    dotnet publish 009_Host/VelriNor.Server.Host.csproj -c Release -o out/server --nologo -v quiet
+    dotnet publish VelriNor.Server.Host/VelriNor.Server.Host.csproj -c Release -o out/server --nologo -v quiet
     cd out/server && exec dotnet VelriNor.Server.Host.dll
     ;;
   console)
     # The desktop console; on a machine without a display it runs under Xvfb (Debian's xvfb, installed when missing).
-    dotnet build 016_VelriNorConsole/VelriNor.Console.csproj -c Release --nologo -v quiet
+    dotnet build VelriNor.Console/VelriNor.Console.csproj -c Release --nologo -v quiet
     if [ -z "${DISPLAY:-}" ]; then
       command -v xvfb-run >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq xvfb xauth >/dev/null; }
-      exec xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project 016_VelriNorConsole -c Release --no-build
+      exec xvfb-run -a -s "-screen 0 1400x900x24" dotnet run --project VelriNor.Console -c Release --no-build
     fi
-    exec dotnet run --project 016_VelriNorConsole -c Release --no-build
+    exec dotnet run --project VelriNor.Console -c Release --no-build
     ;;
   agent)
-    # The agent against the server of `./run.sh server`: 005's install.json (that server's address and the enrolment
-    # token of 009_Host/appsettings.json) in the agent's folder, and the server's pin from its pin file. Arguments after
+    # The agent against the server of `./run.sh server`: VelriNor.Agent.Service's install.json (that server's address and the enrolment
+    # token of VelriNor.Server.Host/appsettings.json) in the agent's folder, and the server's pin from its pin file. Arguments after
     # `agent` override them (e.g. --Agent:ServerAddress=https://127.0.0.1:PORT --Agent:ServerPin=PIN for a test host).
     shift
     pin=/usr/share/VelriNor/Server/tls/server-pin.txt
     [ -f "$pin" ] || [ $# -gt 0 ] || { echo "no $pin: start the server first (./run.sh server)" >&2; exit 1; }
-    install -D -m 600 005_VelriNorAgentService/install.json /var/lib/velrinor/agent/install.json
+    install -D -m 600 VelriNor.Agent.Service/install.json /var/lib/velrinor/agent/install.json
     # PowerShell deployments run in pwsh off Windows: the PowerShell dotnet tool, installed when missing.
     export PATH="$PATH:$HOME/.dotnet/tools"
     command -v pwsh >/dev/null || dotnet tool install --global PowerShell --version 7.6.10 >/dev/null
-    exec dotnet run --project 005_VelriNorAgentService/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin" 2>/dev/null)" "$@"
+    exec dotnet run --project VelriNor.Agent.Service/VelriNor.Agent.Service.csproj -- --Agent:ServerPin="$(cat "$pin" 2>/dev/null)" "$@"
     ;;
   *)
     echo "usage: ./run.sh test | server | console | agent" >&2

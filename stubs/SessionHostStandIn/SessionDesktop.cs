@@ -1,4 +1,4 @@
-// Stand-in, not the product's code: the managed computer's desktop. The session helper that 005 EmbeddedHelperExtractor
+// Stand-in, not the product's code: the managed computer's desktop. The session helper that the agent's EmbeddedHelperExtractor
 // extracts (VelriNor.Agent.SessionHost.exe: message box, lock, the user's chat window, screen and input) is not in the
 // tree and is not rebuilt; the agent calls this plain stand-in where the helper would be. It shows messages and chat
 // lines on the agent's standard output, notes a lock there (and, off Windows, a restart or shutdown instead of running

@@ -14,7 +14,7 @@ using VelriNor.Tests.Support;
 namespace VelriNor.Tests.Agent;
 
 /// <summary>
-/// Commands and chat through the real agent (005 AgentHost, its desktop stand-in on a writer and a pipe of the test's)
+/// Commands and chat through the real agent (AgentHost, its desktop stand-in on a writer and a pipe of the test's)
 /// against the console test host, sent as the console sends them. AgentInstaller.ConfigDir is one folder for the whole
 /// process, so these run in AgentStartTests' collection, one at a time.
 /// </summary>

@@ -10,8 +10,8 @@ using VelriNor.Tests.ConsoleServices;
 namespace VelriNor.Tests.Agent;
 
 /// <summary>
-/// Deployments run by the agent's start (005 AgentHost) with a kept identity, created as the console and the portal
-/// create them (010 DeploymentClient), against <see cref="ConsoleServerHost"/>, which also serves GET /packages/{id}.
+/// Deployments run by the agent's start (AgentHost) with a kept identity, created as the console and the portal
+/// create them (DeploymentClient), against <see cref="ConsoleServerHost"/>, which also serves GET /packages/{id}.
 /// </summary>
 [Collection(AgentStartTests.Collection)]
 public sealed class AgentDeploymentTests(ConsoleServerHost server) : IClassFixture<ConsoleServerHost>, IAsyncLifetime

@@ -12,7 +12,7 @@ using VelriNor.Tests.Infrastructure;
 namespace VelriNor.Tests.Agent;
 
 /// <summary>
-/// The agent's start (005 AgentHost) with its folder in a temporary directory and its log kept, against the console
+/// The agent's start (AgentHost) with its folder in a temporary directory and its log kept, against the console
 /// test host. AgentInstaller.ConfigDir is one folder for the whole process, so the agent test classes share one
 /// collection (<see cref="AgentStartTests.Collection"/>).
 /// </summary>

@@ -11,7 +11,7 @@ using VelriNor.Tests.ConsoleServices;
 namespace VelriNor.Tests.Agent;
 
 /// <summary>
-/// The agent's remote sessions and thumbnails: the real agent (005 AgentHost) under a stored computer's identity, with
+/// The agent's remote sessions and thumbnails: the real agent (AgentHost) under a stored computer's identity, with
 /// its desktop stand-in (on no console), against the console test host, driven by the console's own session clients.
 /// AgentInstaller.ConfigDir is one folder for the whole process, so these run in AgentStartTests' collection.
 /// </summary>

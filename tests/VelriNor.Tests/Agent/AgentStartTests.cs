@@ -15,7 +15,7 @@ using VelriNor.Tests.Support;
 namespace VelriNor.Tests.Agent;
 
 /// <summary>
-/// The agent's start (005 AgentHost) with its folder in a temporary directory, against the server's services on a
+/// The agent's start (AgentHost) with its folder in a temporary directory, against the server's services on a
 /// loopback HTTPS port without the licence gate (<see cref="ConsoleServerHost"/>, which reports no active certificate,
 /// so a heartbeat names only the pending pin).
 /// </summary>

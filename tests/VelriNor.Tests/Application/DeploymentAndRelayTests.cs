@@ -159,7 +159,7 @@ public class DeploymentAndRelayTests
         Assert.Equal(1, await drain().WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
-    // ---- Fakes of 008's own ports --------------------------------------------------
+    // ---- Fakes of the application layer's own ports -----------------------------------------------
 
     private sealed class FakeDeployments : IDeploymentRepository
     {

@@ -203,7 +203,7 @@ public class LicensingRulesTests
         Assert.Equal(1, state.EnrollmentLock.CurrentCount);
     }
 
-    // ---- Fakes of 008's own ports --------------------------------------------------
+    // ---- Fakes of the application layer's own ports -----------------------------------------------
 
     internal sealed class FixedTime(DateTimeOffset now) : TimeProvider
     {

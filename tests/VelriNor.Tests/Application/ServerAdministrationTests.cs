@@ -102,7 +102,7 @@ public class ServerAdministrationTests
         Assert.True(unchanged.RestartRequired);
     }
 
-    // ---- Fakes of 008's own ports --------------------------------------------------
+    // ---- Fakes of the application layer's own ports -----------------------------------------------
 
     private sealed class FakeSettings : IServerSettingsStore
     {

@@ -190,7 +190,7 @@ public class UserAdministrationTests
         Assert.DoesNotContain(unused, _store.Roles.Keys);
     }
 
-    // ---- In-memory store (the real one is 011's UserAdminStore) ---------------------
+    // ---- In-memory store (the real one is the infrastructure's UserAdminStore) ------------------
 
     private sealed class PrefixHasher : IPasswordHasher
     {

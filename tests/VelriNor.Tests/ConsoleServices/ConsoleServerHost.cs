@@ -37,7 +37,7 @@ public sealed class ConsoleServerCollection : ICollectionFixture<ConsoleServerHo
 
 /// <summary>
 /// The server's gRPC services on an HTTPS port of 127.0.0.1 with a self-signed certificate, over a throw-away
-/// database: registered and mapped as 009 Program.cs does, but without the licence interceptor and the MediatR
+/// database: registered and mapped as the host's Program.cs does, but without the licence interceptor and the MediatR
 /// licence behaviour (this install's licence fails verification, so the gate would refuse every gated call).
 /// Bearer tokens are checked against Program.cs's JWT parameters.
 /// </summary>
@@ -93,7 +93,7 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         await new UserClient(first.Channel, first.Session).ChangePasswordAsync(PostgresDatabase.AdminPassword, Password);
     }
 
-    /// <summary>The gRPC services as 009 Program.cs maps them (this host and the portal test host).</summary>
+    /// <summary>The gRPC services as the host's Program.cs maps them (this host and the portal test host).</summary>
     internal static void MapServices(WebApplication app)
     {
         app.MapGrpcService<AgentRegistryServiceImpl>();
@@ -115,7 +115,7 @@ public sealed class ConsoleServerHost : IAsyncLifetime
     }
 
     /// <summary>
-    /// GET /packages/{id} as 009 Program.cs maps it (whose code, in its top-level statements, can't be called from
+    /// GET /packages/{id} as the host's Program.cs maps it (whose code, in its top-level statements, can't be called from
     /// here), less its licence check: 401 unless a known agent asks, 404 unless its deployment of the package is under way.
     /// </summary>
     private static async Task<IResult> DownloadPackageAsync(Guid packageId, HttpRequest http, IMediator mediator)
@@ -171,7 +171,7 @@ public sealed class ConsoleServerHost : IAsyncLifetime
         }
     }
 
-    /// <summary>Checks the bearer token with the JWT parameters of 009 Program.cs.</summary>
+    /// <summary>Checks the bearer token with the JWT parameters of the host's Program.cs.</summary>
     private sealed class BearerScheme(
         IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, IConfiguration configuration)
         : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)

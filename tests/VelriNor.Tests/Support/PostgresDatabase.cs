@@ -18,7 +18,7 @@ namespace VelriNor.Tests.Support;
 /// A throw-away PostgreSQL database for one test class: created under a unique name, migrated and
 /// seeded as the server's start does (MigrateAsync, then DbSeeder), with a service provider built from
 /// the host's own registrations (AddServerInfrastructure and MediatR with the licence pipeline, as
-/// 009 Program.cs does). Dropped on dispose.
+/// the host's Program.cs does). Dropped on dispose.
 /// The server is VELRINOR_TEST_CONNECTION, else Host=localhost;Port=5432;Username=velrinor;Password=velrinor.
 /// Use as IClassFixture&lt;PostgresDatabase&gt;, or derive to add registrations / settings.
 /// Gated requests are called behind the licence gate with <see cref="Handle{TRequest,TResponse}"/>.
