@@ -11,7 +11,7 @@ using VelriNor.Console.ViewModels.Pages;
 
 namespace VelriNor.Console.Views.Pages;
 
-/// <summary>The page tree, built in code around the header and disk card of InventoryView.2: the computer list
+/// <summary>The page tree, built in code around the header and disk card of InventoryView.HeaderAndDiskCard: the computer list
 /// on the left; the selected computer's header, hardware, disks and software (filter, CSV export) on the right.</summary>
 public partial class InventoryView
 {
