@@ -27,7 +27,7 @@ public class ChatClient : IChatClient
 
         return [.. response.Conversations.Select(c =>
             new ChatConversationData(c.ComputerId, c.Hostname, c.Status,
-                c.LastMessage is null ? null : ToData(c.LastMessage), (int)c.UnreadCount))];
+                c.LastMessage is null ? null : ToData(c.LastMessage), c.UnreadCount))];
     }
 
     /// <inheritdoc />
