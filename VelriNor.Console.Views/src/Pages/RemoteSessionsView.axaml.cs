@@ -87,9 +87,9 @@ public partial class RemoteSessionsView : UserControl
             {
                 // Bounds is relative to the parent, so start at the origin and let the transform
                 // place the rect in scroll coordinates.
-                var pos = new Rect(thumb.Bounds.Size);
-                var pos2 = pos.TransformToAABB(transform.Value);
-                inView = viewport.Intersects(pos2);
+                var localBounds = new Rect(thumb.Bounds.Size);
+                var bounds = localBounds.TransformToAABB(transform.Value);
+                inView = viewport.Intersects(bounds);
             }
 
             if (thumb.DataContext is ThumbnailCardViewModel vm)
