@@ -28,8 +28,7 @@ public partial class ReportsView : UserControl
             return;
         }
 
-        IStorageProvider provider = top.StorageProvider;
-        IStorageFile? file = await provider.SaveFilePickerAsync(new FilePickerSaveOptions
+        IStorageFile? file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             SuggestedFileName = $"computers-{DateTime.Now:yyyyMMdd-HHmmss}.csv",
         });
