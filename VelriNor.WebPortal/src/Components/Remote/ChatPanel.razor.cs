@@ -107,7 +107,7 @@ public class ChatPanel : ComponentBase, IDisposable
         builder.AddAttribute(43, "type", "text");
         builder.AddAttribute(44, "placeholder", "Message " + Hostname);
         builder.AddAttribute(45, "aria-label", "Message");
-        builder.AddAttribute(46, "maxlength", 4000);
+        builder.AddAttribute(46, "maxlength", ChatThread.MaxLength);
         builder.AddAttribute(47, "autocomplete", "off");
         builder.AddAttribute(48, "value", BindConverter.FormatValue(_draft));
         builder.AddAttribute(49, "oninput", EventCallback.Factory.CreateBinder(this, value => _draft = value, _draft));
