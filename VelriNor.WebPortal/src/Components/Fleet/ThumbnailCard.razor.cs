@@ -64,13 +64,13 @@ public class ThumbnailCard : ComponentBase, IAsyncDisposable
         builder.AddAttribute(29, "class", "computers-card-bars");
         builder.AddMarkupContent(30, "<span class=\"computers-card-bar-label\">CPU</span>");
         builder.OpenComponent<UsageBar>(31);
-        builder.AddComponentParameter(32, "Percent", (double)Computer.CpuPct);
+        builder.AddComponentParameter(32, "Percent", Computer.CpuPct);
         builder.AddComponentParameter(33, "Label", "CPU");
         builder.AddComponentParameter(34, "Compact", true);
         builder.CloseComponent();
         builder.AddMarkupContent(35, "<span class=\"computers-card-bar-label\">RAM</span>");
         builder.OpenComponent<UsageBar>(36);
-        builder.AddComponentParameter(37, "Percent", (double)Computer.RamPct);
+        builder.AddComponentParameter(37, "Percent", Computer.RamPct);
         builder.AddComponentParameter(38, "Label", "Memory");
         builder.AddComponentParameter(39, "Compact", true);
         builder.CloseComponent();

@@ -125,7 +125,7 @@ public partial class ComputerDetail : global::Microsoft.AspNetCore.Components.Co
         __builder.AddMarkupContent(79, "<dt>CPU load</dt>");
         __builder.OpenElement(80, "dd");
         __builder.OpenComponent<VelriNor.WebPortal.Components.Fleet.UsageBar>(81);
-        __builder.AddComponentParameter(82, "Percent", (double)summary.CpuPct);
+        __builder.AddComponentParameter(82, "Percent", summary.CpuPct);
         __builder.AddComponentParameter(83, "Label", "CPU");
         __builder.CloseComponent();
         __builder.CloseElement();
@@ -142,7 +142,7 @@ public partial class ComputerDetail : global::Microsoft.AspNetCore.Components.Co
         __builder.AddMarkupContent(91, "<dt>Memory used</dt>");
         __builder.OpenElement(92, "dd");
         __builder.OpenComponent<VelriNor.WebPortal.Components.Fleet.UsageBar>(93);
-        __builder.AddComponentParameter(94, "Percent", (double)summary.RamPct);
+        __builder.AddComponentParameter(94, "Percent", summary.RamPct);
         __builder.AddComponentParameter(95, "Label", "Memory");
         __builder.CloseComponent();
         __builder.CloseElement();

@@ -300,7 +300,7 @@ public class Computers : ComponentBase, IDisposable
 
             builder.OpenElement(114, "td");
             builder.OpenComponent<UsageBar>(115);
-            builder.AddComponentParameter(116, "Percent", (double)computer.CpuPct);
+            builder.AddComponentParameter(116, "Percent", computer.CpuPct);
             builder.AddComponentParameter(117, "Label", "CPU");
             builder.CloseComponent();
             builder.CloseElement();
@@ -308,7 +308,7 @@ public class Computers : ComponentBase, IDisposable
 
             builder.OpenElement(119, "td");
             builder.OpenComponent<UsageBar>(120);
-            builder.AddComponentParameter(121, "Percent", (double)computer.RamPct);
+            builder.AddComponentParameter(121, "Percent", computer.RamPct);
             builder.AddComponentParameter(122, "Label", "Memory");
             builder.CloseComponent();
             builder.CloseElement();

@@ -176,14 +176,14 @@ public class Monitoring : ComponentBase, IDisposable
 
                     builder.OpenElement(61, "td");
                     builder.OpenComponent<UsageBar>(62);
-                    builder.AddComponentParameter(63, "Percent", (double)row.CpuPct);
+                    builder.AddComponentParameter(63, "Percent", row.CpuPct);
                     builder.AddComponentParameter(64, "Label", "CPU");
                     builder.CloseComponent();
                     builder.CloseElement();
 
                     builder.OpenElement(65, "td");
                     builder.OpenComponent<UsageBar>(66);
-                    builder.AddComponentParameter(67, "Percent", (double)row.RamPct);
+                    builder.AddComponentParameter(67, "Percent", row.RamPct);
                     builder.AddComponentParameter(68, "Label", "Memory");
                     builder.CloseComponent();
                     builder.CloseElement();

@@ -73,7 +73,7 @@ public class VoiceCall : ComponentBase, IAsyncDisposable
         builder.OpenElement(4, "span");
         builder.AddAttribute(5, "class", "call-avatar");
         builder.AddAttribute(6, "aria-hidden", "true");
-        builder.AddContent(7, (object)(Hostname.Length > 0 ? char.ToUpperInvariant(Hostname[0]) : '?'));
+        builder.AddContent(7, Hostname.Length > 0 ? char.ToUpperInvariant(Hostname[0]) : '?');
         builder.CloseElement();
 
         builder.OpenElement(9, "div");
