@@ -113,8 +113,8 @@ public static class RemoteProtocol
     /// </summary>
     public static RemoteInput Parse(ReadOnlySpan<byte> utf8Json)
     {
-        int viewed = utf8Json.Length;
-        if (viewed > MaxInputMessageBytes || viewed == 0)
+        int length = utf8Json.Length;
+        if (length > MaxInputMessageBytes || length == 0)
         {
             return null;
         }
