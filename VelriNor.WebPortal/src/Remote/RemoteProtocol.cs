@@ -176,7 +176,7 @@ public static class RemoteProtocol
 
     private static MouseInput Button(JsonElement root)
     {
-        if (Mouse(root, 0) is not { } up || !root.TryGetProperty("down", out JsonElement down) ||
+        if (Mouse(root, 0) is not { } mouse || !root.TryGetProperty("down", out JsonElement down) ||
             down.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
         {
             return null;
@@ -185,8 +185,8 @@ public static class RemoteProtocol
         bool isDown = down.GetBoolean();
         return Int(root, "b") switch
         {
-            0 => up with { LeftDown = isDown, LeftUp = !isDown },
-            2 => up with { RightDown = isDown, RightUp = !isDown },
+            0 => mouse with { LeftDown = isDown, LeftUp = !isDown },
+            2 => mouse with { RightDown = isDown, RightUp = !isDown },
             _ => null,
         };
     }
