@@ -1,6 +1,6 @@
 namespace VelriNor.Server.Application.AgentCommands;
 
-// ADT-3.14: what the upload path hands the service layer. It grows out of the file-17 chat
+// What the upload path hands the service layer. It grows out of the chat
 // relay's ChatResultDto, gaining a CommandId — the only key that matches a row enqueued for a
 // computer the admin has since renamed or swapped.
 public sealed record AgentCommandResultDto(

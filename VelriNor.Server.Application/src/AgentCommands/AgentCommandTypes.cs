@@ -1,36 +1,36 @@
 namespace VelriNor.Server.Application.AgentCommands;
 
-// ADT-3.10: the wire "types" for AgentCommand rows. The enum lives on the AgentCommand entity
+// The wire "types" for AgentCommand rows. The enum lives on the AgentCommand entity
 // as a string (provider-agnostic across SQL Server / Postgres / MySQL; the SQLite test DB
 // stores it as TEXT too). The agent matches on these same string values in its dispatch switch
 // — changing one side without the other silently adds a new "unknown command type" branch.
 public static class AgentCommandTypes {
-    /// File-19 exception: show an in-session popup message box.
+    /// Show an in-session popup message box.
     public const string ShowMessage = "show_message";
 
-    /// File-19 feature: shut down, log off or restart a computer.
+    /// Shut down, log off or restart a computer.
     public const string PowerAction = "power_action";
 
-    /// File-19 feature: enable/clear a restriction. Payload is a JSON
+    /// Enable/clear a restriction. Payload is a JSON
     /// <c>{ "restriction": "...", "enabled": true|false }</c>.
     public const string Restriction = "restriction";
 
-    /// File-19 exception: list the computer's running processes.
+    /// List the computer's running processes.
     public const string ListProcesses = "list_processes";
 
-    /// File-19 exception: kill a process by PID or by image name.
+    /// Kill a process by PID or by image name.
     public const string KillProcess = "kill_process";
 
-    /// File-19 exception: start a program from the configured approved folder.
+    /// Start a program from the configured approved folder.
     public const string StartProgram = "start_program";
 
-    /// File-19 exception: open a page in the user's browser. The agent rejects anything that is
+    /// Open a page in the user's browser. The agent rejects anything that is
     /// not an absolute http(s) URL — a payload is operator text, and it must never be able to
-    /// become a command interpreter (ADT-0.11).
+    /// become a command interpreter.
     public const string OpenUrl = "open_url";
 
     /// <summary>
-    /// The permission that gates each command type. The file-19 remote-control commands are the
+    /// The permission that gates each command type. The remote-control commands are the
     /// ordinary "operate a computer" set; process management and LAN programs are the separate,
     /// more dangerous "run things on it" exceptions an administrator grants case by case.
     /// </summary>

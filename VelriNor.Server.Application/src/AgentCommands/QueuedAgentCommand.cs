@@ -1,6 +1,6 @@
 namespace VelriNor.Server.Application.AgentCommands;
 
-// ADT-3.14: the protocol-facing view of a pending command — what an agent receives when it
+// The protocol-facing view of a pending command — what an agent receives when it
 // fetches its queue.
 public sealed record QueuedAgentCommand(
     Guid CommandId,
