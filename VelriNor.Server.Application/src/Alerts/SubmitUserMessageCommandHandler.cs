@@ -6,12 +6,12 @@ using MediatR;
 
 namespace VelriNor.Server.Application.Alerts;
 
-// ADT-3.4: the authenticated user can send free-text messages to the agent on a computer.
+// The authenticated user can send free-text messages to the agent on a computer.
 // The agent authenticates with its token (same model as the "messages" fetch) and MUST NOT be
 // trusted to identify the computer the text belongs to — that comes from the claimed computer
 // after the token validates. The message surfaces in the Command Center (the alert's
 // severity = "message") and lands in the chat history so the off-host agent can pull it from
-// its GET /chat poll (ADT-3.0).
+// its GET /chat poll.
 public record SubmitUserMessageCommand(Guid ComputerId, string AgentToken, string Text)
     : IRequest<bool>;
 
@@ -78,7 +78,7 @@ public class SubmitUserMessageCommandHandler : IRequestHandler<SubmitUserMessage
 	};
 	await this.chat.AddAsync(message, ct);
 
-	// Fan out to client watchers of this computer over SignalR (ADT-3.1) — the agent itself
+	// Fan out to client watchers of this computer over SignalR — the agent itself
 	// polls GET /chat rather than holding a connection.
 	this.chatNotifier.Publish(
 	    new ChatEventDto(computer.TenantId, ChatMessageDto.From(message, computer.Hostname), ReadComputerId: null));
