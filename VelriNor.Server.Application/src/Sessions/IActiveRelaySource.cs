@@ -1,6 +1,6 @@
 namespace VelriNor.Server.Application.Sessions;
 
-/// <summary>The live session relays – the source for the Sessions page's live relay table (§6.7).</summary>
+/// <summary>The live session relays – the source for the Sessions page's live relay table.</summary>
 public interface IActiveRelaySource
 {
     /// <summary>The computers that currently have at least one viewer task in flight (distinct), sorted.</summary>
@@ -8,7 +8,7 @@ public interface IActiveRelaySource
 }
 
 /// <summary>
-/// Delivers pending-session invites (M9.8 #164) from <c>ConnectPendingSession</c> to the computer's
+/// Delivers pending-session invites from <c>ConnectPendingSession</c> to the computer's
 /// long-lived agent stream task, waking it in well under the agent's 15s invite-poll cycle.
 /// </summary>
 public interface ISessionInviteNotifier
@@ -21,7 +21,7 @@ public interface ISessionInviteNotifier
 }
 
 /// <summary>
-/// The phone relay's session store (§6.10 M5). Keyed by the server-issued session token, which is what
+/// The phone relay's session store. Keyed by the server-issued session token, which is what
 /// both sides quote to claim their end — the token alone carries no computer or user identity.
 /// </summary>
 public interface ISessionRelayStore

@@ -1,6 +1,6 @@
 namespace VelriNor.Server.Application.Terminal;
 
-/// <summary>The phone relay's session store (§6.10 M5) – keyed by the server-issued session token.</summary>
+/// <summary>The phone relay's session store – keyed by the server-issued session token.</summary>
 public interface ITerminalRelayStore
 {
     /// <summary>Creates a session for a computer, owned by a user; returns it.</summary>

@@ -1,7 +1,7 @@
 namespace VelriNor.Server.Application.Thumbnails;
 
 /// <summary>
-/// The live hub of current thumbnails (M9.5 #118): the latest frame per computer, broadcast to every
+/// The live hub of current thumbnails: the latest frame per computer, broadcast to every
 /// connected SPA stream. A frame replaces the computer's previous one.
 /// </summary>
 public interface IThumbnailHub

@@ -1,6 +1,6 @@
 namespace VelriNor.Server.Application.VoiceCalls;
 
-/// <summary>The phone relay's session store (§6.10 M4) – keyed by the server-issued call token.</summary>
+/// <summary>The phone relay's session store – keyed by the server-issued call token.</summary>
 public interface IVoiceCallRelayStore
 {
     /// <summary>Creates a call session for a computer, owned by a user; returns it.</summary>
