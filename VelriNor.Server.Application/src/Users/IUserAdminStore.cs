@@ -1,7 +1,7 @@
 namespace VelriNor.Server.Application.Users;
 
 /// <summary>
-/// Storage of users and roles for the admin UI (§6.3.2 / M8.2) – raw mutations with no access
+/// Storage of users and roles for the admin UI – raw mutations with no access
 /// checks (admin-web_rules.md's "no business logic in the SPA", kept consistent on the server side
 /// too). Every check (the last-Admins-user rule, the built-in-roles rule, the role's/user's
 /// existence) lives in the handlers; these only fetch and save.
@@ -56,7 +56,7 @@ public interface IUserAdminStore
 
     Task DeleteUserAsync(Guid userId, CancellationToken ct = default);
 
-    /// <summary>Revokes every refresh token of a user – ends all their sessions. (§6.3.2 'sign out all sessions')</summary>
+    /// <summary>Revokes every refresh token of a user – ends all their sessions.</summary>
     Task RevokeAllRefreshTokensAsync(Guid userId, CancellationToken ct = default);
 }
 
@@ -72,6 +72,6 @@ public enum UserAdminError
     /// <summary>The (case-insensitive) login is already taken → ALREADY_EXISTS.</summary>
     AlreadyExists,
 
-    /// <summary>This change would leave the system without an Admins user (§6.3.2 invariant) → FAILED_PRECONDITION.</summary>
+    /// <summary>This change would leave the system without an Admins user → FAILED_PRECONDITION.</summary>
     FailedPrecondition,
 }
