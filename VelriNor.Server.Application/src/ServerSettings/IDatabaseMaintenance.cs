@@ -34,7 +34,7 @@ public interface IDatabaseMaintenance
     string? RestoreStatus { get; }
 }
 
-/// <summary>The server certificate (§6.9 M3): upload, keep, and retire.</summary>
+/// <summary>The server certificate: upload, keep, and retire.</summary>
 public interface IServerCertificateStore
 {
     /// <summary>
@@ -105,7 +105,7 @@ public static class ServerConfigKeys
     public const string CertificatePassword = "Tls:CertificatePassword";
     public const string ConnectionString = "ConnectionStrings:VelriNor";
 
-    /// <summary>The port the server listens on until reconfigured – 5295, VelriNor' own (§6.9 M1).</summary>
+    /// <summary>The port the server listens on until reconfigured – 5295, VelriNor' own.</summary>
     public const int DefaultServerPort = 5295;
     /// <summary>
     /// Units follow the key names: 15 means access tokens live fifteen minutes, and 8 means a web
