@@ -10,8 +10,8 @@ using Grpc.Core;
 namespace VelriNor.Server.Grpc;
 
 /// <summary>
-/// User administration server: the admin's user/role management (view-refresh.md §8, P1-17) plus
-/// the caller's own account operations — current-user read and change-password (§2). Reads need
+/// User administration server: the admin's user/role management plus
+/// the caller's own account operations — current-user read and change-password. Reads need
 /// <c>users.manage</c>; every mutation again goes through
 /// <see cref="UserAdministrationService"/>, so the last-admin guard and the built-in-role rules
 /// apply regardless of caller. Changing one's own password is self-scoped and needs no permission —
@@ -58,7 +58,7 @@ public class UserServiceImpl(
     public override async Task<ListRolesResponse> ListRoles(ListRolesRequest request, ServerCallContext context)
     {
         // Any authenticated operator may list roles (a read-only Administrator is read-only
-        // regardless, view-refresh.md §8), but the permission grid — the mutable part — stays behind
+        // regardless), but the permission grid — the mutable part — stays behind
         // users.manage: a plain role list carries no grid.
         var detailed = OperatorContext.HasPermission(context, "users.manage");
 
@@ -105,7 +105,7 @@ public class UserServiceImpl(
         var roleId = OperatorContext.ParseId(request.RoleId, "role_id");
 
         // One role's fixed code set against its grants — the matrix is the static vocabulary
-        // crossed with the role's ticks, so no (role x code) join table is ever stored (§8).
+        // crossed with the role's ticks, so no (role x code) join table is ever stored.
         var roles = await admin.ListRolesAsync(OperatorContext.TenantId(context));
         var role = roles.FirstOrDefault(r => r.Role.Id == roleId)
             ?? throw new RpcException(new Status(StatusCode.NotFound, "Role not found."));
@@ -126,7 +126,7 @@ public class UserServiceImpl(
             request.PermissionCode, request.Granted));
 
     // The permission vocabulary itself — code, group, human label — so the admin's matrix is data-driven
-    // instead of re-typing the codes on every client (is-1y7z). users.manage gated, like the grants.
+    // instead of re-typing the codes on every client. users.manage gated, like the grants.
     public override Task<ListPermissionCatalogResponse> ListPermissionCatalog(ListPermissionCatalogRequest request, ServerCallContext context)
     {
         OperatorContext.RequirePermission(context, "users.manage");
@@ -207,7 +207,7 @@ public class UserServiceImpl(
             tenantId, actor, OperatorContext.ParseId(request.UserId, "user_id")));
 
     // The caller's own account. No permission — you may always look at yourself — but it does need the
-    // authenticated subject, hence the user-scoped interceptor chain (§8.4).
+    // authenticated subject, hence the user-scoped interceptor chain.
     public override async Task<CurrentUserResponse> GetCurrentUser(GetCurrentUserRequest request, ServerCallContext context)
     {
         var user = await repository.FindByIdAsync(OperatorContext.UserId(context))
@@ -231,7 +231,7 @@ public class UserServiceImpl(
     }
 
     // change_password authenticates by password, not by a session jti — so it revokes nothing itself;
-    // ChangePasswordCommand revokes the account's sessions in its own transaction (auth.md §2).
+    // ChangePasswordCommand revokes the account's sessions in its own transaction.
     public override async Task<ChangePasswordResponse> ChangePassword(ChangePasswordRequest request, ServerCallContext context)
     {
         try
@@ -254,7 +254,7 @@ public class UserServiceImpl(
         catch (PasswordChangeRejectedException e)
         {
             // InvalidArgument covers both "wrong current password" and the disallowed-new-password
-            // cases; the message stays the same for both (auth.md §3.3).
+            // cases; the message stays the same for both.
             throw new RpcException(new Status(StatusCode.InvalidArgument, e.Message));
         }
         catch (UnauthorizedAccessException e)
