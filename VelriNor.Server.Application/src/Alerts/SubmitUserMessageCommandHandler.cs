@@ -68,7 +68,7 @@ public class SubmitUserMessageCommandHandler : IRequestHandler<SubmitUserMessage
 
 	// The chat copy is capped at 4000 characters and the alert copy at MaxTextLength. A
 	// 3000-character message keeps all 3000 characters in chat and the first 2000 in the alert.
-	string chatText = trimmed.Length > 4000 ? trimmed[..4000] : trimmed;
+	string chatText = trimmed.Length > ChatMessage.MaxTextLength ? trimmed[..ChatMessage.MaxTextLength] : trimmed;
 	var message = new ChatMessage() {
 	    TenantId = computer.TenantId,
 	    ComputerId = computer.Id,

@@ -36,8 +36,8 @@ public class SendChatMessageCommandHandler(
         // Trimmed before the length check, so whitespace-only text is rejected and the
         // 4000-character limit counts only the kept text.
         var text = request.Text.Trim();
-        if (text.Length == 0 || text.Length > 4000)
-            throw new ArgumentException($"Message text is required (max {4000} chars).");
+        if (text.Length == 0 || text.Length > ChatMessage.MaxTextLength)
+            throw new ArgumentException($"Message text is required (max {ChatMessage.MaxTextLength} chars).");
 
         var computer = await computers.FindByIdAsync(request.ComputerId, ct);
         // A computer in another tenant is reported exactly like a missing one.
@@ -79,6 +79,6 @@ public class SendChatMessageCommandHandler(
         var trimmed = name?.Trim() ?? string.Empty;
         if (trimmed.Length == 0) return DefaultSender;
         // Names over 200 characters are cut, so a 250-character name keeps its first 200.
-        return trimmed.Length > 200 ? trimmed[..200] : trimmed;
+        return trimmed.Length > ChatMessage.MaxSenderLength ? trimmed[..ChatMessage.MaxSenderLength] : trimmed;
     }
 }
