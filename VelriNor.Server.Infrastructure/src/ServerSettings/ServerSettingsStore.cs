@@ -26,7 +26,7 @@ public sealed class ServerSettingsStore : IServerSettingsStore
         var cached = _cache.TryGet();
         if (cached != null)
             return cached;
-        var row = await _db.ServerSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Id == 1, ct)
+        var row = await _db.ServerSettings.AsNoTracking().FirstOrDefaultAsync(s => s.Id == ServerSetting.SingletonId, ct)
                   ?? new ServerSetting();
         _cache.Set(row);
         return row.Copy();
@@ -35,7 +35,7 @@ public sealed class ServerSettingsStore : IServerSettingsStore
     /// <summary>Apply + save + refresh the cache.</summary>
     public async Task<ServerSetting> UpdateAsync(Action<ServerSetting> change, CancellationToken ct = default)
     {
-        var row = await _db.ServerSettings.FirstOrDefaultAsync(s => s.Id == 1, ct);
+        var row = await _db.ServerSettings.FirstOrDefaultAsync(s => s.Id == ServerSetting.SingletonId, ct);
         if (row == null)
         {
             row = new ServerSetting();
