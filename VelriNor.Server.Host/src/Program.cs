@@ -41,7 +41,7 @@ var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 
 builder.Services.AddWindowsService(options => options.ServiceName = "VelriNorServer");
 
-var serverPort = builder.Configuration.GetValue("Server:Port", 5295);
+var serverPort = builder.Configuration.GetValue("Server:Port", ServerConfigKeys.DefaultServerPort);
 
 // Fail fast with a readable message when the signing secret or the enrollment token is missing or weak.
 // HS256 needs a >= 256-bit key, hence the explicit minimums here.
@@ -74,7 +74,7 @@ builder.Services.AddServerInfrastructure(builder.Configuration);
 
 // Cookie lifetime for the embedded web portal session. Clamped to a sane range so a fat-fingered
 // configuration value cannot create an effectively unbounded session.
-var webSessionHours = Math.Clamp(builder.Configuration.GetValue("WebPortal:SessionHours", 8), 1, 168);
+var webSessionHours = Math.Clamp(builder.Configuration.GetValue("WebPortal:SessionHours", ServerConfigKeys.DefaultWebSessionHours), 1, 168);
 
 // The settings page needs to know how it is being run without re-deriving it from services
 // that are registered after this point.
