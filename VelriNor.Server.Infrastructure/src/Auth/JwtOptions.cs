@@ -1,3 +1,5 @@
+using VelriNor.Server.Application.ServerSettings;
+
 namespace VelriNor.Server.Infrastructure.Auth;
 
 public class JwtOptions
@@ -9,5 +11,5 @@ public class JwtOptions
     public required string SigningKey { get; set; }
     public string Issuer { get; set; } = "VelriNor.Server";
     public string Audience { get; set; } = "VelriNor.Console";
-    public int AccessTokenLifetimeMinutes { get; set; } = 15;
+    public int AccessTokenLifetimeMinutes { get; set; } = ServerConfigKeys.DefaultAccessTokenLifetimeMinutes;
 }
