@@ -127,10 +127,10 @@ public partial class ChatServiceImpl(
         var tenantId = OperatorContext.TenantId(context);
         await foreach (var evt in _notifier.Subscribe(tenantId, context.CancellationToken))
         {
-            var evt2 = evt.Message is { } message
+            var chatEvent = evt.Message is { } message
                 ? new ChatEvent { Message = ToProto(message) }
                 : new ChatEvent { Read = new ChatRead { ComputerId = evt.ReadComputerId?.ToString() ?? string.Empty } };
-            await responseStream.WriteAsync(evt2, context.CancellationToken);
+            await responseStream.WriteAsync(chatEvent, context.CancellationToken);
         }
     }
 
