@@ -21,7 +21,7 @@ namespace VelriNor.WebPortal.Services.Fleet
             _ => throw new ArgumentOutOfRangeException(nameof(action)),
         };
 
-        /// <summary>A one-way message into the user's session (§6.2): no outcome, nothing to
+        /// <summary>A one-way message into the user's session: no outcome, nothing to
         /// poll.</summary>
         public static AgentCommand Message(string title, string text) => new()
         {
@@ -53,7 +53,7 @@ namespace VelriNor.WebPortal.Services.Fleet
 
         /// <summary>
         /// How the completion poll's outcome reads as a toast — the same three outcomes the
-        /// Console's status bar reports (Console-Specification.md §8): done, the agent refused,
+        /// Console's status bar reports: done, the agent refused,
         /// or <c>expired</c>, the Server's signal that the computer was never contacted.
         /// <paramref name="result"/> is null when the poll timed out with the command still
         /// pending: sent, not confirmed — and never "done".

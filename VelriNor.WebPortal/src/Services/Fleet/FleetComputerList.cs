@@ -44,7 +44,7 @@ namespace VelriNor.WebPortal.Services.Fleet
         /// <summary>
         /// The rows to show for a search string and the "Online only" toggle, alphabetical by
         /// hostname — ordinal-ignore-case, so the Console's two clients order the list the same
-        /// way (docs/clients/Console-Specification.md §4.7). Matching is the Console's too:
+        /// way. Matching is the Console's too:
         /// hostname, IP address, or the OS description, case-insensitively.
         /// </summary>
         public IReadOnlyList<ComputerRow> Filter(string? query, bool onlineOnly)

@@ -2,9 +2,9 @@ namespace VelriNor.WebPortal.Services.Fleet
 {
     /// <summary>Usage-bar arithmetic shared by the Computers page's inline bars and the
     /// inspector's larger ones. The thresholds are the Console's own usage-bar severity rows
-    /// (docs/clients/Console-Specification.md §4.7) — below 75% is healthy, below 90% is a
+    /// — below 75% is healthy, below 90% is a
     /// warning, and at 90% or more is a critical that also drives the dashboard's unhealthy
-    /// counter (§4.6).</summary>
+    /// counter.</summary>
     public static class Usage
     {
         /// <summary>-1 means "not available" (a workstation with no battery) and draws an empty
@@ -21,7 +21,7 @@ namespace VelriNor.WebPortal.Services.Fleet
         }
 
         /// <summary>The bar's label, always a whole number — the Console's usage bars are too
-        /// narrow for precision (§4.7).</summary>
+        /// narrow for precision.</summary>
         public static string Percent(double pct) => $"{Clamp(pct):0}%";
     }
 }
