@@ -297,18 +297,12 @@ public class ServiceTests(GrpcServiceHost host) : IClassFixture<GrpcServiceHost>
         var summary = await host.Call<DashboardServiceImpl, DashboardSummary>(s => s.GetSummary(new(), Admin("DashboardService/GetSummary")));
         Assert.Equal(1, summary.ActiveSessions);
 
+        await (agentLeaves ? agentEnd : operatorEnd).CancelAsync(); // the agent's connection drops, or the console leaves
+        await console.WaitAsync(TimeSpan.FromSeconds(10));
         if (agentLeaves)
-        {
-            await agentEnd.CancelAsync(); // the agent's connection drops
-            await console.WaitAsync(TimeSpan.FromSeconds(10));
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => agent);
-        }
         else
-        {
-            await operatorEnd.CancelAsync(); // the console leaves
-            await console.WaitAsync(TimeSpan.FromSeconds(10));
             await agent.WaitAsync(TimeSpan.FromSeconds(10));
-        }
         var ended = await Assert.ThrowsAsync<RpcException>(() => host.Run<TService>(s => operatorHalf(s, new TestStream<TDown>(),
             new TestStream<TUp>(), host.Admin(V1 + operatorMethod, default, ("session-token", token)))));
         Assert.Equal(StatusCode.NotFound, ended.StatusCode);
